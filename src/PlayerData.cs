@@ -9,7 +9,7 @@ public class PlayerData : NetworkBehaviour
     [Networked]
     [SerializeField]
     [Editable]
-    private string PlayerName { get; set; } = "";
+    public string PlayerName { get; set; } = "";
 
     [Networked]
     [Editable]

@@ -67,6 +67,8 @@ namespace OverThrust.Global
             Screen.SetResolution(selectedResolution.width, selectedResolution.height, fullScreenToggle.isOn);
             
             UpdateResolutionDisplay();
+            fullscreenModes = System.Enum.GetValues<FullScreenMode>().ToList();
+            UpdateRefreshRateOptions(selectedResolution);
         }
 
         private void UpdateRefreshRateOptions(Resolution selectedResolution)

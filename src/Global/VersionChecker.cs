@@ -9,7 +9,7 @@ namespace OverThrust.Global
 {
     public class VersionChecker : MonoBehaviour
     {
-        private string versionFileURL = "https://www.game-updates.example/wp-content/uploads/updates/version.txt";
+        [SerializeField] private string versionFileURL = "https://www.game-updates.example/wp-content/uploads/updates/version.txt";
         private string downloadURL = "https://www.game-updates.example/wp-content/uploads/downloads/OverThrust.zip";
         private string currentGameVersion;
         [SerializeField] private TMP_Text versionText;

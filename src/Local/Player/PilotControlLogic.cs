@@ -1,9 +1,6 @@
 using Destructible2D.Examples;
 using OverThrust.Global;
-using OverThrust.Local.AsteroidLogic;
-using OverThrust.Local.Controller;
 using OverThrust.Local.Managers;
-using OverThrust.Local.Tiles;
 using OverThrust.Local.Weapons;
 using System.Collections;
 using UnityEngine;

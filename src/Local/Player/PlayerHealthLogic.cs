@@ -141,7 +141,7 @@ namespace OverThrust.Local.Player
 
         private void HandleDeath(int? shooterActorId)
         {
-            Object.FindFirstObjectByType<AudioManager>().PlayEffect("Explosion", this.gameObject, overrideLocation: true);
+            Object.FindFirstObjectByType<AudioManager>().PlayEffect("Explosion", this.gameObject, isStatic: true);
             WeaponsLogic weaponsLogic = GetComponent<WeaponsLogic>();
             // A ship whose board collider is active is removed outright; any other ship respawns
             // through the game controller.

@@ -371,6 +371,7 @@ namespace OverThrust.Network.Managers
                 // The replacement ship is spawned from the menu's current selection, so a ship
                 // chosen since the last spawn takes effect here.
                 NetworkObject playerObject = Runner.Spawn(playerPrefab, spawnPosition, Quaternion.identity);
+                Runner.SetPlayerObject(Runner.LocalPlayer, playerObject);
                 
                 playerObject.gameObject.SetActive(true);
 
@@ -532,6 +533,7 @@ namespace OverThrust.Network.Managers
             FindFirstObjectByType<NetworkManager>().audioListener.enabled = false;
             
             NetworkObject playerObject = Runner.Spawn(playerPrefab, spawnPosition, Quaternion.identity);
+            Runner.SetPlayerObject(Runner.LocalPlayer, playerObject);
             Debug.Log("Player object spawned: " + playerObject.name);
             PlayerData playerData = playerObject.GetComponent<PlayerData>();
             if (playerData != null)

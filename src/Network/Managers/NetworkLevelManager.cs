@@ -76,6 +76,7 @@ namespace OverThrust.Network.Managers
                 string serializedChunk = Utils.SerializeStampEvents(chunk);
                 string chunkKey = $"StampEvents_Chunk_{time}_{Random.Range(10000, 99999)}";
                 var customProps = new System.Collections.Generic.Dictionary<string, SessionProperty> { { chunkKey, serializedChunk } };
+                networkManager.GetComponent<NetworkRunner>().SessionInfo.UpdateCustomProperties(customProps);
             }
         }
     }

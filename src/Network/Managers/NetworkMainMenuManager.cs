@@ -471,6 +471,7 @@ public class NetworkMainMenuManager : MonoBehaviour{
         
         var networkManager = FindFirstObjectByType<NetworkManager>();
         networkManager.audioListener.enabled = true;
+        networkManager.GetComponent<NetworkRunner>().Shutdown();
     }
 
     public void MainMenu()

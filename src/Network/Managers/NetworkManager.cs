@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Fusion;
 using Fusion.Sockets;
+using Newtonsoft.Json;
 using OverThrust.Network.Managers;
 using OverThrust.Network.Utilities;
 using TMPro;
@@ -12,7 +13,7 @@ using UnityEngine.UI;
 using Random = UnityEngine.Random;
 
 namespace OverThrust.Network.Managers{
-public class NetworkManager : MonoBehaviour
+public class NetworkManager : MonoBehaviour, INetworkRunnerCallbacks
 {
      List<SessionInfo> _roomList = new List<SessionInfo>();
      public const byte NOTIFICATION_EVENT_CODE = 1;
@@ -31,11 +32,24 @@ public class NetworkManager : MonoBehaviour
      [SerializeField] private GameObject roomPrefab;
      [SerializeField] private Transform roomListTransform;
      [SerializeField] public AudioListener audioListener;
+     private NetworkRunner runner;
      
      // Start is called before the first frame update
      void Start()
      {
           audioListener = GetComponent<AudioListener>();
+          StartRunner();
+     }
+
+     /// <summary>
+     /// A shut down runner is not reused, so each session gets a fresh one, which waits in the
+     /// lobby so OnSessionListUpdated fills the room list.
+     /// </summary>
+     private void StartRunner()
+     {
+          runner = gameObject.AddComponent<NetworkRunner>();
+          runner.AddCallbacks(this);
+          _ = runner.JoinSessionLobby(SessionLobby.ClientServer);
      }
      
     public async void CreateRoom()
@@ -52,6 +66,7 @@ public class NetworkManager : MonoBehaviour
         }
         
         Debug.Log("Starting to create room...");
+        await StartNewRoom(roomNameInputField.text);
         
         roomSelect.SetActive(false);
         startMenu.SetActive(false); 
@@ -71,6 +86,7 @@ public class NetworkManager : MonoBehaviour
         roomSelect.SetActive(false);
         startMenu.SetActive(false); 
         menu.SetActive(false);
+        await runner.StartGame(args);
     }
 
     public async void JoinRandomRoom() {
@@ -83,6 +99,7 @@ public class NetworkManager : MonoBehaviour
         roomSelect.SetActive(false);
         startMenu.SetActive(false); 
         menu.SetActive(false);
+        await runner.StartGame(args);
     }
 
     public async Task StartNewRoom(string roomName)
@@ -100,6 +117,7 @@ public class NetworkManager : MonoBehaviour
         roomSelect.SetActive(false);
         startMenu.SetActive(false); 
         menu.SetActive(false); 
+        await runner.StartGame(args);
     }
     
     /// <summary>
@@ -111,6 +129,11 @@ public class NetworkManager : MonoBehaviour
         if (runner.IsServer)
         {
             levelManager.UpdateRoomPropertiesWithStampEvents();
+        }
+
+        if (player == runner.LocalPlayer)
+        {
+            PlayerJoined();
         }
     }
     
@@ -157,7 +180,16 @@ public class NetworkManager : MonoBehaviour
 
     public void OnInputMissing(NetworkRunner runner, PlayerRef player, NetworkInput input){}
  
-    public void OnShutdown(NetworkRunner runner, ShutdownReason shutdownReason){}
+    /// <summary>
+    /// Leaving the room brings the menu back as a lost connection does, with a new runner in the
+    /// lobby.
+    /// </summary>
+    public void OnShutdown(NetworkRunner runner, ShutdownReason shutdownReason)
+    {
+        Destroy(runner);
+        OnDisconnectedFromServer(runner);
+        StartRunner();
+    }
 
     public void OnConnectRequest(NetworkRunner runner, NetworkRunnerCallbackArgs.ConnectRequest request, byte[] token){}
 
@@ -167,7 +199,15 @@ public class NetworkManager : MonoBehaviour
 
     public void OnCustomAuthenticationResponse(NetworkRunner runner, Dictionary<string, object> data){}
 
-    public void OnReliableDataReceived(NetworkRunner runner, PlayerRef player, System.ArraySegment<byte> data){}
+    /// <summary>
+    /// Reads the notification Utils.SendNotificationToAll sends, casting the level back to the
+    /// enum.
+    /// </summary>
+    public void OnReliableDataReceived(NetworkRunner runner, PlayerRef player, System.ArraySegment<byte> data)
+    {
+        var message = JsonConvert.DeserializeObject<Utils.NotificationMessage>(System.Text.Encoding.UTF8.GetString(data));
+        Utils.SendNotification(new Notification(message.Message, (Notification.NotificationLevel)message.Level));
+    }
 
     public void OnSceneLoadDone(NetworkRunner runner){}
 

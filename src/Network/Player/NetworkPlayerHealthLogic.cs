@@ -27,9 +27,9 @@ namespace OverThrust.Network.Player
         [TooltipAttribute("This affects how resistant to weapon damage the ship is")]
         public float shieldStrength = 1;
         [Networked] [DrawIf("IsEditorWritable", true)]
-        bool isAlive { get; set; }
+        public bool isAlive { get; set; }
         [Networked] [DrawIf("IsEditorWritable", true)]
-        float health { get; set; }
+        public float health { get; set; }
 
         int? lastAttackerActorId = null;
 
@@ -48,6 +48,12 @@ namespace OverThrust.Network.Player
             {
                 RPC_UpdateHealth(health);
             }
+        }
+
+        public void ResetState()
+        {
+            isAlive = true;
+            health = maxHealth;
         }
 
         void Update()

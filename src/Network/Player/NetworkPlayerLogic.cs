@@ -68,6 +68,20 @@ namespace OverThrust.Network.Player
 
         }
 
+        public void ResetState()
+        {
+            rb2d = GetComponent<Rigidbody2D>();
+            movementLogic = GetComponent<NetworkMovementLogic>();
+            rb2d.gravityScale = 1f;
+            rb2d.linearVelocity = Vector2.zero;
+            rb2d.angularVelocity = 0f;
+            rb2d.rotation = 0f;
+            rb2d.bodyType = RigidbodyType2D.Dynamic;
+            movementLogic.turn = 0f;
+            movementLogic.thrust = 0f;
+            transform.rotation = Quaternion.identity;
+        }
+
         /// <summary>
         /// Looks the camera up again rather than trusting the cached one, so it still works if the
         /// scene's camera was replaced.

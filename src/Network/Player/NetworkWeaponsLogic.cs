@@ -112,6 +112,12 @@ namespace OverThrust.Network.Player
             }
         }
 
+        public void ResetState()
+        {
+            ammoCount = maxAmmoCount;
+            WeaponMeter();
+        }
+
         /// <summary>
         /// Initializing player's controls using an input system.
         /// </summary>

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using Fusion;
 using Newtonsoft.Json;
 using OverThrust.Network.Managers;
+using OverThrust.Network.UI;
 using UnityEngine;
 using ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling;
 
@@ -78,6 +80,11 @@ namespace OverThrust.Network.Utilities
 
             string jsonNotification = JsonConvert.SerializeObject(notificationMessage);
             byte[] byteStream = System.Text.Encoding.UTF8.GetBytes(jsonNotification);
+            NetworkRunner runner = Object.FindFirstObjectByType<NetworkRunner>();
+            foreach (PlayerRef player in runner.ActivePlayers)
+            {
+                runner.SendReliableDataToPlayer(player, byteStream);
+            }
         }
         
         public static void SendNotification(Notification message, float fadeOut = 2, float waitTime = 2)

@@ -25,7 +25,7 @@ namespace OverThrust.Network.Weapons
         /// right after firing.
         /// </summary>
         private float lifeSpan = 0f;        
-        private void Start()
+        public void ResetState()
         {
             if (!HasInputAuthority) return;
 

@@ -23,7 +23,7 @@ namespace OverThrust.Network.Weapons
         Transform shieldPosition;
         [SerializeField] private float speedBoostForce;
         Rigidbody2D playerRb2D;
-        public void Start()
+        public override void ResetState()
         {
             if (!HasInputAuthority) return;
 

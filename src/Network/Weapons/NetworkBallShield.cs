@@ -28,7 +28,7 @@ namespace OverThrust.Network.Weapons
         private bool isHolding;
         private Coroutine ballCoroutine;
 
-        public void Start()
+        public override void ResetState()
         {
             if (!HasInputAuthority) return;
 

@@ -20,7 +20,7 @@ namespace OverThrust.Network.Weapons
         public bool isConnected = true;
         public float flyAwayForce;
 
-        public void Start()
+        public override void ResetState()
         {
             if (!HasInputAuthority) return;
 

@@ -18,7 +18,7 @@ namespace OverThrust.Network.Weapons
         [SerializeField] private Rigidbody2D cannonBallRb2D;
         [SerializeField] private NetworkMovementLogic playerMovementLogic;
         [SerializeField] private float cannonBallForce;
-        public void Start()
+        public override void ResetState()
         {
             if (!HasInputAuthority) return;
 

@@ -47,7 +47,7 @@ namespace OverThrust.Network.Weapons
         private Vector2 initialDirection;
         
         // Initializes the mine's state and position upon being added to the scene
-        public void Start()
+        public override void ResetState()
         {
             // Non-authority copies skip setup, so their fields keep defaults and their FixedUpdate
             // and triggers also return early.

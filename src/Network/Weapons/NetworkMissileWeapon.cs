@@ -35,7 +35,7 @@ namespace OverThrust.Network.Weapons
 
 
         /// Initializes the missile when it is spawned
-        public void Start()
+        public override void ResetState()
         {
             if (!Object.HasInputAuthority)
                 return;

@@ -46,6 +46,8 @@ namespace OverThrust.Network.Weapons
         public SpawnPointType spawnPointType;
         private Collider2D shooterCollider;
 
+        public abstract void ResetState();
+
         protected virtual void Awake() 
         {
             audioManager = FindFirstObjectByType<AudioManager>();
