@@ -40,6 +40,7 @@ namespace Example
             EngineHost.Reset();
             named.Clear();
             peer = null;
+            peerShip = null;
             string[] layers = { "Destructible", "Indestructible", "ShipLayer", "PilotLayer", "Player1UI", "Player2UI", "Player3UI", "Player4UI" };
             for (int i = 0; i < layers.Length; i++) EngineHost.SetLayer(6 + i, layers[i]);
             EngineHost.Seed(1);
@@ -68,6 +69,7 @@ namespace Example
             string[] a = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (a.Length == 0 || a[0].StartsWith("#")) return "";
             string rest(int i) => string.Join(" ", a.Skip(i));
+            SpawnPeerShip();
             switch (a[0])
             {
                 case "wait": EngineHost.RunSeconds(F(a[1])); return "";

@@ -1,3 +1,4 @@
+using System.Linq;
 using Fusion;
 using OverThrust.Network.Utilities;
 using OverThrust.Network.Weapons;
@@ -11,6 +12,23 @@ namespace Example
         /// A second player's game, as another machine would run it: its own runner that hosts or
         /// joins a room and spawns its ship "Peer", blasts at a point in its name, or leaves.
         /// </summary>
+        private static NetworkObject peerShip;
+
+        /// <summary>
+        /// The peer's ship as this machine sees it: spawned through the program's own runner once
+        /// that is in the peer's session, with the peer as its input authority.
+        /// </summary>
+        private static void SpawnPeerShip()
+        {
+            if (peer == null || peerShip != null || !peer.IsRunning) return;
+            var local = Object.FindObjectsByType<NetworkRunner>(FindObjectsSortMode.None).FirstOrDefault(r => r != peer && r.IsRunning && r.SessionInfo == peer.SessionInfo);
+            if (local == null) return;
+            peerShip = local.Spawn(NetShips[0], Utils.GetRandomSpawnPosition(), Quaternion.identity, peer.LocalPlayer);
+            peerShip.gameObject.name = "Peer";
+            peerShip.GetComponent<PlayerData>().Initialize("Peer");
+            peer.SetPlayerObject(peer.LocalPlayer, peerShip);
+        }
+
         private static string Peer(string command, string[] a)
         {
             switch (command)
@@ -21,23 +39,20 @@ namespace Example
                     var start = peer.StartGame(new StartGameArgs { GameMode = command == "host" ? GameMode.Host : GameMode.Client, SessionName = a.Length > 0 ? a[0] : "" });
                     for (int i = 0; i < 600 && !start.IsCompleted; i++) EngineHost.Frame();
                     if (!start.Result.Ok) return "peer: " + start.Result.ShutdownReason;
-                    var ship = peer.Spawn(NetShips[0], Utils.GetRandomSpawnPosition(), Quaternion.identity, peer.LocalPlayer);
-                    ship.gameObject.name = "Peer";
-                    ship.gameObject.SetActive(true);
-                    ship.GetComponent<PlayerData>().Initialize("Peer");
-                    peer.SetPlayerObject(peer.LocalPlayer, ship);
+                    SpawnPeerShip();
                     return $"peer is {peer.LocalPlayer} in {peer.SessionInfo.Name}";
                 case "blast":
                     var blast = peer.Spawn(NetExplosion, new Vector3(F(a[0]), F(a[1]), 0), Quaternion.identity, peer.LocalPlayer);
                     blast.gameObject.SetActive(true);
                     var explosion = blast.GetComponent<NetworkExplosion>();
                     explosion.shooterActorId = peer.LocalPlayer.PlayerId;
-                    explosion.Explode(new ExplosionData(4, 60, 300));
+                    explosion.Explode(new ExplosionData(4, 150, 300));
                     return "";
                 case "leave":
                     peer.Shutdown();
                     Object.Destroy(peer.gameObject);
                     peer = null;
+                    peerShip = null;
                     return "";
                 default:
                     throw new System.ArgumentException("peer host|join ROOM, peer blast X Y, peer leave");

@@ -94,7 +94,7 @@ namespace Example
             var prefabs = Go("Prefabs", null, false);
             if (AudioManager.instance == null) BuildAudioManager();
             if (InputTracker.instance == null) Add<InputTracker>("InputTracker");
-            if (VirtualKeyboard.instance == null) BuildVirtualKeyboard(prefabs);
+            if (VirtualKeyboard.instance == null) BuildVirtualKeyboard();
 
             var gm = Add<GraphicsManager>("GraphicsPanel");
             GameObject gp = gm.gameObject;
@@ -139,11 +139,11 @@ namespace Example
             am.musics = music.Select(m => new Music { name = m, clip = Clips[m], volume = 0.5f }).ToArray();
         }
 
-        private static void BuildVirtualKeyboard(GameObject prefabs)
+        private static void BuildVirtualKeyboard()
         {
             var vk = Add<VirtualKeyboard>("VirtualKeyboard");
             var board = Go("KeyboardPanel", vk.gameObject);
-            var key = Btn(prefabs, "KeyButton");
+            var key = Btn(Go("KeyPrefab", vk.gameObject, false), "KeyButton");
             Label(key.gameObject, "KeyLabel");
             Btn(board, "Space", vk.Space);
             Btn(board, "BackSpace", vk.BackSpace);
@@ -183,8 +183,8 @@ namespace Example
             var ships = new[]
             {
                 Ship(prefabs, false, "Scout", 14, 18, 4, 1.2f, 80, 8, 0.15f, 3, 80, "MachineGun", 2, false, round, weapons, pilot),
-                Ship(prefabs, false, "Brawler", 10, 14, 3, 0.8f, 120, 6, 0.5f, 12, 100, "Shotgun", 3, true, round, weapons, pilot),
-                Ship(prefabs, false, "Sniper", 12, 16, 3.5f, 1f, 90, 20, 0.8f, 0.5f, 60, "Sniper", 1, false, round, weapons, pilot),
+                Ship(prefabs, false, "Brawler", 10, 14, 2.5f, 0.8f, 120, 6, 0.5f, 12, 100, "Shotgun", 3, true, round, weapons, pilot),
+                Ship(prefabs, false, "Sniper", 12, 16, 3f, 1f, 90, 35, 0.8f, 0.5f, 60, "Sniper", 1, false, round, weapons, pilot),
             };
             var weltaro = Ship(prefabs, false, "Weltaro", 20, 25, 5, 0.5f, 200, 15, 0.1f, 2, 200, "MachineGun", 2, true, round, weapons, pilot);
 
@@ -208,7 +208,7 @@ namespace Example
             Add<PlayerInputManager>("PlayerInputManager");
             Set(Add<LevelManager>("LevelManager"), "stampTexturePath", StampPath, "destructibleObjects", new[] { level });
 
-            var zone = Go("HealingZone", null, true, null, null, 40, -24);
+            var zone = Go("HealingZone", null, true, null, null, 70, -24);
             zone.AddComponent<BoxCollider2D>().size = new Vector2(8, 2);
             Set(zone.AddComponent<LocalZone>(), "light2D", Add<Light2D>("ZoneLight", zone), "particles", Add<ParticleSystem>("ZoneParticles", zone));
 
@@ -280,7 +280,7 @@ namespace Example
             var trail = r.AddComponent<TrailRenderer>();
             if (net) r.AddComponent<NetworkObject>();
             Component c = net ? r.AddComponent<NetworkAmmunition>() : r.AddComponent<Ammunation>();
-            Set(c, "trailRenderer", trail, "explosionPrefab", explosion, "explosionData", new[] { 1.5f, 10f, 100f });
+            Set(c, "trailRenderer", trail, "explosionPrefab", explosion, "explosionData", new[] { 2.5f, 10f, 100f });
             return r;
         }
 
@@ -431,7 +431,7 @@ namespace Example
             NetShips = new[]
             {
                 Ship(prefabs, true, "Scout", 14, 18, 4, 1.2f, 80, 8, 0.15f, 3, 80, "MachineGun", 2, false, round, weapons, null),
-                Ship(prefabs, true, "Brawler", 10, 14, 3, 0.8f, 120, 6, 0.5f, 12, 100, "Shotgun", 3, true, round, weapons, null),
+                Ship(prefabs, true, "Brawler", 10, 14, 2.5f, 0.8f, 120, 6, 0.5f, 12, 100, "Shotgun", 3, true, round, weapons, null),
             };
 
             var nm = Add<NetworkManager>("NetworkManager");
@@ -454,7 +454,7 @@ namespace Example
             Set(nm, "menu", menu, "startMenu", startMenu, "roomSelect", roomSelect, "startSpecialWeapon", weapons[0],
                 "playerNameInputField", Field(startMenu, "PlayerName"), "roomNameInputField", Field(startMenu, "RoomName"),
                 "createRoomBtn", Btn(startMenu, "CreateRoom", nm.CreateRoom).gameObject, "gameController", gc, "mainMenu", mmm, "levelManager", nlm,
-                "blackScreen", black, "roomPrefab", entry.gameObject, "roomListTransform", Go("RoomList", roomSelect).transform);
+                "blackScreen", black, "roomPrefab", entry.gameObject, "roomListTransform", Go("RoomList").transform);
             Btn(startMenu, "JoinRandomRoom", nm.JoinRandomRoom);
             Btn(startMenu, "NetworkBack", mmm.MainMenu);
 
@@ -479,7 +479,7 @@ namespace Example
                 "virtualCamera", Add<CinemachineCamera>("NetVirtualCamera"), "mainCam", Go("MainCamera", null, true, "MainCamera").AddComponent<Camera>(),
                 "mainMenu", mmm, "nm", nm, "levelManager", nlm);
 
-            var zone = Go("NetHealingZone", null, true, null, null, 40, -24);
+            var zone = Go("NetHealingZone", null, true, null, null, 70, -24);
             var trigger = zone.AddComponent<BoxCollider2D>();
             trigger.size = new Vector2(8, 4);
             trigger.isTrigger = true;

@@ -33,48 +33,48 @@ namespace OverThrust.Global
             {
                 var map = asset.AddActionMap($"Player{p}");
                 string[] k = Array.ConvertAll(keyboardLayouts[p - 1], key => "<Keyboard>/" + key);
-                AddAction(map, $"ThrustKeyboard{p}", k[0]);
-                AddAction(map, $"HorizontalKeyboard{p}", k[1] + "," + k[2]);
-                AddAction(map, $"VerticalKeyboard{p}", k[3] + "," + k[4]);
+                AddAction(map, InputActionType.Value, $"ThrustKeyboard{p}", k[0]);
+                AddAction(map, InputActionType.Value, $"HorizontalKeyboard{p}", k[1] + "," + k[2]);
+                AddAction(map, InputActionType.Value, $"VerticalKeyboard{p}", k[3] + "," + k[4]);
                 for (int f = 1; f <= 5; f++)
                 {
-                    AddAction(map, $"Fire{f}Keyboard{p}", k[4 + f]);
+                    AddAction(map, InputActionType.Button, $"Fire{f}Keyboard{p}", k[4 + f]);
                 }
-                AddAction(map, $"ChangeWeaponKeyboard{p}", k[10] + "," + k[11]);
+                AddAction(map, InputActionType.Value, $"ChangeWeaponKeyboard{p}", k[10] + "," + k[11]);
 
-                AddAction(map, $"ThrustGamepad{p}", "<Gamepad>/rightTrigger");
-                AddAction(map, $"HorizontalGamepad{p}", "<Gamepad>/leftStick/x");
-                AddAction(map, $"VerticalGamepad{p}", "<Gamepad>/leftStick/y");
+                AddAction(map, InputActionType.Value, $"ThrustGamepad{p}", "<Gamepad>/rightTrigger");
+                AddAction(map, InputActionType.Value, $"HorizontalGamepad{p}", "<Gamepad>/leftStick/x");
+                AddAction(map, InputActionType.Value, $"VerticalGamepad{p}", "<Gamepad>/leftStick/y");
                 for (int f = 1; f <= 5; f++)
                 {
-                    AddAction(map, $"Fire{f}Gamepad{p}", "<Gamepad>/" + gamepadFire[f - 1]);
+                    AddAction(map, InputActionType.Button, $"Fire{f}Gamepad{p}", "<Gamepad>/" + gamepadFire[f - 1]);
                 }
-                AddAction(map, $"ChangeWeaponGamepad{p}", "<Gamepad>/dpad/left,<Gamepad>/dpad/right");
+                AddAction(map, InputActionType.Value, $"ChangeWeaponGamepad{p}", "<Gamepad>/dpad/left,<Gamepad>/dpad/right");
             }
 
             var menu = asset.AddActionMap("Menu");
-            AddAction(menu, "Pause", "<Keyboard>/escape", "<Gamepad>/start");
-            AddAction(menu, "Back", "<Keyboard>/escape", "<Gamepad>/buttonEast");
-            AddAction(menu, "Toggle", "<Keyboard>/capsLock", "<Gamepad>/buttonNorth");
+            AddAction(menu, InputActionType.Button, "Pause", "<Keyboard>/escape", "<Gamepad>/start");
+            AddAction(menu, InputActionType.Button, "Back", "<Keyboard>/escape", "<Gamepad>/buttonEast");
+            AddAction(menu, InputActionType.Button, "Toggle", "<Keyboard>/capsLock", "<Gamepad>/buttonNorth");
             Menu = new MenuActions(menu);
 
             var network = asset.AddActionMap("Network");
-            AddAction(network, "Pause", "<Keyboard>/escape", "<Gamepad>/start");
-            AddAction(network, "Score", "<Keyboard>/tab", "<Gamepad>/select");
-            AddAction(network, "Thrust", "<Keyboard>/w", "<Keyboard>/upArrow", "<Gamepad>/rightTrigger");
-            AddAction(network, "Horizontal", "<Keyboard>/a,<Keyboard>/d", "<Keyboard>/leftArrow,<Keyboard>/rightArrow", "<Gamepad>/leftStick/x");
-            AddAction(network, "Fire1", "<Keyboard>/space", "<Gamepad>/buttonSouth");
-            AddAction(network, "Fire2", "<Keyboard>/f", "<Gamepad>/buttonEast");
-            AddAction(network, "Fire3", "<Keyboard>/g", "<Gamepad>/buttonWest");
-            AddAction(network, "Fire4", "<Keyboard>/r", "<Gamepad>/buttonNorth");
-            AddAction(network, "ChangeWeapon", "<Keyboard>/q,<Keyboard>/e", "<Gamepad>/dpad/left,<Gamepad>/dpad/right");
+            AddAction(network, InputActionType.Button, "Pause", "<Keyboard>/escape", "<Gamepad>/start");
+            AddAction(network, InputActionType.Button, "Score", "<Keyboard>/tab", "<Gamepad>/select");
+            AddAction(network, InputActionType.Value, "Thrust", "<Keyboard>/w", "<Keyboard>/upArrow", "<Gamepad>/rightTrigger");
+            AddAction(network, InputActionType.Value, "Horizontal", "<Keyboard>/a,<Keyboard>/d", "<Keyboard>/leftArrow,<Keyboard>/rightArrow", "<Gamepad>/leftStick/x");
+            AddAction(network, InputActionType.Button, "Fire1", "<Keyboard>/space", "<Gamepad>/buttonSouth");
+            AddAction(network, InputActionType.Button, "Fire2", "<Keyboard>/f", "<Gamepad>/buttonEast");
+            AddAction(network, InputActionType.Button, "Fire3", "<Keyboard>/g", "<Gamepad>/buttonWest");
+            AddAction(network, InputActionType.Button, "Fire4", "<Keyboard>/r", "<Gamepad>/buttonNorth");
+            AddAction(network, InputActionType.Value, "ChangeWeapon", "<Keyboard>/q,<Keyboard>/e", "<Gamepad>/dpad/left,<Gamepad>/dpad/right");
             Network = new NetworkActions(network);
         }
 
         // A binding "negative,positive" is a 1D axis (-1, 0 or +1); any other is one control.
-        private static void AddAction(InputActionMap map, string name, params string[] bindings)
+        private static void AddAction(InputActionMap map, InputActionType type, string name, params string[] bindings)
         {
-            var action = map.AddAction(name);
+            var action = map.AddAction(name, type);
             foreach (var binding in bindings)
             {
                 string[] parts = binding.Split(',');

@@ -108,6 +108,7 @@ namespace Fusion
 
     static class FusionReset
     {
+#pragma warning disable CA2255
         [ModuleInitializer]
         internal static void Init() => EngineHost.Resetting += NetworkRunner.ClearSessions;
     }

@@ -15,12 +15,14 @@ namespace UnityEngine.InputSystem
         internal static readonly List<InputDevice> devices = new List<InputDevice>();
         internal static readonly List<(InputControl control, float value)> pending = new List<(InputControl, float)>();
         internal static readonly List<InputAction> enabled = new List<InputAction>();
+        internal static readonly List<InputAction> initialCheck = new List<InputAction>();
 
         internal static void Reset()
         {
             updateCount = 0;
             devices.Clear();
             pending.Clear();
+            initialCheck.Clear();
             enabled.ToArray().ToList().ForEach(a => a.Disable());
             Gamepad.list.Clear();
             Gamepad.current = null;
@@ -32,6 +34,15 @@ namespace UnityEngine.InputSystem
         internal static void Update()
         {
             updateCount++;
+            // A value action enabled while its control is held reports it at the next update.
+            foreach (var action in initialCheck.ToArray())
+            {
+                if (action.enabled)
+                {
+                    action.Refresh(null);
+                }
+            }
+            initialCheck.Clear();
             var changes = pending.ToArray();
             pending.Clear();
             foreach (var (control, value) in changes)
@@ -64,6 +75,13 @@ namespace UnityEngine.InputSystem
         }
     }
 
+    // Value: also reports a control already held when the action is enabled; Button: only changes.
+    public enum InputActionType
+    {
+        Value,
+        Button
+    }
+
     public class InputAction
     {
         // A binding: a device kind and a control path, or a 1D axis of a negative and a positive control.
@@ -71,17 +89,22 @@ namespace UnityEngine.InputSystem
         {
             internal string layout, path, negative, positive;
 
-            internal float Read(InputDevice device)
+            internal float Read(InputDevice device, out InputControl control)
             {
+                control = null;
                 if (device.layout != layout)
                 {
                     return 0;
                 }
                 if (path != null)
                 {
-                    return device.Control(path)?.value ?? 0;
+                    control = device.Control(path);
+                    return control?.value ?? 0;
                 }
-                return (device.Control(positive)?.value ?? 0) - (device.Control(negative)?.value ?? 0);
+                InputControl neg = device.Control(negative), pos = device.Control(positive);
+                float v = (pos?.value ?? 0) - (neg?.value ?? 0);
+                control = v < 0 ? neg : pos;
+                return v;
             }
 
             internal bool Uses(InputControl control)
@@ -109,10 +132,13 @@ namespace UnityEngine.InputSystem
         internal InputActionMap actionMap;
         private float value;
 
-        internal InputAction(string name)
+        internal InputAction(string name, InputActionType type)
         {
             this.name = name;
+            this.type = type;
         }
+
+        public InputActionType type { get; }
 
         public string name { get; }
         public bool enabled { get; private set; }
@@ -128,6 +154,10 @@ namespace UnityEngine.InputSystem
                 enabled = true;
                 value = 0;
                 InputRuntime.enabled.Add(this);
+                if (type == InputActionType.Value)
+                {
+                    InputRuntime.initialCheck.Add(this);
+                }
             }
         }
 
@@ -200,6 +230,7 @@ namespace UnityEngine.InputSystem
         internal void Refresh(InputControl control)
         {
             float old = value, best = 0;
+            InputControl bestControl = null;
             foreach (var device in InputRuntime.devices)
             {
                 if (!Allowed(device))
@@ -208,14 +239,16 @@ namespace UnityEngine.InputSystem
                 }
                 foreach (var binding in bindings)
                 {
-                    float v = binding.Read(device);
+                    float v = binding.Read(device, out var c);
                     if (Math.Abs(v) > Math.Abs(best))
                     {
                         best = v;
+                        bestControl = c;
                     }
                 }
             }
             value = best;
+            control ??= bestControl;
             if (value != 0 && value != old)
             {
                 performed?.Invoke(new CallbackContext(this, control));
@@ -250,9 +283,9 @@ namespace UnityEngine.InputSystem
             return action;
         }
 
-        public InputAction AddAction(string actionName, string binding = null)
+        public InputAction AddAction(string actionName, InputActionType type = InputActionType.Value, string binding = null)
         {
-            var action = new InputAction(actionName) { actionMap = this };
+            var action = new InputAction(actionName, type) { actionMap = this };
             if (binding != null)
             {
                 action.AddBinding(binding);

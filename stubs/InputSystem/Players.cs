@@ -49,7 +49,7 @@ namespace UnityEngine.InputSystem
         {
             asset = new InputActionAsset();
             var ui = asset.AddActionMap("UI");
-            var cancel = ui.AddAction("Cancel", "<Keyboard>/escape");
+            var cancel = ui.AddAction("Cancel", InputActionType.Button, "<Keyboard>/escape");
             cancel.AddBinding("<Gamepad>/buttonEast");
             UI = new UIActions(ui);
         }

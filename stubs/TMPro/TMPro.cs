@@ -22,7 +22,7 @@ namespace TMPro
     {
         public string text = "";
 
-        public bool isFocused { get; private set; }
+        [field: System.NonSerialized] public bool isFocused { get; private set; }
 
         public void OnSelect(BaseEventData eventData) => isFocused = true;
 

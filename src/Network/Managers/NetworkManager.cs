@@ -48,6 +48,7 @@ public class NetworkManager : MonoBehaviour, INetworkRunnerCallbacks
      private void StartRunner()
      {
           runner = gameObject.AddComponent<NetworkRunner>();
+          runner.ProvideInput = true;
           runner.AddCallbacks(this);
           _ = runner.JoinSessionLobby(SessionLobby.ClientServer);
      }

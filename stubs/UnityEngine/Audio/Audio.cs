@@ -1,5 +1,7 @@
 // Stand-in for the Unity engine's audio (AudioClip, AudioSource, AudioListener): nothing is heard; a
 // source counts as playing from Play until its clip's length of unscaled time has passed (or Stop).
+using System;
+
 namespace UnityEngine
 {
     public class AudioClip : Object
@@ -18,8 +20,8 @@ namespace UnityEngine
         public float volume = 1f;
         public float spatialBlend;
         [SerializeField] private bool looping;
-        private bool playing;
-        private float startTime;
+        [NonSerialized] private bool playing;
+        [NonSerialized] private float startTime;
 
         public bool loop
         {

@@ -62,8 +62,8 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; }
 
         public GameObject firstSelectedGameObject;
-        private GameObject selected;
-        private bool selecting;
+        [NonSerialized] private GameObject selected;
+        [NonSerialized] private bool selecting;
 
         public GameObject currentSelectedGameObject => selected;
 

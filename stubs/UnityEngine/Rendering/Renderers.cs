@@ -82,8 +82,8 @@ namespace UnityEngine
 
         [SerializeField] private bool looping = true;
         [SerializeField] private float length = 5f;
-        private bool playing;
-        private float startTime;
+        [NonSerialized] private bool playing;
+        [NonSerialized] private float startTime;
 
         public MainModule main => new MainModule(this);
 

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using Example;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Each test starts from a fresh world with the example's scenes (MainMenu loaded) and a
+    /// preferences file of its own.
+    /// </summary>
+    public abstract class GameTest : IDisposable
+    {
+        protected readonly string PrefsFile = Path.Combine(Path.GetTempPath(), "prefs-" + Guid.NewGuid().ToString("N") + ".json");
+
+        protected GameTest()
+        {
+            Game.Setup(PrefsFile);
+        }
+
+        public virtual void Dispose()
+        {
+            File.Delete(PrefsFile);
+        }
+
+        protected static void Wait(float seconds) => EngineHost.RunSeconds(seconds);
+
+        protected static string Run(string command) => Game.Run(command);
+
+        protected static GameObject Find(string name) => Game.Find(name);
+
+        protected static T Find<T>(string name) => Game.Find(name).GetComponent<T>();
+
+        /// <summary>A field or property of the game's, private ones included.</summary>
+        protected static T Member<T>(object o, string name) => (T)Game.Get(o, name);
+    }
+}
