@@ -1,12 +1,14 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Fusion;
 using TMPro;
@@ -72,7 +74,7 @@ namespace Example
             SpawnPeerShip();
             switch (a[0])
             {
-                case "wait": EngineHost.RunSeconds(F(a[1])); return "";
+                case "wait": Wait(F(a[1])); return "";
                 case "key":
                     var key = Enum.Parse<Key>(a[1], true);
                     if (a[2] == "down") EngineHost.PressKey(key); else EngineHost.ReleaseKey(key);
@@ -88,6 +90,23 @@ namespace Example
                 case "peer": return Peer(a[1], a.Skip(2).ToArray());
                 case "quit": EngineHost.QuitRequested = true; return "";
                 default: throw new ArgumentException("unknown command: " + a[0]);
+            }
+        }
+
+        /// <summary>
+        /// Runs frames for that long; while the menu's version check is in the scene they run in
+        /// real time, so its web request can answer in the frames it waits.
+        /// </summary>
+        public static void Wait(float seconds)
+        {
+            bool realTime = Object.FindFirstObjectByType<OverThrust.Global.VersionChecker>() != null;
+            var clock = Stopwatch.StartNew();
+            int frames = (int)Math.Ceiling(seconds * 60 - 1e-4);
+            for (int i = 1; i <= frames; i++)
+            {
+                EngineHost.Frame();
+                int ahead = (int)(i * 1000 / 60 - clock.ElapsedMilliseconds);
+                if (realTime && ahead > 0) Thread.Sleep(ahead);
             }
         }
 
@@ -234,6 +253,9 @@ namespace Example
                     ctx.Response.Close();
                 }
             });
+            // A first request warms the HTTP stack up, so the game's own check answers quickly.
+            using var client = new System.Net.Http.HttpClient();
+            client.GetAsync($"http://127.0.0.1:{VersionPort}/version.txt").Wait();
         }
     }
 }

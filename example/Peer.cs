@@ -31,6 +31,7 @@ namespace Example
 
         private static string Peer(string command, string[] a)
         {
+            if (peer == null && command != "host" && command != "join") return "no peer: use peer host ROOM or peer join ROOM first";
             switch (command)
             {
                 case "host":

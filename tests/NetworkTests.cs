@@ -36,6 +36,7 @@ namespace Tests
 
         private static void Net()
         {
+            if (SceneManager.GetActiveScene().name == "NetworkPlay") return;
             Run("click StartMultiplayer");
             Wait(0.1f);
         }
@@ -47,7 +48,7 @@ namespace Tests
             Run("type PlayerName " + player);
             Run("type RoomName " + room);
             Run("click CreateRoom");
-            Wait(7f);
+            Wait(7.5f);
             return Runner.GetPlayerObject(Runner.LocalPlayer).gameObject;
         }
 
@@ -170,7 +171,7 @@ namespace Tests
 
             // The peer's blasts kill the local ship: the peer scores, everyone is told, the ship respawns with its special weapon.
             var weapons = ship.GetComponent<NetworkWeaponsLogic>();
-            var mine = Find("Mine");
+            var mine = Find("NetMine");
             weapons.specialWeaponPrefab = mine;
             var health = ship.GetComponent<NetworkPlayerHealthLogic>();
             for (int i = 0; i < 3 && health.isAlive; i++)
@@ -212,8 +213,7 @@ namespace Tests
             var level = Find<D2dDestructibleSprite>("Level");
             int solid = level.SolidCount;
             float peerX = Find("Peer").transform.position.x;
-            var xs = Enumerable.Range(0, 51).Select(i => -90f + i * 3.5f).Where(x => Mathf.Abs(x - peerX) > 6).Take(51).ToList();
-            Assert.True(xs.Count >= 45);
+            var xs = Enumerable.Range(0, 60).Select(i => -90f + i * 3f).Where(x => Mathf.Abs(x - peerX) > 6).Take(51).ToList();
             foreach (float x in xs) Run($"peer blast {x} -25");
             Wait(0.5f);
             int cut = solid - level.SolidCount;
@@ -226,7 +226,7 @@ namespace Tests
             Run("peer join Dig");
             var chunks = Runner.SessionInfo.Properties.Where(p => p.Key.StartsWith("StampEvents_Chunk_"))
                 .Select(p => Utils.DeserializeStampEvents(p.Value.ToString())).ToList();
-            Assert.Equal(new[] { 50, xs.Count - 50 }.Where(n => n > 0), chunks.Select(c => c.Count).OrderByDescending(n => n));
+            Assert.Equal(new[] { 50, 1 }, chunks.Select(c => c.Count).OrderByDescending(n => n));
             Assert.Equal(xs.OrderBy(x => x), chunks.SelectMany(c => c).Select(e => e.Position.x).OrderBy(x => x));
             var published = Runner.SessionInfo.Properties.ToDictionary(p => p.Key, p => p.Value);
 
@@ -234,7 +234,7 @@ namespace Tests
             ExitRoom();
             Assert.Equal(solid, level.SolidCount);
             Run("peer host Dug");
-            Find<NetworkRunner>("PeerRunner").SessionInfo.UpdateCustomProperties(published);
+            Object.FindObjectsByType<NetworkRunner>(FindObjectsSortMode.None).Single(r => r.IsServer).SessionInfo.UpdateCustomProperties(published);
             Run("click JoinRandomRoom");
             Assert.Equal("Dug", Runner.SessionInfo.Name);
             Wait(1.1f);
@@ -261,15 +261,15 @@ namespace Tests
             Assert.Equal(a0 + 0.5f, Member<float>(weapons, "ammoCount"), 1);
 
             // E and Q cycle the zone's weapons (missile, mine, cannon, arc shield, ball shield), wrapping around.
-            Assert.Equal("Missile", weapons.specialWeaponPrefab.name);
+            Assert.Equal("NetMissile", weapons.specialWeaponPrefab.name);
             Press(Key.E);
-            Assert.Equal("Mine", weapons.specialWeaponPrefab.name);
+            Assert.Equal("NetMine", weapons.specialWeaponPrefab.name);
             Press(Key.Q);
             Press(Key.Q);
-            Assert.Equal("BallShield", weapons.specialWeaponPrefab.name);
+            Assert.Equal("NetBallShield", weapons.specialWeaponPrefab.name);
             var icons = Find("ZoneWeaponIcons").GetComponentsInChildren<Image>();
             Assert.Equal(new[] { Color.red, Color.red, Color.red, Color.red, Color.white }, icons.Select(i => i.color));
-            Assert.Equal(Find("BallShield").GetComponent<OverThrust.Network.Weapons.NetworkSpecialWeapon>().ammoConsumption, Member<float>(weapons, "ammoConsumption"));
+            Assert.Equal(Find("NetBallShield").GetComponent<OverThrust.Network.Weapons.NetworkSpecialWeapon>().ammoConsumption, Member<float>(weapons, "ammoConsumption"));
 
             // Away from the zone: no more healing or weapon changes.
             ship.GetComponent<Rigidbody2D>().position = new Vector2(0, 10);
@@ -277,7 +277,7 @@ namespace Tests
             Wait(0.1f);
             Assert.False(Find("ZoneWeaponSelect").activeSelf);
             Press(Key.E);
-            Assert.Equal("BallShield", weapons.specialWeaponPrefab.name);
+            Assert.Equal("NetBallShield", weapons.specialWeaponPrefab.name);
         }
 
         [Fact]

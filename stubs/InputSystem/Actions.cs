@@ -23,7 +23,7 @@ namespace UnityEngine.InputSystem
             devices.Clear();
             pending.Clear();
             initialCheck.Clear();
-            enabled.ToArray().ToList().ForEach(a => a.Disable());
+            enabled.ToList().ForEach(a => a.Disable());
             Gamepad.list.Clear();
             Gamepad.current = null;
             Keyboard.current = new Keyboard();
@@ -34,15 +34,19 @@ namespace UnityEngine.InputSystem
         internal static void Update()
         {
             updateCount++;
-            // A value action enabled while its control is held reports it at the next update.
+            // A value action enabled while its control is held reports it one update later (by then
+            // the new objects that enabled it have had Start, as in the engine's frame).
             foreach (var action in initialCheck.ToArray())
             {
-                if (action.enabled)
+                if (updateCount - action.enabledAt >= 2)
                 {
-                    action.Refresh(null);
+                    initialCheck.Remove(action);
+                    if (action.enabled)
+                    {
+                        action.Refresh(null);
+                    }
                 }
             }
-            initialCheck.Clear();
             var changes = pending.ToArray();
             pending.Clear();
             foreach (var (control, value) in changes)
@@ -131,6 +135,7 @@ namespace UnityEngine.InputSystem
         internal readonly List<Binding> bindings = new List<Binding>();
         internal InputActionMap actionMap;
         private float value;
+        internal int enabledAt;
 
         internal InputAction(string name, InputActionType type)
         {
@@ -156,6 +161,7 @@ namespace UnityEngine.InputSystem
                 InputRuntime.enabled.Add(this);
                 if (type == InputActionType.Value)
                 {
+                    enabledAt = InputRuntime.updateCount;
                     InputRuntime.initialCheck.Add(this);
                 }
             }
@@ -251,11 +257,27 @@ namespace UnityEngine.InputSystem
             control ??= bestControl;
             if (value != 0 && value != old)
             {
-                performed?.Invoke(new CallbackContext(this, control));
+                Raise(performed, control);
             }
             else if (value == 0 && old != 0)
             {
-                canceled?.Invoke(new CallbackContext(this, control));
+                Raise(canceled, control);
+            }
+        }
+
+        // A handler's exception is logged and the other handlers still run, as in the engine.
+        private void Raise(Action<CallbackContext> handlers, InputControl control)
+        {
+            foreach (Action<CallbackContext> handler in handlers?.GetInvocationList() ?? Array.Empty<Delegate>())
+            {
+                try
+                {
+                    handler(new CallbackContext(this, control));
+                }
+                catch (Exception e)
+                {
+                    EngineHost.Report(e, null);
+                }
             }
         }
     }
