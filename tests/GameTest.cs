@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using Example;
+using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,6 +35,17 @@ namespace Tests
         protected static GameObject Find(string name) => Game.Find(name);
 
         protected static T Find<T>(string name) => Game.Find(name).GetComponent<T>();
+
+        /// <summary>Presses and releases a key, a frame each.</summary>
+        protected static void Press(Key key)
+        {
+            EngineHost.PressKey(key);
+            EngineHost.Frame();
+            EngineHost.ReleaseKey(key);
+            EngineHost.Frame();
+        }
+
+        protected static string Text(string name) => Find<TMP_Text>(name).text;
 
         /// <summary>A field or property of the game's, private ones included.</summary>
         protected static T Member<T>(object o, string name) => (T)Game.Get(o, name);

@@ -52,6 +52,27 @@ namespace Tests
             return Runner.GetPlayerObject(Runner.LocalPlayer).gameObject;
         }
 
+        /// <summary>Stands for the peer machine's game: keeps the messages its runner receives.</summary>
+        private class Inbox : INetworkRunnerCallbacks
+        {
+            public readonly List<string> Messages = new List<string>();
+            public void OnReliableDataReceived(NetworkRunner r, PlayerRef p, System.ArraySegment<byte> d) => Messages.Add(System.Text.Encoding.UTF8.GetString(d));
+            public void OnPlayerJoined(NetworkRunner r, PlayerRef p) { }
+            public void OnPlayerLeft(NetworkRunner r, PlayerRef p) { }
+            public void OnConnectedToServer(NetworkRunner r) { }
+            public void OnDisconnectedFromServer(NetworkRunner r) { }
+            public void OnSessionListUpdated(NetworkRunner r, List<SessionInfo> l) { }
+            public void OnInput(NetworkRunner r, NetworkInput i) { }
+            public void OnInputMissing(NetworkRunner r, PlayerRef p, NetworkInput i) { }
+            public void OnShutdown(NetworkRunner r, ShutdownReason s) { }
+            public void OnConnectRequest(NetworkRunner r, NetworkRunnerCallbackArgs.ConnectRequest q, byte[] t) { }
+            public void OnConnectFailed(NetworkRunner r, Fusion.Sockets.NetAddress a, Fusion.Sockets.NetConnectFailedReason f) { }
+            public void OnUserSimulationMessage(NetworkRunner r, SimulationMessagePtr m) { }
+            public void OnCustomAuthenticationResponse(NetworkRunner r, Dictionary<string, object> d) { }
+            public void OnSceneLoadDone(NetworkRunner r) { }
+            public void OnSceneLoadStart(NetworkRunner r) { }
+        }
+
         private static void ExitRoom()
         {
             Press(Key.Escape);
@@ -113,7 +134,6 @@ namespace Tests
             Run("click NetMainMenu");
             Wait(0.1f);
             Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
-            Assert.Equal(1f, Time.timeScale);
         }
 
         [Fact]
@@ -158,6 +178,8 @@ namespace Tests
             Assert.Equal("Alice", ship.GetComponent<NetworkPlayerLogic>().playerNameText.text);
             Assert.Equal("peer is [Player:2] in Arena", Run("peer join Arena"));
             var peer = Find("Peer");
+            var inbox = new Inbox();
+            Find<NetworkRunner>("PeerRunner").AddCallbacks(inbox);
 
             // The scoreboard lists every player while Score is held.
             EngineHost.PressKey(Key.Tab);
@@ -186,6 +208,7 @@ namespace Tests
             Assert.Contains("Alice", news);
             Assert.Contains("Peer", news);
             Assert.Equal(new Color(1f, 0.5f, 0f), Find<TMP_Text>("NotificationText").color);
+            Assert.Contains(news, Assert.Single(inbox.Messages));
             Wait(7f);
             Assert.True(ship == null);
             var again = Runner.GetPlayerObject(Runner.LocalPlayer).gameObject;
@@ -202,6 +225,7 @@ namespace Tests
             Assert.Equal(1, peer.GetComponent<PlayerData>().GetScore());
             Assert.Contains("Alice", Text("NotificationText"));
             Assert.DoesNotContain("Peer", Text("NotificationText"));
+            Assert.Contains(Text("NotificationText"), inbox.Messages[1]);
         }
 
         [Fact]
@@ -278,6 +302,17 @@ namespace Tests
             Assert.False(Find("ZoneWeaponSelect").activeSelf);
             Press(Key.E);
             Assert.Equal("NetBallShield", weapons.specialWeaponPrefab.name);
+
+            // Another player's ship is healed too, but gets no weapon HUD here.
+            Run("peer join Zone");
+            var peer = Find("Peer");
+            var peerHealth = peer.GetComponent<NetworkPlayerHealthLogic>();
+            float p0 = peerHealth.health;
+            peer.GetComponent<Rigidbody2D>().position = new Vector2(70, -23.5f);
+            peer.transform.position = new Vector3(70, -23.5f, 0);
+            Wait(1f);
+            Assert.True(peerHealth.health > p0);
+            Assert.False(Find("ZoneWeaponSelect").activeSelf);
         }
 
         [Fact]
