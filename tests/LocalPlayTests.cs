@@ -38,6 +38,12 @@ namespace Tests
             Up(key);
         }
 
+        public override void Dispose()
+        {
+            base.Dispose();
+            Assert.True(EngineHost.Exceptions.Count == 0, string.Join("\n", EngineHost.Exceptions));
+        }
+
         private static string Text(string name) => Find<TMP_Text>(name).text;
 
         private static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
@@ -67,12 +73,23 @@ namespace Tests
             return names.Select((n, i) => Find(n + i)).ToArray();
         }
 
-        /// <summary>Puts a body at rest at (x, y) turned by angle degrees.</summary>
-        private static void Place(GameObject go, float x, float y, float angle = 0)
+        /// <summary>Puts a body at (x, y) turned by angle degrees, moving vertically at vy.</summary>
+        private static void Place(GameObject go, float x, float y, float angle = 0, float vy = 0)
         {
             go.transform.position = new Vector3(x, y, 0);
             go.transform.rotation = Quaternion.Euler(0, 0, angle);
-            go.GetComponent<Rigidbody2D>().linearVelocity = Vector2.zero;
+            go.GetComponent<Rigidbody2D>().linearVelocity = new Vector2(0, vy);
+        }
+
+        /// <summary>An explosion made from the scene's prefab the way the weapons make one.</summary>
+        private static Explosion Blast(float x, float y, int shooter, ExplosionData data)
+        {
+            var go = Object.Instantiate(Member<GameObject>(Controller, "explosionprefab"), new Vector3(x, y, 0), Quaternion.identity);
+            go.SetActive(true);
+            var e = go.GetComponent<Explosion>();
+            e.shooterActorId = shooter;
+            e.Explode(data);
+            return e;
         }
 
         /// <summary>The body's turn about z in degrees, -180 to 180.</summary>
@@ -226,6 +243,290 @@ namespace Tests
             EngineHost.RunFrames(2);
             Assert.Equal(100 * 1.2f * Time.fixedDeltaTime, ann.GetComponent<Rigidbody2D>().linearVelocity.x, 3);
             Assert.Equal(100 * 0.8f * Time.fixedDeltaTime, bob.GetComponent<Rigidbody2D>().linearVelocity.x, 3);
+        }
+
+        // ---- job 9: ship weapons ----
+
+        [Fact]
+        public void MainGunsSpecialWeaponsAmmoAndTheWeaponWheel()
+        {
+            var ships = Match(new[] { "Ann", "Bob", "Cy" }, new[] { 0, 1, 2 });
+            for (int i = 0; i < 3; i++) Place(ships[i], -60 + 50 * i, 30);
+            WeaponsLogic scout = ships[0].GetComponent<WeaponsLogic>(), brawler = ships[1].GetComponent<WeaponsLogic>();
+
+            // Scout: one round a volley, the two guns in turn, each within the 3 degree spread.
+            Down(Key.Space);
+            var first = All<Ammunation>().Single();
+            Assert.Equal(scout.mainGunShootPoint[0].position, first.transform.position);
+            Assert.Equal(1, Member<int>(scout, "currentShootPointIndex"));
+            Assert.Equal(0, first.shooterActorId);
+            Assert.Equal(scout.mainDamage, first.explosionData.MaxDamage);
+            Wait(1f);
+            Up(Key.Space);
+            var rounds = All<Ammunation>();
+            Assert.Equal(7, rounds.Length);
+            Assert.All(rounds, r => Assert.InRange(Vector2.Angle(Vector2.up, r.transform.rotation * Vector3.up), 0, scout.accuracy + 0.01f));
+            Assert.Contains(rounds, r => Vector2.Angle(Vector2.up, r.transform.rotation * Vector3.up) > 0.1f);
+
+            // Brawler (hyper mode): all three guns at once; Sniper: twice the round speed.
+            Down(Key.RightCtrl);
+            Up(Key.RightCtrl);
+            Assert.Equal(3, All<Ammunation>().Count(r => r.shooterActorId == 1));
+            Place(ships[2], 40, 30);
+            Down(Key.H);
+            Up(Key.H);
+            var sniper = All<Ammunation>().Single(r => r.shooterActorId == 2);
+            Assert.Equal(50, sniper.speed);
+            Assert.InRange(sniper.ammoSpeed.magnitude, 49, 50.5f);
+
+            // Brawler's special weapons (100 ammo), through the wheel the healing zone opens.
+            Wait(2f);
+            Press(Key.RightShift);
+            var missile = All<MissileWeapon>().Single();
+            Assert.Equal(1, missile.shooterActorId);
+            Assert.Equal(80, brawler.ammoCount);
+            var meter = Member<Image>(brawler, "weaponMeter");
+            Assert.Equal(0.8f, meter.fillAmount);
+            Assert.Equal(Color.Lerp(Color.green, Color.blue, 0.6f), meter.color);
+            brawler.ActivateWeaponSelection();
+            Assert.True(brawler.weaponSelectHud.activeSelf);
+            Assert.Equal(5, brawler.weaponSelections.childCount);
+            Press(Key.PageUp);
+            Assert.Equal(1, brawler.weaponIndex);
+            Assert.Equal(Color.white, brawler.weaponSelections.GetChild(1).GetComponent<Image>().color);
+            Press(Key.RightShift);
+            Assert.Single(All<MineWeapon>());
+            Assert.Equal(65, brawler.ammoCount);
+
+            Press(Key.PageUp);
+            Place(ships[1], -10, 30);
+            Press(Key.RightShift);
+            Assert.Single(All<CannonWeapon>());
+            Assert.Equal(40, brawler.ammoCount);
+            // The cannon kicks the ship back by kickbackForce (5) times its weight (0.8).
+            Assert.InRange(ships[1].GetComponent<Rigidbody2D>().linearVelocity.y, -4.5f, -3.9f);
+
+            Press(Key.PageUp);
+            Place(ships[1], -10, 30);
+            Down(Key.RightShift);
+            Wait(0.5f);
+            var arc = All<ArcShield>().Single();
+            Assert.Equal(brawler.frontSpawnPoint.position, arc.transform.position);
+            Assert.InRange(brawler.ammoCount, 29, 31);
+            // The secondary boosts the ship along the shield's facing by speedBoostForce (10).
+            float vy = ships[1].GetComponent<Rigidbody2D>().linearVelocity.y;
+            Press(Key.Enter);
+            Assert.InRange(ships[1].GetComponent<Rigidbody2D>().linearVelocity.y - vy, 9.5f, 10);
+            Assert.InRange(brawler.ammoCount, 9, 11);
+            Up(Key.RightShift);
+            Assert.Null(brawler.weaponInstance);
+
+            Press(Key.PageUp);
+            Down(Key.RightShift);
+            Wait(0.3f);
+            var shield = All<BallShield>().Single();
+            Assert.NotEmpty(All<BallShieldBall>());
+            Up(Key.RightShift);
+            Assert.All(All<BallShieldBall>(), b => Assert.False(b.isConnected));
+
+            // The wheel wraps both ways; a shot costing at least the ammo left is refused.
+            Press(Key.PageUp);
+            Assert.Equal(0, brawler.weaponIndex);
+            Press(Key.Home);
+            Assert.Equal(4, brawler.weaponIndex);
+            Press(Key.PageUp);
+            float left = brawler.ammoCount;
+            Wait(1f);
+            Press(Key.RightShift);
+            Assert.Single(All<MissileWeapon>());
+            Assert.Equal(left, brawler.ammoCount);
+        }
+
+        // ---- job 10: damage and death ----
+
+        [Fact]
+        public void CrashesAndHitsDamageAndTheLastShooterIsCreditedFor025Seconds()
+        {
+            var ships = Match(new[] { "Ann", "Bob" });
+            PlayerHealthLogic a = ships[0].GetComponent<PlayerHealthLogic>(), b = ships[1].GetComponent<PlayerHealthLogic>();
+            // The ground's top is at y -25; a ship's radius is 1. A crash at about 3.5 m/s stays
+            // under the impulse threshold (4); at about 10 m/s it costs impulse * hullStrength (0.5).
+            Place(ships[0], -40, -23.8f, 0, -3);
+            Wait(0.2f);
+            Assert.Equal(80, a.health);
+            Place(ships[0], -40, 0);
+            EngineHost.RunFrames(2);
+            Place(ships[0], -40, -23.8f, 0, -10);
+            Wait(0.2f);
+            Assert.InRange(a.health, 74.5f, 75f);
+
+            // Weapon damage is multiplied by shieldStrength.
+            b.shieldStrength = 2;
+            b.TakeDamageWithShooter(5, 0);
+            Assert.Equal(70, b.health);
+
+            // Meter: fill health/max; yellow to green above half, red to yellow above a tenth,
+            // black to red below.
+            var meter = Member<Image>(b, "healthMeter");
+            b.UpdateHealth(60);
+            Assert.Equal(0.75f, meter.fillAmount);
+            Assert.Equal(Color.Lerp(Color.yellow, Color.green, 0.5f), meter.color);
+            b.UpdateHealth(24);
+            Assert.Equal(Color.Lerp(Color.red, Color.yellow, 0.5f), meter.color);
+            b.UpdateHealth(4);
+            Assert.Equal(Color.Lerp(Color.red, Color.black, 0.5f), meter.color);
+
+            // A crash within 0.25 s of a hit credits the shooter; a later one counts as a crash.
+            b.TakeDamageWithShooter(1, 0);
+            Wait(0.1f);
+            b.TakeDamage(10);
+            Assert.False(b.isAlive);
+            Assert.Equal("1", Text("Score1"));
+            a.TakeDamageWithShooter(1, 1);
+            Wait(0.3f);
+            a.TakeDamage(1000);
+            Assert.Equal("0", Text("Score1"));
+            Assert.Equal("0", Text("Score2"));
+        }
+
+        // ---- job 11: explosions ----
+
+        [Fact]
+        public void ExplosionsFallOffPushChainAndCutTheLevelUntilReset()
+        {
+            var ships = Match(new[] { "Ann", "Bob" });
+            Place(ships[0], -5, 20);
+            Place(ships[1], 9, 20);
+            var mine = Object.Instantiate(Member<GameObject[]>(ships[0].GetComponent<WeaponsLogic>(), "weapons")[1], new Vector3(0, 26, 0), Quaternion.identity);
+            mine.SetActive(true);
+            mine.GetComponent<MineWeapon>().ResetState();
+            Blast(0, 20, 1, new ExplosionData(10, 30, 500));
+
+            // Damage falls off with distance down to a third (0.33) of MaxDamage; the push falls
+            // to zero at the radius and is scaled by the ship's weight (1.2).
+            Assert.Equal(80 - 15, ships[0].GetComponent<PlayerHealthLogic>().health, 3);
+            Assert.Equal(80 - 0.33f * 30, ships[1].GetComponent<PlayerHealthLogic>().health, 3);
+            EngineHost.RunFrames(2);
+            Assert.Equal(-250 * 1.2f * Time.fixedDeltaTime, ships[0].GetComponent<Rigidbody2D>().linearVelocity.x, 3);
+            Assert.Equal(50 * 1.2f * Time.fixedDeltaTime, ships[1].GetComponent<Rigidbody2D>().linearVelocity.x, 3);
+            // The growing blast reaches the mine (0.06 s) and sets it off.
+            Assert.True(mine != null);
+            Wait(0.2f);
+            Assert.True(mine == null);
+
+            var level = Find<D2dDestructibleSprite>("Level");
+            int solid = level.SolidCount;
+            Blast(30, -25, 0, new ExplosionData(2, 10, 0));
+            Assert.True(level.SolidCount < solid);
+            Find<LevelManager>("LevelManager").ResetRoom();
+            Assert.Equal(solid, level.SolidCount);
+        }
+
+        // ---- job 12: healing zone (local) ----
+
+        [Fact]
+        public void HealingZoneHealsRechargesOpensTheWheelLocksRotationAndWindsDown()
+        {
+            var ann = Match(new[] { "Ann" })[0];
+            PlayerHealthLogic health = ann.GetComponent<PlayerHealthLogic>();
+            WeaponsLogic weapons = ann.GetComponent<WeaponsLogic>();
+            health.health = 50;
+            weapons.ammoCount = 10;
+            // The zone's top is at y -23, centred on x 70.
+            Place(ann, 70, -21.9f, 45);
+            Wait(1f);
+            Assert.InRange(health.health, 54, 55);
+            Assert.InRange(weapons.ammoCount, 10.2f, 10.25f);
+            Assert.Equal(0, Z(ann), 3);
+            Assert.True(weapons.weaponSelectHud.activeSelf);
+            Assert.Equal(5, weapons.weaponSelections.childCount);
+            Assert.Equal(Color.green, Find<Light2D>("ZoneLight").color);
+            Assert.True(Find<ParticleSystem>("ZoneParticles").isPlaying);
+            Press(Key.E);
+            Assert.Equal(1, weapons.weaponIndex);
+
+            Place(ann, 70, 0, 45);
+            Wait(0.5f);
+            Assert.False(weapons.weaponSelectHud.activeSelf);
+            Assert.False(Member<bool>(ann.GetComponent<MovementLogic>(), "healingZoneRotationLock"));
+            Assert.Equal(Color.white, Find<Light2D>("ZoneLight").color);
+            Assert.False(Find<ParticleSystem>("ZoneParticles").isPlaying);
+            Press(Key.E);
+            Assert.Equal(1, weapons.weaponIndex);
+        }
+
+        // ---- job 13: pilot ----
+
+        [Fact]
+        public void PilotAbandonsWalksJumpsShootsHooksClimbsAndBoardsKeepingTheShipsState()
+        {
+            var ship = Match(new[] { "Ann" })[0];
+            Place(ship, 60, -24);
+            var weapons = ship.GetComponent<WeaponsLogic>();
+            GameObject cannon = Member<GameObject[]>(weapons, "weapons")[2];
+            ship.GetComponent<PlayerHealthLogic>().health = 50;
+            weapons.ammoCount = 33;
+            weapons.specialWeaponPrefab = cannon;
+
+            Press(Key.R);
+            Assert.Equal(Color.gray, ship.GetComponent<SpriteRenderer>().color);
+            Assert.True(weapons.boardCollider.activeSelf);
+            Wait(0.2f);
+            var pilot = All<PilotControlLogic>().Single();
+            Assert.Equal("Ann", pilot.playerNameText.text);
+            Assert.Equal(0, pilot.playerIndex);
+            Assert.Same(pilot.transform, Find<CinemachineCamera>("VirtualCamera1").Follow);
+            var body = pilot.GetComponent<Rigidbody2D>();
+
+            Down(Key.D);
+            Wait(0.5f);
+            Assert.Equal(6, body.linearVelocity.x);
+            Up(Key.D);
+            Assert.Equal(0, body.linearVelocity.x);
+            Down(Key.LeftShift);
+            Assert.InRange(body.linearVelocity.y, 9, 10);
+            Up(Key.LeftShift);
+            Wait(1.5f);
+
+            Press(Key.Space);
+            var round = All<Ammunation>().Single();
+            Assert.Equal(TurretType.Pistol, round.turretType);
+            Assert.Equal(0, round.shooterActorId);
+            Assert.Equal(10, round.explosionData.MaxDamage);
+            Assert.InRange(round.ammoSpeed.x, 24.9f, 25);
+
+            // The hook flies right into the right wall (x 95), hinges the pilot to its rope,
+            // and W climbs toward it; the jump key lets go with an air jump.
+            Place(pilot.gameObject, 85, -24);
+            Press(Key.F);
+            Wait(1f);
+            var hook = All<Hook>().Single();
+            Assert.True(hook.isConnected);
+            Assert.NotNull(pilot.GetComponent<HingeJoint2D>());
+            float x = pilot.transform.position.x;
+            Down(Key.W);
+            Wait(1f);
+            Up(Key.W);
+            Assert.True(pilot.transform.position.x > x + 1, $"climbed from {x} to {pilot.transform.position.x}");
+            Press(Key.LeftShift);
+            Assert.Empty(All<Hook>());
+            Assert.Null(pilot.GetComponent<HingeJoint2D>());
+            Assert.True(body.linearVelocity.y > 9);
+
+            // Boarding the free ship (within its board trigger) with Fire4 held makes a new ship
+            // of its kind with its health, ammo and special weapon.
+            Wait(2f);
+            Place(pilot.gameObject, 61.5f, -24);
+            Down(Key.R);
+            Wait(0.2f);
+            Up(Key.R);
+            Assert.True(pilot == null && ship == null);
+            var boarded = Find("Ann0");
+            Assert.Equal("Scout", boarded.GetComponent<PlayerLogic>().shipName);
+            Assert.Equal(50, boarded.GetComponent<PlayerHealthLogic>().health);
+            Assert.Equal(33, boarded.GetComponent<WeaponsLogic>().ammoCount);
+            Assert.Same(cannon, boarded.GetComponent<WeaponsLogic>().specialWeaponPrefab);
+            Assert.False(boarded.GetComponent<WeaponsLogic>().boardCollider.activeSelf);
         }
     }
 }

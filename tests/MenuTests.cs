@@ -217,6 +217,7 @@ namespace Tests
             Assert.True(field.isFocused);
             Press(Key.Escape);
             Assert.False(field.isFocused);
+            Wait(0.1f);
 
             // Keyboard last used: selecting the field leaves the on-screen keyboard shut.
             Run("select StartGame");

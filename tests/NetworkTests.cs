@@ -5,7 +5,6 @@ using Fusion;
 using OverThrust.Global.Utilities;
 using OverThrust.Network.Managers;
 using OverThrust.Network.Player;
-using OverThrust.Network.UI;
 using OverThrust.Network.Utilities;
 using TMPro;
 using UnityEngine;
@@ -21,16 +20,6 @@ namespace Tests
     /// <summary>Issue 12 jobs 16-22: network menus, rooms, match, terrain sync, healing zone, notifications, prefab pool.</summary>
     public class NetworkTests : GameTest
     {
-        private static void Press(Key key)
-        {
-            EngineHost.PressKey(key);
-            EngineHost.Frame();
-            EngineHost.ReleaseKey(key);
-            EngineHost.Frame();
-        }
-
-        private static string Text(string name) => Find<TMP_Text>(name).text;
-
         // The NetworkManager's live runner (after a shutdown the old one waits for its deferred Destroy).
         private static NetworkRunner Runner => Find("NetworkManager").GetComponents<NetworkRunner>().Last();
 
@@ -42,10 +31,10 @@ namespace Tests
         }
 
         /// <summary>Creates a room from the start menu and waits out the countdown; returns the local ship.</summary>
-        private static GameObject Host(string room, string player = "Alice")
+        private static GameObject Host(string room)
         {
             Net();
-            Run("type PlayerName " + player);
+            Run("type PlayerName Alice");
             Run("type RoomName " + room);
             Run("click CreateRoom");
             Wait(7.5f);
@@ -231,13 +220,15 @@ namespace Tests
         [Fact]
         public void TerrainCutsBecomeStampEventsPublishedInChunksAndReplayedByAJoiner()
         {
-            Host("Dig");
+            float shipX = Host("Dig").transform.position.x;
             Run("peer join Dig");
             var levelManager = Find<NetworkLevelManager>("NetworkLevelManager");
             var level = Find<D2dDestructibleSprite>("Level");
             int solid = level.SolidCount;
             float peerX = Find("Peer").transform.position.x;
-            var xs = Enumerable.Range(0, 60).Select(i => -90f + i * 3f).Where(x => Mathf.Abs(x - peerX) > 6).Take(51).ToList();
+            // 51 cuts along the ground, clear of both ships.
+            var xs = Enumerable.Range(0, 60).Select(i => -90f + i * 3f).Where(x => Mathf.Abs(x - peerX) > 6 && Mathf.Abs(x - shipX) > 6).Take(51).ToList();
+            Assert.Equal(51, xs.Count);
             foreach (float x in xs) Run($"peer blast {x} -25");
             Wait(0.5f);
             int cut = solid - level.SolidCount;
