@@ -95,6 +95,13 @@ namespace Tests
         /// <summary>The body's turn about z in degrees, -180 to 180.</summary>
         private static float Z(GameObject go) => (go.transform.rotation.eulerAngles.z + 180) % 360 - 180;
 
+        /// <summary>Runs frames until the condition holds (at most 5 s).</summary>
+        private static void Until(System.Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++) EngineHost.Frame();
+            Assert.True(condition());
+        }
+
         private static GameController Controller => Find<GameController>("GameController");
 
         // ---- job 6: local lobby ----
@@ -527,6 +534,124 @@ namespace Tests
             Assert.Equal(33, boarded.GetComponent<WeaponsLogic>().ammoCount);
             Assert.Same(cannon, boarded.GetComponent<WeaponsLogic>().specialWeaponPrefab);
             Assert.False(boarded.GetComponent<WeaponsLogic>().boardCollider.activeSelf);
+        }
+
+        // ---- rules ----
+
+        [Fact]
+        public void EqualStatsShareARankAndInverseRanksPutTheLowerValueFirst()
+        {
+            Run("scene LocalPlay");
+            var ships = Member<GameObject[]>(Find<LocalGameMaster>("LocalGameMaster"), "playerCharacters");
+            // Before the lobby's Start ranks them: Sniper's speed ties Scout's (14), Brawler's
+            // weight ties Sniper's (1; weight ranks inverse).
+            ships[2].GetComponent<MovementLogic>().maxSpeed = 14;
+            ships[1].GetComponent<MovementLogic>().weightFactor = 1;
+            Wait(0.1f);
+            float[] Ranks() => new[] { Find<Slider>("speed1").value, Find<Slider>("weight1").value };
+            Assert.Equal(new float[] { 2, 1 }, Ranks());
+            Pick(1, 1);
+            Assert.Equal(new float[] { 1, 2 }, Ranks());
+            Pick(1, 2);
+            Assert.Equal(new float[] { 2, 2 }, Ranks());
+            Assert.Equal(3, Find<Slider>("speed1").maxValue);
+        }
+
+        [Fact]
+        public void AddScoreCreditsAKillerAndChargesSelfKillsAndDeathsWithoutAShooter()
+        {
+            Run("scene LocalPlay");
+            Wait(0.1f);
+            var gc = Controller;
+            void AddScore(int player, int? shooter) =>
+                typeof(GameController).GetMethod("AddScore", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(gc, new object[] { player, shooter });
+            AddScore(2, 3);
+            Assert.Equal("1", Text("Score4"));
+            Assert.Equal("0", Text("Score3"));
+            AddScore(2, 2);
+            AddScore(2, null);
+            Assert.Equal("-2", Text("Score3"));
+            Assert.Equal(new[] { 0, 0, -2, 1 }, Member<int[]>(gc, "playerScore"));
+        }
+
+        [Fact]
+        public void AnArcShieldHalvesABlastWithAFloorOf001()
+        {
+            var ships = Match(new[] { "Ann", "Bob" });
+            var weapons = ships[0].GetComponent<WeaponsLogic>();
+            var arc = Member<GameObject[]>(weapons, "weapons")[3].GetComponent<ArcShield>();
+            var d = arc.DampenExplosion(new ExplosionData(3, 0.015f, 10));
+            Assert.Equal((1.5f, 0.01f, 5f), (d.Radius, d.MaxDamage, d.ExplosionForce));
+
+            // Bob fires down into the arc shield Ann holds above her ship: the round's blast
+            // (radius 2.5, Bob's damage 8, force 100) comes out halved.
+            weapons.ActivateWeaponSelection();
+            for (int i = 0; i < 3; i++) Press(Key.E);
+            Place(ships[0], 0, 0);
+            Place(ships[1], 0, 20, 180);
+            Down(Key.F);
+            Press(Key.RightCtrl);
+            Until(() => All<Explosion>().Length > 0);
+            var blast = All<Explosion>().Single().explosionData;
+            Assert.Equal((1.25f, 4f, 50f), (blast.Radius, blast.MaxDamage, blast.ExplosionForce));
+            Up(Key.F);
+        }
+
+        [Fact]
+        public void TheSpawnSearchFallsBackToTheOriginWhenEveryPointIsBlocked()
+        {
+            Lobby(new[] { "Ann" });
+            var blocker = new GameObject("Blocker").AddComponent<BoxCollider2D>();
+            blocker.size = new Vector2(400, 400);
+            // Trigger colliders do not block a spawn point; solid ones within 10 units do.
+            blocker.isTrigger = true;
+            Vector3 p = Utils.GetRandomSpawnPosition();
+            Assert.True(p != Vector3.zero && p.x >= -80 && p.x <= 80 && p.y >= -10 && p.y <= 40, p.ToString());
+            blocker.isTrigger = false;
+            Assert.Equal(Vector3.zero, Utils.GetRandomSpawnPosition());
+            // The first spawn point is picked when Start is clicked, before the countdown.
+            Run("click StartGame");
+            Object.Destroy(blocker.gameObject);
+            Wait(6.5f);
+            Vector3 ship = Find("Ann0").transform.position;
+            Assert.Equal(0, ship.x);
+            Assert.InRange(ship.y, -1, 0);
+        }
+
+        [Fact]
+        public void ARoundPassesItsOwnShooterOnlyInItsFirst015Seconds()
+        {
+            var ships = Match(new[] { "Ann", "Bob" });
+            PlayerHealthLogic ann = ships[0].GetComponent<PlayerHealthLogic>();
+            GameObject prefab = Member<GameObject>(ships[0].GetComponent<WeaponsLogic>(), "ammo");
+            Ammunation Round(float x, int shooter, float vx)
+            {
+                var r = Object.Instantiate(prefab, new Vector3(x, 10, 0), Quaternion.identity).GetComponent<Ammunation>();
+                r.gameObject.SetActive(true);
+                r.ResetState();
+                r.shooterActorId = shooter;
+                r.ammoSpeed = new Vector2(vx, 0);
+                return r;
+            }
+            Place(ships[0], 0, 10);
+            Place(ships[1], 50, 10);
+            ships[0].GetComponent<Rigidbody2D>().gravityScale = 0;
+            var own = Round(0, 0, 0);
+            Wait(0.3f);
+            Assert.True(own != null);
+            Assert.Equal(80, ann.health);
+
+            var other = Round(0, 1, 0);
+            EngineHost.RunFrames(2);
+            Assert.True(other == null);
+            Assert.True(ann.health < 80);
+
+            float health = ann.health;
+            var late = Round(-5, 0, 15);
+            Wait(0.5f);
+            Assert.True(late == null);
+            Assert.True(ann.health < health);
         }
     }
 }

@@ -62,7 +62,17 @@ namespace UnityEngine
 
         static void CopyFields(object from, object to, Dictionary<object, object> map, int depth)
         {
-            foreach (FieldInfo f in Fields(from.GetType())) f.SetValue(to, CopyValue(f.GetValue(from), map, depth));
+            foreach (FieldInfo f in Fields(from.GetType())) f.SetValue(to, CopyValue(f.GetValue(from), map, depth) ?? Unset(f));
+        }
+
+        // The engine's serialiser never leaves a serialised string of the game's null: an unset one reads "".
+        static object Unset(FieldInfo f) => f.FieldType == typeof(string) && f.DeclaringType.Assembly != stubs ? "" : null;
+
+        // Scene objects are deserialised too, so their unset strings read "" as well.
+        internal static void FillStrings(Component c)
+        {
+            foreach (FieldInfo f in Fields(c.GetType()))
+                if (f.GetValue(c) == null && Unset(f) is string empty) f.SetValue(c, empty);
         }
 
         static object CopyValue(object v, Dictionary<object, object> map, int depth)

@@ -121,9 +121,11 @@ namespace UnityEngine
             foreach (GameObject g in objects.ToArray())
                 if (!g.destroyed && g.transform.parent == null && !g.persistent) DestroyNow(g);
             sceneIndex = index;
+            int first = components.Count;
             building = true;
             try { scenes[index].build(); }
             finally { building = false; }
+            for (int i = first; i < components.Count; i++) Cloner.FillStrings(components[i]);
             foreach (Component c in components.ToArray()) Activate(c);
         }
 
