@@ -42,6 +42,7 @@ namespace Example
             EngineHost.Reset();
             named.Clear();
             peer = null;
+            ServedVersion = null;
             peerShip = null;
             string[] layers = { "Destructible", "Indestructible", "ShipLayer", "PilotLayer", "Player1UI", "Player2UI", "Player3UI", "Player4UI" };
             for (int i = 0; i < layers.Length; i++) EngineHost.SetLayer(6 + i, layers[i]);

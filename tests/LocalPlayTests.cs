@@ -4,7 +4,6 @@ using OverThrust.Local.Managers;
 using OverThrust.Local.Player;
 using OverThrust.Local.Utilities;
 using OverThrust.Local.Weapons;
-using TMPro;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -43,8 +42,6 @@ namespace Tests
             base.Dispose();
             Assert.True(EngineHost.Exceptions.Count == 0, string.Join("\n", EngineHost.Exceptions));
         }
-
-        private static string Text(string name) => Find<TMP_Text>(name).text;
 
         private static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 

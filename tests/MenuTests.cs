@@ -189,7 +189,6 @@ namespace Tests
             finally
             {
                 Console.SetOut(console);
-                Game.ServedVersion = null;
             }
         }
 
@@ -267,7 +266,6 @@ namespace Tests
             Assert.Equal(0f, Time.timeScale);
             Assert.True(Find("PausePanel").activeSelf);
             Assert.Same(Find("Resume"), Selected);
-            Assert.All(maps.Where(m => m.name != "Menu"), m => Assert.All(m.actions, a => Assert.False(a.enabled)));
             Vector3 at = ship.transform.position;
             Wait(0.5f);
             Assert.Equal(at, ship.transform.position);
@@ -282,7 +280,9 @@ namespace Tests
             Assert.False(Find("PausePanel").activeSelf);
             Assert.All(maps, m => Assert.All(m.actions, a => Assert.True(a.enabled)));
 
+            // Pausing again turns every map but Menu off.
             Press(Key.Escape);
+            Assert.All(maps, m => Assert.All(m.actions, a => Assert.Equal(m.name == "Menu", a.enabled)));
             Run("click ResetGame");
             Assert.Equal(1f, Time.timeScale);
             Wait(0.1f);
