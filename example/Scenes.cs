@@ -414,7 +414,7 @@ namespace Example
                 "layerMask", Mask("Destructible", "Indestructible"), "searchRadius", 15f, "groundCheck", Go("GroundCheck", p, true, null, null, 0, -1f).transform,
                 "groundCheckRadius", 0.2f, "slopeCheckDistance", 0.5f, "maxSlopeAngle", 45f, "fullFriction", new PhysicsMaterial2D(),
                 "noFriction", new PhysicsMaterial2D(), "hook", hook, "hookShotPoint", Go("HookPoint", p, true, null, null, 0.9f, 0.6f).transform, "climbSpeed", 3f);
-            Set(p.AddComponent<PlayerHealthLogic>(), "healthMeter", Add<Image>("PilotHealth", hud), "maxHealth", 30f);
+            Set(p.AddComponent<PlayerHealthLogic>(), "healthMeter", Add<Image>("PilotHealth", hud), "maxHealth", 30f, "impulseTreshold", 12f);
             return p;
         }
 

@@ -31,12 +31,6 @@ namespace Tests
             EngineHost.Frame();
         }
 
-        private static void Press(Key key)
-        {
-            Down(key);
-            Up(key);
-        }
-
         public override void Dispose()
         {
             base.Dispose();
@@ -79,14 +73,13 @@ namespace Tests
         }
 
         /// <summary>An explosion made from the scene's prefab the way the weapons make one.</summary>
-        private static Explosion Blast(float x, float y, int shooter, ExplosionData data)
+        private static void Blast(float x, float y, int shooter, ExplosionData data)
         {
             var go = Object.Instantiate(Member<GameObject>(Controller, "explosionprefab"), new Vector3(x, y, 0), Quaternion.identity);
             go.SetActive(true);
             var e = go.GetComponent<Explosion>();
             e.shooterActorId = shooter;
             e.Explode(data);
-            return e;
         }
 
         /// <summary>The body's turn about z in degrees, -180 to 180.</summary>
@@ -213,6 +206,7 @@ namespace Tests
             Assert.Equal(-a.rotateSpeed, a.turn);
             Assert.Equal(0, b.thrust);
             Assert.Equal(0, b.turn);
+            Wait(0.1f);
             Up(Key.D);
             float z = Z(ann);
             Assert.True(z < 0, "turned clockwise");
@@ -328,7 +322,7 @@ namespace Tests
             Press(Key.PageUp);
             Down(Key.RightShift);
             Wait(0.3f);
-            var shield = All<BallShield>().Single();
+            Assert.Single(All<BallShield>());
             Assert.NotEmpty(All<BallShieldBall>());
             Up(Key.RightShift);
             Assert.All(All<BallShieldBall>(), b => Assert.False(b.isConnected));
@@ -488,6 +482,7 @@ namespace Tests
             Up(Key.D);
             Assert.Equal(0, body.linearVelocity.x);
             Down(Key.LeftShift);
+            EngineHost.Frame();
             Assert.InRange(body.linearVelocity.y, 9, 10);
             Up(Key.LeftShift);
             Wait(1.5f);
