@@ -23,9 +23,11 @@ namespace Tests
             Game.Setup(PrefsFile);
         }
 
-        public virtual void Dispose()
+        /// <summary>Fails the test if a game script threw during it.</summary>
+        public void Dispose()
         {
             File.Delete(PrefsFile);
+            Assert.True(EngineHost.Exceptions.Count == 0, string.Join("\n", EngineHost.Exceptions));
         }
 
         protected static void Wait(float seconds) => EngineHost.RunSeconds(seconds);

@@ -31,12 +31,6 @@ namespace Tests
             EngineHost.Frame();
         }
 
-        public override void Dispose()
-        {
-            base.Dispose();
-            Assert.True(EngineHost.Exceptions.Count == 0, string.Join("\n", EngineHost.Exceptions));
-        }
-
         private static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
         private static void Pick(int player, int ship) =>
