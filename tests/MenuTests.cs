@@ -21,16 +21,6 @@ namespace Tests
     /// <summary>Issue 12 jobs 1-5, 14, 15 and the ChangeSong and graphics-index rules.</summary>
     public class MenuTests : GameTest
     {
-        private static void Press(Key key)
-        {
-            EngineHost.PressKey(key);
-            EngineHost.Frame();
-            EngineHost.ReleaseKey(key);
-            EngineHost.Frame();
-        }
-
-        private static string Text(string name) => Find<TMP_Text>(name).text;
-
         private static GameObject Selected => EventSystem.current.currentSelectedGameObject;
 
         [Fact]
