@@ -35,7 +35,7 @@ namespace Example
     {
         public static GameObject[] NetShips;
         public static GameObject NetExplosion;
-        private static readonly string[] Stats = { "speed", "acceleration", "weight", "agility", "health", "damage", "ammo", "firerate", "accuracy" };
+        public static readonly string[] Stats = { "speed", "acceleration", "weight", "agility", "health", "damage", "ammo", "firerate", "accuracy" };
 
         // ---- small builders ----
 

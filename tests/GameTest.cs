@@ -41,8 +41,18 @@ namespace Tests
         /// <summary>Presses and releases a key, a frame each.</summary>
         protected static void Press(Key key)
         {
+            Down(key);
+            Up(key);
+        }
+
+        protected static void Down(Key key)
+        {
             EngineHost.PressKey(key);
             EngineHost.Frame();
+        }
+
+        protected static void Up(Key key)
+        {
             EngineHost.ReleaseKey(key);
             EngineHost.Frame();
         }

@@ -1,5 +1,6 @@
 using System.Linq;
 using Destructible2D;
+using Example;
 using OverThrust.Local.Managers;
 using OverThrust.Local.Player;
 using OverThrust.Local.Utilities;
@@ -17,20 +18,6 @@ namespace Tests
     /// <summary>Issue 12 jobs 6-13 (local play) and the rules they rest on.</summary>
     public class LocalPlayTests : GameTest
     {
-        private static readonly string[] Stats = { "speed", "acceleration", "weight", "agility", "health", "damage", "ammo", "firerate", "accuracy" };
-
-        private static void Down(Key key)
-        {
-            EngineHost.PressKey(key);
-            EngineHost.Frame();
-        }
-
-        private static void Up(Key key)
-        {
-            EngineHost.ReleaseKey(key);
-            EngineHost.Frame();
-        }
-
         private static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
         private static void Pick(int player, int ship) =>
@@ -108,7 +95,7 @@ namespace Tests
             // Player 1 keeps the first ship (Scout), player 2 picks the Brawler. Ranks run from 1
             // (worst) to 3 (best, the ship count); weight, fire rate and accuracy rank lower as better.
             Pick(2, 1);
-            float[] Sliders(int p) => Stats.Select(s => Find<Slider>(s + p).value).ToArray();
+            float[] Sliders(int p) => Game.Stats.Select(s => Find<Slider>(s + p).value).ToArray();
             Assert.Equal(new float[] { 3, 3, 1, 3, 1, 2, 2, 3, 2 }, Sliders(1));
             Assert.Equal(new float[] { 1, 1, 3, 1, 3, 1, 3, 2, 1 }, Sliders(2));
             Assert.Equal(3, Find<Slider>("speed2").maxValue);

@@ -114,29 +114,37 @@ namespace OverThrust.Global
         public IEnumerator<InputAction> GetEnumerator() => asset.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        public class MenuActions
+        /// <summary>
+        /// One map's actions as properties, with the map's own Enable and Disable.
+        /// </summary>
+        public abstract class MapActions
         {
-            private readonly InputActionMap map;
+            protected readonly InputActionMap map;
 
-            public MenuActions(InputActionMap map)
+            protected MapActions(InputActionMap map)
             {
                 this.map = map;
+            }
+
+            public void Enable() => map.Enable();
+            public void Disable() => map.Disable();
+        }
+
+        public class MenuActions : MapActions
+        {
+            public MenuActions(InputActionMap map) : base(map)
+            {
             }
 
             public InputAction Pause => map.FindAction("Pause", true);
             public InputAction Back => map.FindAction("Back", true);
             public InputAction Toggle => map.FindAction("Toggle", true);
-            public void Enable() => map.Enable();
-            public void Disable() => map.Disable();
         }
 
-        public class NetworkActions
+        public class NetworkActions : MapActions
         {
-            private readonly InputActionMap map;
-
-            public NetworkActions(InputActionMap map)
+            public NetworkActions(InputActionMap map) : base(map)
             {
-                this.map = map;
             }
 
             public InputAction Pause => map.FindAction("Pause", true);
@@ -148,8 +156,6 @@ namespace OverThrust.Global
             public InputAction Fire3 => map.FindAction("Fire3", true);
             public InputAction Fire4 => map.FindAction("Fire4", true);
             public InputAction ChangeWeapon => map.FindAction("ChangeWeapon", true);
-            public void Enable() => map.Enable();
-            public void Disable() => map.Disable();
         }
     }
 }
