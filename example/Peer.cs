@@ -8,10 +8,6 @@ namespace Example
 {
     public static partial class Game
     {
-        /// <summary>
-        /// A second player's game, as another machine would run it: its own runner that hosts or
-        /// joins a room and spawns its ship "Peer", blasts at a point in its name, or leaves.
-        /// </summary>
         private static NetworkObject peerShip;
 
         /// <summary>
@@ -29,6 +25,10 @@ namespace Example
             peer.SetPlayerObject(peer.LocalPlayer, peerShip);
         }
 
+        /// <summary>
+        /// A second player's game, as another machine would run it: its own runner that hosts or
+        /// joins a room and spawns its ship "Peer", blasts at a point in its name, or leaves.
+        /// </summary>
         private static string Peer(string command, string[] a)
         {
             if (peer == null && command != "host" && command != "join") return "no peer: use peer host ROOM or peer join ROOM first";
@@ -37,9 +37,8 @@ namespace Example
                 case "host":
                 case "join":
                     peer = new GameObject("PeerRunner").AddComponent<NetworkRunner>();
-                    var start = peer.StartGame(new StartGameArgs { GameMode = command == "host" ? GameMode.Host : GameMode.Client, SessionName = a.Length > 0 ? a[0] : "" });
-                    for (int i = 0; i < 600 && !start.IsCompleted; i++) EngineHost.Frame();
-                    if (!start.Result.Ok) return "peer: " + start.Result.ShutdownReason;
+                    var start = peer.StartGame(new StartGameArgs { GameMode = command == "host" ? GameMode.Host : GameMode.Client, SessionName = a.Length > 0 ? a[0] : "" }).Result;
+                    if (!start.Ok) return "peer: " + start.ShutdownReason;
                     SpawnPeerShip();
                     return $"peer is {peer.LocalPlayer} in {peer.SessionInfo.Name}";
                 case "blast":
