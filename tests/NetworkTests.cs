@@ -113,16 +113,20 @@ namespace Tests
             ExitRoom();
             Assert.False(Find("NetPausePanel").activeSelf);
             Assert.True(Find("Menu").activeSelf);
+            Assert.True(Find("StartMenu").activeSelf && Find("RoomSelect").activeSelf);
             Assert.Equal(Color.black, Find<Image>("NetBlackScreen").color);
             Assert.Equal(solid, level.SolidCount);
             Assert.Empty(Find<NetworkLevelManager>("NetworkLevelManager").stampEvents);
             Assert.False(Runner.IsRunning);
             Assert.Equal("peer: GameNotFound", Run("peer join Exit"));
 
+            // Main Menu from inside the next room leaves it first; multiplayer starts again after.
+            Host("Back");
             Press(Key.Escape);
             Run("click NetMainMenu");
             Wait(0.1f);
             Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+            Assert.Equal("Scout(Clone)", Host("Again").name);
         }
 
         [Fact]
@@ -180,6 +184,14 @@ namespace Tests
             Wait(0.1f);
             Assert.False(Find("ScoreboardPanel").activeSelf);
 
+            // A missile fired into the air and set off there by the peer's blast goes off once.
+            Press(Key.F);
+            Wait(2f);
+            var missile = Find("NetMissile(Clone)");
+            Run($"peer blast {missile.transform.position.x} {missile.transform.position.y}");
+            Wait(0.5f);
+            Assert.True(missile == null);
+
             // The peer's blasts kill the local ship: the peer scores, everyone is told, the ship respawns with its special weapon.
             var weapons = ship.GetComponent<NetworkWeaponsLogic>();
             var mine = Find("NetMine");
@@ -215,6 +227,9 @@ namespace Tests
             Assert.Contains("Alice", Text("NotificationText"));
             Assert.DoesNotContain("Peer", Text("NotificationText"));
             Assert.Contains(Text("NotificationText"), inbox.Messages[1]);
+            // The respawned ship keeps the score.
+            Wait(7f);
+            Assert.Equal(-1, Runner.GetPlayerObject(Runner.LocalPlayer).GetComponent<PlayerData>().GetScore());
         }
 
         [Fact]

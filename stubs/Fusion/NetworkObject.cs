@@ -28,7 +28,8 @@ namespace Fusion
     {
         [System.NonSerialized] NetworkObject obj;
 
-        public NetworkObject Object => obj != null ? obj : (obj = GetComponentInParent<NetworkObject>());
+        // Kept once found, as the SDK keeps the object it was attached to, a despawned one too.
+        public NetworkObject Object => obj ??= GetComponentInParent<NetworkObject>();
         public NetworkRunner Runner => Object != null ? Object.Runner : null;
         public bool HasInputAuthority => Object != null && Object.HasInputAuthority;
         public bool HasStateAuthority => Object != null && Object.HasStateAuthority;

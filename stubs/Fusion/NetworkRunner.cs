@@ -176,13 +176,14 @@ namespace Fusion
             Shutdown();
         }
 
-        // A callback that throws is logged, as the SDK does, so the other callbacks still run.
+        // A callback that throws is logged, as the SDK does, so the other callbacks still run; the host
+        // collects it with the other script exceptions.
         void Raise(Action<INetworkRunnerCallbacks> call)
         {
             foreach (var c in callbacks.ToArray())
             {
                 try { call(c); }
-                catch (Exception e) { Debug.LogError(e); }
+                catch (Exception e) { Debug.LogError(e); EngineHost.Exceptions.Add(e); }
             }
         }
     }

@@ -330,8 +330,8 @@ namespace OverThrust.Network.Managers
         /// <summary>
         /// Order matters: the score is counted while the old object still exists, because
         /// UpdateScore looks the victim up through its player object. The weapon, movement and
-        /// camera cleanup runs before Despawn, and the special weapon is saved before the object is
-        /// lost.
+        /// camera cleanup runs before Despawn, and the special weapon and score are saved before the
+        /// object is lost.
         /// </summary>
         private IEnumerator RespawnPlayerCoroutine(int? shooterActorId, GameObject player)
         {
@@ -353,6 +353,7 @@ namespace OverThrust.Network.Managers
                 playerController = player.GetComponent<NetworkPlayerLogic>();
                 playerController.ResetState(); 
                 var specialWeapon = player.GetComponent<NetworkWeaponsLogic>().specialWeaponPrefab;
+                var score = player.GetComponent<PlayerData>().GetScore();
                 player.GetComponent<NetworkWeaponsLogic>().CleanupBeforeDestruction();
                 player.GetComponent<NetworkMovementLogic>().CleanupBeforeDestruction();
                 player.GetComponent<NetworkPlayerLogic>().RemoveCamera();
@@ -388,6 +389,7 @@ namespace OverThrust.Network.Managers
                     // The name comes from PlayerPrefs, which SpawnPlayer wrote, so a respawned
                     // ship keeps the nickname entered at first spawn.
                     playerData.PlayerName = PlayerPrefs.GetString("PlayerNick");
+                    playerData.UpdateScore(score);
                 }
             
                 RPC_UpdatePlayerName(playerObject, PlayerPrefs.GetString("PlayerNick"));

@@ -477,6 +477,7 @@ public class NetworkMainMenuManager : MonoBehaviour{
     public void MainMenu()
     {
         var networkManager = FindFirstObjectByType<NetworkManager>();
+        networkManager.GetComponent<NetworkRunner>().Shutdown();
         
         // The time scale is set back to 1 before the scene loads, so the next scene does not start
         // frozen.

@@ -162,7 +162,9 @@ public class NetworkManager : MonoBehaviour, INetworkRunnerCallbacks
         levelManager.ResetRoom();
         
         // Re-enable UI
+        startMenu.SetActive(true);
         menu.SetActive(true);
+        roomSelect.SetActive(true);
         blackScreen.color = Color.black;
 
         UpdateRoomList();
