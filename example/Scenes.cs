@@ -396,7 +396,8 @@ namespace Example
             weight.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
             weight.AddComponent<HingeJoint2D>();
             var hook = Go("Hook", prefabs);
-            hook.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            // Dynamic, so the walls and the ground send it contacts (it moves by its transform).
+            hook.AddComponent<Rigidbody2D>().gravityScale = 0;
             hook.AddComponent<CircleCollider2D>().radius = 0.25f;
             hook.AddComponent<LineRenderer>();
             hook.AddComponent<HingeJoint2D>();

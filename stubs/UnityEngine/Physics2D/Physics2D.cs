@@ -137,10 +137,13 @@ namespace UnityEngine
                     if (!Moves(A.rb) && !Moves(B.rb)) continue;
                     if (A.rb != null && A.rb == B.rb) continue;
                     var key = Key(A.c, B.c);
+                    bool trigger = A.c.isTrigger || B.c.isTrigger;
+                    // A kinematic body and a static collider (no body or a static one) touch only as triggers.
+                    if (!trigger && !IsDynamic(A.rb) && !IsDynamic(B.rb) && Moves(A.rb) != Moves(B.rb)) continue;
                     if (ignored.Contains(key) || !Shape.Touch(A.s, B.s, Skin, out Vector2 n, out _, out Vector2 p)) continue;
                     now[key] = new Contact
                     {
-                        a = A.c, b = B.c, ra = A.rb, rb = B.rb, trigger = A.c.isTrigger || B.c.isTrigger,
+                        a = A.c, b = B.c, ra = A.rb, rb = B.rb, trigger = trigger,
                         n = n, point = p, va = Vel(A.rb), vb = Vel(B.rb)
                     };
                 }
