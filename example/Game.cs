@@ -100,14 +100,13 @@ namespace Example
         /// </summary>
         public static void Wait(float seconds)
         {
-            bool realTime = Object.FindFirstObjectByType<OverThrust.Global.VersionChecker>() != null;
             var clock = Stopwatch.StartNew();
             int frames = (int)Math.Ceiling(seconds * 60 - 1e-4);
             for (int i = 1; i <= frames; i++)
             {
                 EngineHost.Frame();
                 int ahead = (int)(i * 1000 / 60 - clock.ElapsedMilliseconds);
-                if (realTime && ahead > 0) Thread.Sleep(ahead);
+                if (ahead > 0 && Object.FindFirstObjectByType<OverThrust.Global.VersionChecker>() != null) Thread.Sleep(ahead);
             }
         }
 
@@ -116,9 +115,18 @@ namespace Example
         /// <summary>
         /// An object by name: an active one first, then one under an active object or built by the
         /// scenes (inactive too), then a button whose label reads so (the virtual keyboard's keys).
+        /// A path goes on through children by name or index: ShipButtons2/1.
         /// </summary>
         public static GameObject Find(string name)
         {
+            int cut = name.LastIndexOf('/');
+            if (cut > 0)
+            {
+                Transform parent = Find(name[..cut]).transform;
+                string child = name[(cut + 1)..];
+                return (int.TryParse(child, out int i) ? parent.GetChild(i) : parent.Cast<Transform>().FirstOrDefault(c => c.name == child))?.gameObject
+                    ?? throw new ArgumentException("no object named " + name);
+            }
             var all = Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None);
             GameObject go = all.FirstOrDefault(g => g.name == name)
                 ?? all.SelectMany(g => Tree(g.transform)).FirstOrDefault(g => g.name == name);
@@ -155,8 +163,17 @@ namespace Example
             return m.ReturnType == typeof(void) || r is IEnumerator || r is Task ? "" : Text(r);
         }
 
+        // Vectors and rotations (euler degrees) are typed x,y,z; objects and components by the object's name.
         private static object Convert(string s, Type t) =>
-            t.IsEnum ? Enum.Parse(t, s, true) : t == typeof(string) ? s : System.Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
+            t.IsEnum ? Enum.Parse(t, s, true) : t == typeof(string) ? s : t == typeof(Vector3) ? Vec(s) : t == typeof(Quaternion) ? Quaternion.Euler(Vec(s))
+            : t == typeof(GameObject) ? Find(s) : typeof(Component).IsAssignableFrom(t) ? Comp(Find(s), t.Name)
+            : System.Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
+
+        private static Vector3 Vec(string s)
+        {
+            float[] v = s.Split(',').Select(F).ToArray();
+            return new Vector3(v[0], v[1], v[2]);
+        }
 
         /// <summary>The object's position and active state, and a member path's value if given.</summary>
         public static string Show(string name, string path = null)

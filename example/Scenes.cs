@@ -153,10 +153,11 @@ namespace Example
                 "buttonContainer", Go("Keys", board).transform, "virtualKeyboard", board);
         }
 
-        // ---- the level: destructible ground, walls, spawn area ----
+        // ---- the level: background, destructible ground, walls, spawn area ----
 
         private static D2dDestructibleSprite BuildLevel()
         {
+            Add<ParallaxBackground>("Background").parallaxEffectMultiplier = 0.5f;
             var level = Go("Level", null, true, null, "Destructible", 0, -30);
             level.AddComponent<SpriteRenderer>().sprite = BlankSprite;
             level.AddComponent<BoxCollider2D>().size = new Vector2(200, 10);
@@ -197,8 +198,9 @@ namespace Example
             var scores = new TMP_Text[4];
             for (int i = 0; i < 4; i++)
             {
-                cams[i] = Go($"Camera{i + 1}", null, false, i == 0 ? "MainCamera" : null).AddComponent<Camera>();
-                vcams[i] = Add<CinemachineCamera>($"VirtualCamera{i + 1}", null, false);
+                // Camera1, the main camera the background follows, is on from the start.
+                cams[i] = Go($"Camera{i + 1}", null, i == 0, i == 0 ? "MainCamera" : null).AddComponent<Camera>();
+                vcams[i] = Add<CameraHandler>($"VirtualCamera{i + 1}", null, false).gameObject.AddComponent<CinemachineCamera>();
                 blacks[i] = Add<Image>($"BlackScreen{i + 1}", hud, false);
                 counts[i] = Label(hud, $"Countdown{i + 1}", "", false);
                 scores[i] = Label(hud, $"Score{i + 1}", "0");
@@ -477,8 +479,8 @@ namespace Example
             var countdown = Go("CountdownUI", null, false);
             Set(gc, "startSpecialWeapon", weapons[0], "explosionPrefab", NetExplosion, "scoreboardPanel", board, "scoreboardHolder", Go("ScoreboardHolder", board).transform,
                 "scorePanelPrefab", row.gameObject, "blackScreen", black, "countDownText", Label(countdown, "CountdownText"), "countDownUI", countdown,
-                "virtualCamera", Add<CinemachineCamera>("NetVirtualCamera"), "mainCam", Go("MainCamera", null, true, "MainCamera").AddComponent<Camera>(),
-                "mainMenu", mmm, "nm", nm, "levelManager", nlm);
+                "virtualCamera", Add<CameraHandler>("NetVirtualCamera").gameObject.AddComponent<CinemachineCamera>(),
+                "mainCam", Go("MainCamera", null, true, "MainCamera").AddComponent<Camera>(), "mainMenu", mmm, "nm", nm, "levelManager", nlm);
 
             var zone = Go("NetHealingZone", null, true, null, null, 70, -24);
             var trigger = zone.AddComponent<BoxCollider2D>();

@@ -139,6 +139,12 @@ namespace Tests
             Assert.Equal(new Rect(0, 0, 0.5f, 1), Find<Camera>("Camera1").rect);
             Assert.Equal(new Rect(0.5f, 0, 0.5f, 1), Find<Camera>("Camera2").rect);
             Assert.Same(bob.transform, Find<CinemachineCamera>("VirtualCamera2").Follow);
+            // The background follows the main camera's move by its multiplier.
+            var background = Find<OverThrust.Global.ParallaxBackground>("Background");
+            Vector3 from = background.transform.position;
+            Find("Camera1").transform.position += new Vector3(4, -2, 0);
+            EngineHost.Frame();
+            Assert.Equal(from + new Vector3(4, -2, 0) * background.parallaxEffectMultiplier, background.transform.position);
 
             // A kill scores for the shooter; a self-kill and a crash each cost the dead player one.
             bob.GetComponent<PlayerHealthLogic>().TakeDamageWithShooter(1000, 0);

@@ -342,27 +342,28 @@ namespace Tests
             Net();
             var pool = PrefabPool.Instance;
             var pooled = Member<Dictionary<string, Queue<GameObject>>>(pool, "pools")["Spark"].ToArray();
+            string Pool(string args) => Run("call PrefabPool PrefabPool " + args);
             Assert.Equal(2, pooled.Length);
-            var a = pool.Instantiate("Spark", new Vector3(1, 2, 0), Quaternion.identity);
-            var b = pool.Instantiate("Spark", Vector3.zero, Quaternion.identity);
-            Assert.Equal(pooled, new[] { a, b });
-            Assert.True(a.activeSelf && b.activeSelf);
-            Assert.Equal(new Vector3(1, 2, 0), a.transform.position);
-            var c = pool.Instantiate("Spark", new Vector3(3, 0, 0), Quaternion.identity);
-            Assert.DoesNotContain(c, pooled);
-            Assert.True(c.activeSelf);
-            Assert.Equal("Spark", c.name);
+            Assert.Equal("Spark", Pool("Instantiate Spark 1,2,0 0,0,90"));
+            Assert.Equal("Spark", Pool("Instantiate Spark 0,0,0 0,0,0"));
+            Assert.True(pooled[0].activeSelf && pooled[1].activeSelf);
+            Assert.Equal(new Vector3(1, 2, 0), pooled[0].transform.position);
+            Assert.Equal(90, pooled[0].transform.rotation.eulerAngles.z, 3);
+            Assert.Equal("Spark", Pool("Instantiate Spark 3,0,0 0,0,0"));
+            var c = Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None).Single(g => g.name == "Spark" && !pooled.Contains(g));
             Assert.Equal(new Vector3(3, 0, 0), c.transform.position);
 
-            pool.Destroy(b);
-            Assert.False(b.activeSelf);
-            Assert.Same(b, pool.Instantiate("Spark", new Vector3(5, 5, 0), Quaternion.identity));
-            Assert.Equal(new Vector3(5, 5, 0), b.transform.position);
-            Assert.Null(pool.Instantiate("Nothing", Vector3.zero, Quaternion.identity));
+            // Destroy takes the first active Spark by name, the first pooled one, and hands it out again.
+            Pool("Destroy Spark");
+            Assert.False(pooled[0].activeSelf);
+            Pool("Instantiate Spark 5,5,0 0,0,0");
+            Assert.True(pooled[0].activeSelf);
+            Assert.Equal(new Vector3(5, 5, 0), pooled[0].transform.position);
+            Assert.Equal("null", Pool("Instantiate Nothing 0,0,0 0,0,0"));
             var other = new GameObject("Other");
-            pool.Destroy(other);
+            Pool("Destroy Other");
             Assert.False(other.activeSelf);
-            Assert.Null(pool.Instantiate("Other", Vector3.zero, Quaternion.identity));
+            Assert.Equal("null", Pool("Instantiate Other 0,0,0 0,0,0"));
         }
     }
 }
