@@ -105,8 +105,9 @@ namespace Example
             for (int i = 1; i <= frames; i++)
             {
                 EngineHost.Frame();
-                int ahead = (int)(i * 1000 / 60 - clock.ElapsedMilliseconds);
+                int ahead = (int)(1000 / 60 - clock.ElapsedMilliseconds);
                 if (ahead > 0 && Object.FindFirstObjectByType<OverThrust.Global.VersionChecker>() != null) Thread.Sleep(ahead);
+                clock.Restart();
             }
         }
 
