@@ -4,7 +4,7 @@ namespace Example
 {
     public static class Program
     {
-        /// <summary>Sets the game up, then runs one command a line from standard input until end or quit.</summary>
+        /// <summary>Sets the game up, runs one command a line from standard input until end or quit, then quits.</summary>
         public static void Main()
         {
             Game.Setup();
@@ -22,6 +22,7 @@ namespace Example
                     Console.WriteLine("error: " + (e.InnerException ?? e).Message);
                 }
             }
+            UnityEngine.EngineHost.Quit();
         }
     }
 }

@@ -87,14 +87,14 @@ namespace Example
 
         private static void EventSys(GameObject first = null) => Add<EventSystem>("EventSystem").firstSelectedGameObject = first;
 
-        // ---- MainMenu: the persistent managers (once), settings, version check, menu ----
+        // ---- MainMenu: the persistent managers, settings, version check, menu ----
 
         private static void BuildMainMenu()
         {
             var prefabs = Go("Prefabs", null, false);
-            if (AudioManager.instance == null) BuildAudioManager();
-            if (InputTracker.instance == null) Add<InputTracker>("InputTracker");
-            if (VirtualKeyboard.instance == null) BuildVirtualKeyboard();
+            BuildAudioManager();
+            Add<InputTracker>("InputTracker");
+            BuildVirtualKeyboard();
 
             var gm = Add<GraphicsManager>("GraphicsPanel");
             GameObject gp = gm.gameObject;

@@ -93,12 +93,14 @@ public class AudioManager : MonoBehaviour
 
         // Load saved volumes
         float savedEffectsVolume = PlayerPrefs.GetFloat("EffectsVolume");
-        // Setting the slider values may fire their change callbacks, which write the same values
-        // back.
+        // Setting the slider values fires their change callbacks only when a value changes, so the
+        // volumes are applied here as well.
         effectsVolumeSlider.value = savedEffectsVolume;
+        EffectsVolume();
 
         float savedMusicVolume = PlayerPrefs.GetFloat("MusicVolume");
         volumeSlider.value = savedMusicVolume;
+        MusicVolume();
 
         // Start with loading screen
         StartCoroutine(LoadingScreen());
@@ -224,7 +226,6 @@ public class AudioManager : MonoBehaviour
         // crossfade path.
         currentIndex = (currentIndex + 1) % musics.Length;
         ChangeSong(0);
-        currentCrossfadeCoroutine = null; 
 
     }
 

@@ -40,6 +40,21 @@ namespace Tests
             Wait(0.1f);
             Assert.Equal("LocalPlay", SceneManager.GetActiveScene().name);
             Assert.NotNull(Object.FindFirstObjectByType<LocalGameMaster>());
+
+            // MainMenu loads whole each time: the kept managers destroy their copies and work on.
+            var am = AudioManager.instance;
+            Run("click LobbyMainMenu");
+            Wait(0.1f);
+            Run("scene MainMenu");
+            Wait(0.1f);
+            Assert.Same(am, Assert.Single(Object.FindObjectsByType<AudioManager>(FindObjectsSortMode.None)));
+            Assert.Single(Object.FindObjectsByType<InputTracker>(FindObjectsSortMode.None));
+            Assert.Single(Object.FindObjectsByType<VirtualKeyboard>(FindObjectsSortMode.None));
+            Run("click AudioSettings");
+            Assert.True(Find("AudioPanel").activeSelf);
+            EngineHost.SetGamepadControl(0, "buttonSouth", 1);
+            EngineHost.Frame();
+            Assert.IsAssignableFrom<Gamepad>(InputTracker.instance.GetLastUsedDevice());
         }
 
         [Fact]
@@ -67,17 +82,42 @@ namespace Tests
             Assert.All(am.musics, m => Assert.Equal(0.8f, m.volume));
             Assert.Equal(0.8f, current.volume);
 
-            // The track ends (1.45 s before this wait does): the playlist crossfades to the next one.
-            Wait(am.musics[i].clip.length);
+            // The track ends (0.45 s before this wait does): the playlist crossfades to the next one.
+            Wait(am.musics[i].clip.length - 1f);
             int next = (i + 1) % am.musics.Length;
             Assert.Equal(next, Member<int>(am, "currentIndex"));
             Assert.Equal(am.musics[next].name, Text("MusicText"));
-            Assert.Same(am.musics[next].clip, Member<AudioSource>(am, "currentAudioSource").clip);
+            Assert.Same(am.musics[next].clip, Member<AudioSource>(am, "nextAudioSource").clip);
+            // Next during that crossfade replaces it: the chosen song plays on.
+            Run("click NextSong");
+            Wait(1.5f);
+            int chosen = (next + 1) % am.musics.Length;
+            Assert.Equal(chosen, Member<int>(am, "currentIndex"));
+            current = Member<AudioSource>(am, "currentAudioSource");
+            Assert.Same(am.musics[chosen].clip, current.clip);
+            Assert.True(current.isPlaying);
 
             Game.Setup(PrefsFile);
             Wait(0.1f);
             Assert.Equal(0.8f, Find<Slider>("MusicVolume").value);
             Assert.Equal(0.3f, Find<Slider>("EffectsVolume").value);
+
+            // Saved volumes equal to the sliders' starting value take effect too.
+            Find<Slider>("EffectsVolume").value = 0f;
+            Find<Slider>("MusicVolume").value = 0f;
+            Game.Setup(PrefsFile);
+            Wait(1.5f);
+            am = Find<AudioManager>("AudioManager");
+            Assert.All(am.sounds, s => Assert.Equal(0f, s.volume));
+            Assert.All(am.musics, m => Assert.Equal(0f, m.volume));
+            Assert.Equal(0f, Member<AudioSource>(am, "currentAudioSource").volume);
+
+            // Exit Game writes the preferences.
+            Find<Slider>("EffectsVolume").value = 0.6f;
+            Run("click ExitGame");
+            Game.Setup(PrefsFile);
+            Wait(0.1f);
+            Assert.Equal(0.6f, Find<Slider>("EffectsVolume").value);
         }
 
         [Fact]
@@ -238,6 +278,14 @@ namespace Tests
             Assert.True(start.interactable);
             Assert.False(field.isFocused);
             Assert.True(Member<bool>(VirtualKeyboard.instance, "allowPopUp"));
+
+            // Once closed, Back (the east button) leaves the selection alone.
+            Run("select StartGame");
+            EngineHost.SetGamepadControl(0, "buttonEast", 1);
+            EngineHost.Frame();
+            EngineHost.SetGamepadControl(0, "buttonEast", 0);
+            EngineHost.RunFrames(4);
+            Assert.Same(start.gameObject, Selected);
         }
 
         [Fact]

@@ -60,12 +60,14 @@ namespace OverThrust.Global
 
         private void OnEnable()
         {
+            if (uiInput == null) return;
             uiInput.Enable();
             playerControls.Enable();
         }
 
         private void OnDisable()
         {
+            if (uiInput == null) return;
             // Actions are disabled before their handlers are removed.
             uiInput.Disable();
             playerControls.Disable();

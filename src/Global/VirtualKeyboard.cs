@@ -218,6 +218,7 @@ namespace OverThrust.Global
             // Runs one frame after the keyboard hides, so the same press is not also handled as
             // Enter by the field.
             currentInputField.DeactivateInputField(false);
+            currentInputField = null;
 
             // Allow pop-up again next frame
             yield return null;

@@ -78,7 +78,7 @@ namespace UnityEngine
         // The folder the program runs from.
         public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
 
-        public static void Quit() => EngineHost.QuitRequested = true;
+        public static void Quit() => EngineHost.Quit();
 
         public static void OpenURL(string url) => Console.WriteLine("Open URL: " + url);
     }
@@ -152,6 +152,13 @@ namespace UnityEngine
         public static void AddResource(string path, Object asset) => Resources.assets[path] = asset;
 
         public static void SetPrefsFile(string path) => PlayerPrefs.SetFile(path);
+
+        // The program ends: as the engine does at quit, the preferences are written to disk.
+        public static void Quit()
+        {
+            QuitRequested = true;
+            PlayerPrefs.Save();
+        }
 
         [ModuleInitializer]
         internal static void MiscInit() => Resetting += MiscReset;
