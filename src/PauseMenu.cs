@@ -5,6 +5,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Destructible2D;
 using OverThrust.Global;
+using OverThrust.Local.Player;
 
 /// <summary>
 /// Toggles pause on the Menu action, freezing time and disabling every other action map.
@@ -98,6 +99,12 @@ public class PauseMenu : MonoBehaviour {
                 if (actionMap.name != "Menu") // Preserve "Menu" control scheme
                     actionMap.Disable();
             }
+            // Ships and pilots read their own PlayerControls, which their scripts' OnDisable stops;
+            // a left ship's PlayerInput is off and its controls stay off.
+            foreach (var script in player.GetComponents<MonoBehaviour>()) {
+                if (player.enabled && script is MovementLogic or WeaponsLogic or PilotControlLogic)
+                    script.enabled = false;
+            }
         }
     }
 
@@ -106,6 +113,10 @@ public class PauseMenu : MonoBehaviour {
         foreach (var player in FindObjectsByType<PlayerInput>(FindObjectsSortMode.None)) {
             foreach (var actionMap in player.actions.actionMaps) {
                 actionMap.Enable();
+            }
+            foreach (var script in player.GetComponents<MonoBehaviour>()) {
+                if (player.enabled && script is MovementLogic or WeaponsLogic or PilotControlLogic)
+                    script.enabled = true;
             }
         }
     }

@@ -7,6 +7,7 @@ using Example;
 using OverThrust.Global;
 using OverThrust.Local.Managers;
 using OverThrust.Local.Player;
+using OverThrust.Local.Weapons;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -256,9 +257,14 @@ namespace Tests
             Assert.Equal(0f, Time.timeScale);
             Assert.True(Find("PausePanel").activeSelf);
             Assert.Same(Find("Resume"), Selected);
+            // The ship's own controls are off too: Space fires nothing, R leaves no pilot.
+            Press(Key.Space);
+            Press(Key.R);
             Vector3 at = ship.transform.position;
             Wait(0.5f);
             Assert.Equal(at, ship.transform.position);
+            Assert.Null(Object.FindFirstObjectByType<Ammunation>());
+            Assert.Null(Object.FindFirstObjectByType<PilotControlLogic>());
 
             // Not while the audio settings are open.
             Run("click PauseAudio");
@@ -269,6 +275,8 @@ namespace Tests
             Assert.Equal(1f, Time.timeScale);
             Assert.False(Find("PausePanel").activeSelf);
             Assert.All(maps, m => Assert.All(m.actions, a => Assert.True(a.enabled)));
+            Press(Key.Space);
+            Assert.NotNull(Object.FindFirstObjectByType<Ammunation>());
 
             // Pausing again turns every map but Menu off.
             Press(Key.Escape);
@@ -280,6 +288,10 @@ namespace Tests
             Assert.True(Find("Lobby").activeInHierarchy);
             Assert.Null(Object.FindFirstObjectByType<PlayerLogic>());
             Assert.False(Find<PauseMenu>("PauseMenu").canPause);
+            // The old ship's controls went with it: its Fire4 key in the new lobby throws nothing.
+            Press(Key.R);
+            Wait(0.1f);
+            Assert.Empty(EngineHost.Exceptions);
         }
 
         [Fact]

@@ -130,12 +130,12 @@ namespace OverThrust.Local.Player {
 
         private void OnEnable()
         {
-            
+            playerControls?.Enable();
         }
 
         private void OnDisable()
         {
-            
+            playerControls?.Disable();
         }
 
 

@@ -98,6 +98,14 @@ namespace OverThrust.Local.Player
         {
             rb = this.GetComponent<Rigidbody2D>();
         }
+        void OnEnable()
+        {
+            playerControls?.Enable();
+        }
+        void OnDisable()
+        {
+            playerControls?.Disable();
+        }
 
         // Update is called once per frame
         void Update()

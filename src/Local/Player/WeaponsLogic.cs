@@ -698,11 +698,17 @@ namespace OverThrust.Local.Player
         }
         #endregion
 
+        private void OnEnable()
+        {
+            playerControls?.Enable();
+        }
+
         /// <summary>
         /// Ensures all firing stops when the player disables this object.
         /// </summary>
         private void OnDisable()
         {
+            playerControls?.Disable();
             // Disabling the ship stops any live constant stream and its sound. The reference is
             // kept, so the release branch in Update can still end it later.
             weaponActivated = false;
