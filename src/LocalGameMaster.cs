@@ -225,6 +225,8 @@ public class LocalGameMaster : MonoBehaviour
             {
                 selectedPrefabs[i] = playerCharacters[0];
             }
+            // Set once the choices are final, as the prefab asset is shared by every player's pick.
+            selectedPrefabs[i].GetComponent<OverThrust.Local.Player.PlayerLogic>().originalIndex = i; // Assign the original player index to the selected prefab
         }
 
         gameController.playerPrefabs = selectedPrefabs;
@@ -412,9 +414,6 @@ public class LocalGameMaster : MonoBehaviour
     public void SelectCharacter(int character, int playerIndex)
     {
         selectedPrefabs[playerIndex] = playerCharacters[character];
-        // Writes to the shared prefab asset, so two players picking the same ship share one
-        // originalIndex value.
-        selectedPrefabs[playerIndex].GetComponent<OverThrust.Local.Player.PlayerLogic>().originalIndex = playerIndex; // Assign the original player index to the selected prefab
         UpdateValues(playerIndex);
     }
 }

@@ -439,7 +439,13 @@ namespace Tests
         [Fact]
         public void PilotAbandonsWalksJumpsShootsHooksClimbsAndBoardsKeepingTheShipsState()
         {
-            var ship = Match(new[] { "Ann" })[0];
+            // Bob tries Ann's Scout, picks the Brawler and leaves: Ann's Scout stays a Scout.
+            Lobby(new[] { "Ann", "Bob" }, new[] { 0, 0 });
+            Pick(2, 1);
+            Run("click RemovePlayer");
+            Run("click StartGame");
+            Wait(6.5f);
+            var ship = Find("Ann0");
             Place(ship, 60, -24);
             var weapons = ship.GetComponent<WeaponsLogic>();
             GameObject cannon = Member<GameObject[]>(weapons, "weapons")[2];
