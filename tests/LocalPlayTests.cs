@@ -360,6 +360,8 @@ namespace Tests
             Wait(0.1f);
             b.TakeDamage(10);
             Assert.False(b.isAlive);
+            // Bob's death blast is his own.
+            Assert.Equal(1, All<Explosion>().Single().shooterActorId);
             Assert.Equal("1", Text("Score1"));
             a.TakeDamageWithShooter(1, 1);
             Wait(0.3f);

@@ -270,6 +270,7 @@ namespace OverThrust.Local.Managers
 
             Explosion explosionObj = Instantiate(explosionprefab, player.transform.position, Quaternion.identity).GetComponent<Explosion>();
             explosionObj.gameObject.SetActive(true);
+            explosionObj.shooterActorId = playerIndex;
 
             player.GetComponent<WeaponsLogic>()?.CleanupBeforeDestruction(playerIndex);
             player.GetComponent<MovementLogic>()?.CleanupBeforeDestruction(playerIndex);
