@@ -366,6 +366,8 @@ namespace Tests
             Wait(0.1f);
             b.TakeDamage(10);
             Assert.False(b.isAlive);
+            // Bob's death blast is his own.
+            Assert.Equal(1, All<Explosion>().Single().shooterActorId);
             Assert.Equal("1", Text("Score1"));
             a.TakeDamageWithShooter(1, 1);
             Wait(0.3f);
@@ -445,7 +447,13 @@ namespace Tests
         [Fact]
         public void PilotAbandonsWalksJumpsShootsHooksClimbsAndBoardsKeepingTheShipsState()
         {
-            var ship = Match(new[] { "Ann" })[0];
+            // Bob tries Ann's Scout, picks the Brawler and leaves: Ann's Scout stays a Scout.
+            Lobby(new[] { "Ann", "Bob" }, new[] { 0, 0 });
+            Pick(2, 1);
+            Run("click RemovePlayer");
+            Run("click StartGame");
+            Wait(6.5f);
+            var ship = Find("Ann0");
             Place(ship, 60, -24);
             var weapons = ship.GetComponent<WeaponsLogic>();
             GameObject cannon = Member<GameObject[]>(weapons, "weapons")[2];
