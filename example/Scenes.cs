@@ -176,7 +176,6 @@ namespace Example
         {
             EventSys();
             var prefabs = Go("Prefabs", null, false);
-            var level = BuildLevel();
             var explosion = Explosion(prefabs, false);
             var round = Round(prefabs, false, explosion);
             var weapons = Weapons(prefabs, false, explosion);
@@ -201,10 +200,14 @@ namespace Example
                 // Camera1, the main camera the background follows, is on from the start.
                 cams[i] = Go($"Camera{i + 1}", null, i == 0, i == 0 ? "MainCamera" : null).AddComponent<Camera>();
                 vcams[i] = Add<CameraHandler>($"VirtualCamera{i + 1}", null, false).gameObject.AddComponent<CinemachineCamera>();
+                // Each engine camera shows its own virtual camera, through its own channel.
+                cams[i].gameObject.AddComponent<CinemachineBrain>().ChannelMask = vcams[i].OutputChannel = (OutputChannels)(1 << i);
                 blacks[i] = Add<Image>($"BlackScreen{i + 1}", hud, false);
                 counts[i] = Label(hud, $"Countdown{i + 1}", "", false);
                 scores[i] = Label(hud, $"Score{i + 1}", "0");
             }
+            // Built after the cameras, so the background's LateUpdate sees this frame's camera move.
+            var level = BuildLevel();
             Set(gc, "weltaro", weltaro, "startSpecialWeapon", weapons[0], "defaultSpecialWeapon", weapons[0], "explosionprefab", explosion,
                 "blackScreen", blacks, "playerCountDownText", counts, "activePlayerCount", 1, "virtualCameras", vcams, "cameras", cams, "playerScoreText", scores);
             Add<PlayerInputManager>("PlayerInputManager");
@@ -427,6 +430,8 @@ namespace Example
         {
             EventSys();
             var prefabs = Go("Prefabs", null, false);
+            // Built before the level, so the background's LateUpdate sees this frame's camera move.
+            var mainCam = Go("MainCamera", null, true, "MainCamera").AddComponent<CinemachineBrain>().gameObject.AddComponent<Camera>();
             var level = BuildLevel();
             NetExplosion = Explosion(prefabs, true);
             var round = Round(prefabs, true, NetExplosion);
@@ -480,7 +485,7 @@ namespace Example
             Set(gc, "startSpecialWeapon", weapons[0], "explosionPrefab", NetExplosion, "scoreboardPanel", board, "scoreboardHolder", Go("ScoreboardHolder", board).transform,
                 "scorePanelPrefab", row.gameObject, "blackScreen", black, "countDownText", Label(countdown, "CountdownText"), "countDownUI", countdown,
                 "virtualCamera", Add<CameraHandler>("NetVirtualCamera").gameObject.AddComponent<CinemachineCamera>(),
-                "mainCam", Go("MainCamera", null, true, "MainCamera").AddComponent<Camera>(), "mainMenu", mmm, "nm", nm, "levelManager", nlm);
+                "mainCam", mainCam, "mainMenu", mmm, "nm", nm, "levelManager", nlm);
 
             var zone = Go("NetHealingZone", null, true, null, null, 70, -24);
             var trigger = zone.AddComponent<BoxCollider2D>();

@@ -139,12 +139,17 @@ namespace Tests
             Assert.Equal(new Rect(0, 0, 0.5f, 1), Find<Camera>("Camera1").rect);
             Assert.Equal(new Rect(0.5f, 0, 0.5f, 1), Find<Camera>("Camera2").rect);
             Assert.Same(bob.transform, Find<CinemachineCamera>("VirtualCamera2").Follow);
-            // The background follows the main camera's move by its multiplier.
+            // Camera1 follows Ann's ship, and the background the main camera's move by its multiplier.
             var background = Find<OverThrust.Global.ParallaxBackground>("Background");
-            Vector3 from = background.transform.position;
-            Find("Camera1").transform.position += new Vector3(4, -2, 0);
-            EngineHost.Frame();
-            Assert.Equal(from + new Vector3(4, -2, 0) * background.parallaxEffectMultiplier, background.transform.position);
+            Transform camera = Find("Camera1").transform;
+            Vector3 from = background.transform.position, cameraFrom = camera.position;
+            Down(Key.W);
+            Wait(1f);
+            Up(Key.W);
+            Assert.Equal((ann.transform.position.x, ann.transform.position.y), (camera.position.x, camera.position.y));
+            Assert.True(camera.position.y - cameraFrom.y > 5);
+            Vector3 moved = background.transform.position - from - (camera.position - cameraFrom) * background.parallaxEffectMultiplier;
+            Assert.True(moved.magnitude < 1e-3f);
 
             // A kill scores for the shooter; a self-kill and a crash each cost the dead player one.
             bob.GetComponent<PlayerHealthLogic>().TakeDamageWithShooter(1000, 0);

@@ -301,6 +301,8 @@ namespace Tests
             var ship = Object.FindFirstObjectByType<PlayerLogic>();
             var maps = ship.GetComponent<PlayerInput>().actions.actionMaps;
 
+            // W held when the game pauses and released during the pause leaves no thrust after Resume.
+            Down(Key.W);
             Press(Key.Escape);
             Assert.Equal(0f, Time.timeScale);
             Assert.True(Find("PausePanel").activeSelf);
@@ -319,8 +321,10 @@ namespace Tests
             Press(Key.Escape);
             Assert.Equal(0f, Time.timeScale);
             Run("click AudioBack");
+            Up(Key.W);
             Press(Key.Escape);
             Assert.Equal(1f, Time.timeScale);
+            Assert.Equal(0f, ship.GetComponent<MovementLogic>().thrust);
             Assert.False(Find("PausePanel").activeSelf);
             Assert.All(maps, m => Assert.All(m.actions, a => Assert.True(a.enabled)));
             Press(Key.Space);

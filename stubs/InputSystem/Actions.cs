@@ -23,7 +23,7 @@ namespace UnityEngine.InputSystem
             devices.Clear();
             pending.Clear();
             initialCheck.Clear();
-            enabled.ToList().ForEach(a => a.Disable());
+            enabled.ToList().ForEach(a => a.Disable(false));
             Gamepad.list.Clear();
             Gamepad.current = null;
             Keyboard.current = new Keyboard();
@@ -135,6 +135,7 @@ namespace UnityEngine.InputSystem
         internal readonly List<Binding> bindings = new List<Binding>();
         internal InputActionMap actionMap;
         private float value;
+        private InputControl valueControl;
         internal int enabledAt;
 
         internal InputAction(string name, InputActionType type)
@@ -167,11 +168,19 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public void Disable()
+        public void Disable() => Disable(true);
+
+        // An action in progress is canceled (not when the host resets the world).
+        internal void Disable(bool cancel)
         {
+            float old = value;
             enabled = false;
             value = 0;
             InputRuntime.enabled.Remove(this);
+            if (cancel && old != 0)
+            {
+                Raise(canceled, valueControl);
+            }
         }
 
         public void Dispose() => Disable();
@@ -255,6 +264,7 @@ namespace UnityEngine.InputSystem
             }
             value = best;
             control ??= bestControl;
+            valueControl = control;
             if (value != 0 && value != old)
             {
                 Raise(performed, control);
