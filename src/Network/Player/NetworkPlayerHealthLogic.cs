@@ -32,6 +32,7 @@ namespace OverThrust.Network.Player
         public float health { get; set; }
 
         int? lastAttackerActorId = null;
+        Coroutine resetAttackerCoroutine;
 
         void Start()
         {
@@ -40,13 +41,13 @@ namespace OverThrust.Network.Player
                 gameHandler = FindFirstObjectByType<NetworkGameController>();
                 isAlive = true;
                 health = maxHealth;
-                // The owner sets up the starting state; other instances run the update with the
-                // value they currently hold so their meter is drawn.
+                // The owner sets up the starting state; other instances draw their meter with the
+                // value they currently hold.
                 UpdatePlayerHealthProperty(health);
             }
             else
             {
-                RPC_UpdateHealth(health);
+                HealthMeter();
             }
         }
 
@@ -159,7 +160,10 @@ namespace OverThrust.Network.Player
                 RPC_UpdateHealth(health);
                 UpdatePlayerHealthProperty(health);
                 lastAttackerActorId = shooterActorId;
-                StartCoroutine(ResetAttacker(0.25f));
+                // A newer hit restarts the timer, so an older hit's timer cannot clear this shooter.
+                if (resetAttackerCoroutine != null)
+                    StopCoroutine(resetAttackerCoroutine);
+                resetAttackerCoroutine = StartCoroutine(ResetAttacker(0.25f));
                 if (health <= 0)
                 {
                     FindFirstObjectByType<AudioManager>().PlayEffect("Explosion", gameObject, true);
