@@ -362,9 +362,6 @@ namespace OverThrust.Network.Managers
 
                 Vector3 spawnPosition = Utils.GetRandomSpawnPosition();
 
-                // Two countdowns are started on the same UI. Only the second is awaited, so the
-                // respawn waits for roughly one full countdown while both animate the same text.
-                StartCoroutine(CountdownCoroutine());
                 StartCoroutine(FadeToBlack(true, 1f));
                 yield return StartCoroutine(CountdownCoroutine());
                 StartCoroutine(FadeToBlack(false, 1f));
@@ -524,7 +521,6 @@ namespace OverThrust.Network.Managers
             
             Vector3 spawnPosition = Utils.GetRandomSpawnPosition();
 
-            StartCoroutine(CountdownCoroutine());
             // The black screen is activated without a fade-in, so it shows at whatever alpha it
             // already had until the fade-out starts.
             blackScreen.gameObject.SetActive(true);
