@@ -31,11 +31,11 @@ namespace OverThrust.Network.Utilities
                 
                 // A 10-unit radius keeps the ship clear of anything nearby, and only the three
                 // named layers count as blocking.
-                Collider2D hitCollider = Physics2D.OverlapCircle(randomPosition, 10, spawnObstructionMask);
+                Collider2D[] hitColliders = Physics2D.OverlapCircleAll(randomPosition, 10, spawnObstructionMask);
 
-                // Trigger colliders are not solid, so a point that only overlaps a trigger still
+                // Trigger colliders are not solid, so a point that only overlaps triggers still
                 // counts as free.
-                if (hitCollider == null || hitCollider.isTrigger)
+                if (System.Array.TrueForAll(hitColliders, hitCollider => hitCollider.isTrigger))
                 {
                     return randomPosition;
                 }
