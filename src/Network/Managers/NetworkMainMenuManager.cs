@@ -119,9 +119,10 @@ public class NetworkMainMenuManager : MonoBehaviour{
         GetValues();
         
         PopulateCharacterButtons();
-        // The button loop already selects the first ship that has a SpriteRenderer. This call
-        // selects index 0 whether or not that ship got a button.
-        SelectCharacter(0);
+        // The button loop already selects the first ship that has a SpriteRenderer; index 0 is
+        // only the fallback when no ship has one.
+        if (selectedPlayer == null)
+            SelectCharacter(0);
     }
     
     private void GetValues()
@@ -256,8 +257,8 @@ public class NetworkMainMenuManager : MonoBehaviour{
     {
         var firstButton = false;
         
-        // A ship without a SpriteRenderer is skipped, so button child indices can fall out of step
-        // with playerCharacters indices.
+        // A ship without a SpriteRenderer keeps a hidden button, so button child indices stay in
+        // step with playerCharacters indices.
         foreach (var character in playerCharacters)
         {
             var newButton = Instantiate(buttonPrefab, buttonPanel);
@@ -268,7 +269,7 @@ public class NetworkMainMenuManager : MonoBehaviour{
             if (characterSpriteRenderer == null)
             {
                 Debug.LogWarning("SpriteRenderer not found on character: " + character.name);
-                
+                newButton.SetActive(false);
                 continue;
             }
 
@@ -331,8 +332,8 @@ public class NetworkMainMenuManager : MonoBehaviour{
     }
     
     /// <summary>
-    /// The button's position under buttonPanel is compared with the ship index. These only match
-    /// when no ship was skipped.
+    /// The button's position under buttonPanel is compared with the ship index; a skipped ship's
+    /// hidden button keeps them matched.
     /// </summary>
     private void UpdateButtonSelectionStates(int selectedCharacterIndex)
     {
