@@ -25,10 +25,10 @@ namespace OverThrust.Local.Utilities
                 float y = UnityEngine.Random.Range(areaBounds.min.y, areaBounds.max.y);
                 Vector3 candidate = new Vector3(x, y, 0);
 
-                Collider2D hit = Physics2D.OverlapCircle(candidate, 10f, obstructionMask);
+                Collider2D[] hits = Physics2D.OverlapCircleAll(candidate, 10f, obstructionMask);
 
-                // If nothing hit OR only a trigger, assume clear
-                if (hit == null || hit.isTrigger)
+                // If nothing hit OR only triggers, assume clear
+                if (System.Array.TrueForAll(hits, hit => hit.isTrigger))
                     return candidate;
             }
 
