@@ -314,9 +314,17 @@ public class AudioManager : MonoBehaviour
             // The 0.2 s margin lets the clip finish before its object is destroyed.
             Destroy(audioObject, s.clip.length + 0.2f);
         }
+        else if (!s.loop)
+        {
+            // On a caller's object only the source goes, leaving the object in place.
+            Destroy(source, s.clip.length + 0.2f);
+        }
         else
         {
-            // Track looping sounds
+            // Track looping sounds; one of the same name still playing is stopped first, so none
+            // is left that StopEffect cannot reach.
+            if (activeLoopingEffects.TryGetValue(effectName, out AudioSource playing) && playing != null)
+                StopEffect(effectName);
             activeLoopingEffects[effectName] = source;
         }
 

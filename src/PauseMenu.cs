@@ -48,6 +48,8 @@ public class PauseMenu : MonoBehaviour {
     }
 
     public void AudioSettings() {
+        if (audioManagerPanel == null)
+            return;
         audioManagerPanel.SetActive(true);
 
         Button audioManagerDefaultButton = audioManagerPanel.GetComponentInChildren<Button>();
@@ -71,8 +73,9 @@ public class PauseMenu : MonoBehaviour {
         if (!canPause)
             return;
 
-        // Prevent pausing the game if the audio settings are open
-        if (audioManagerPanel.activeSelf)
+        // Prevent pausing the game if the audio settings are open (a scene without an audio
+        // manager has none)
+        if (audioManagerPanel != null && audioManagerPanel.activeSelf)
             return;
 
         paused = !paused;

@@ -56,13 +56,17 @@ namespace Tests
             EngineHost.SetGamepadControl(0, "buttonSouth", 1);
             EngineHost.Frame();
             Assert.IsAssignableFrom<Gamepad>(InputTracker.instance.GetLastUsedDevice());
+
+            // A device with no keyboard runs the menu without errors.
+            EngineHost.RemoveKeyboard();
+            Wait(0.1f);
         }
 
         [Fact]
         public void AudioPlaylistCrossfadesAdvancesAndSavesVolumes()
         {
             var am = Find<AudioManager>("AudioManager");
-            Wait(0.5f);
+            Wait(0.6f);
             int i = Member<int>(am, "currentIndex");
             Assert.Equal(am.musics[i].name, Text("MusicText"));
             var fadingOut = Member<AudioSource>(am, "currentAudioSource");
@@ -83,7 +87,7 @@ namespace Tests
             Assert.All(am.musics, m => Assert.Equal(0.8f, m.volume));
             Assert.Equal(0.8f, current.volume);
 
-            // The track ends (0.45 s before this wait does): the playlist crossfades to the next one.
+            // The track ends (0.55 s before this wait does): the playlist crossfades to the next one.
             Wait(am.musics[i].clip.length - 1f);
             int next = (i + 1) % am.musics.Length;
             Assert.Equal(next, Member<int>(am, "currentIndex"));
@@ -119,6 +123,22 @@ namespace Tests
             Game.Setup(PrefsFile);
             Wait(0.1f);
             Assert.Equal(0.6f, Find<Slider>("EffectsVolume").value);
+        }
+
+        [Fact]
+        public void EffectsOnAnObjectLeaveNoSourcesBehind()
+        {
+            Wait(0.1f);
+            var am = AudioManager.instance;
+            var target = new GameObject("Target");
+            am.PlayEffect("ShotAmmo", target);
+            am.PlayEffect("ArcShieldLoop", target);
+            am.PlayEffect("ArcShieldLoop", target);
+            Wait(0.5f);
+            Assert.Single(target.GetComponents<AudioSource>());
+            am.StopEffect("ArcShieldLoop");
+            Wait(0.3f);
+            Assert.Empty(target.GetComponents<AudioSource>());
         }
 
         [Fact]
@@ -183,6 +203,16 @@ namespace Tests
             Assert.Equal(2560, Screen.currentResolution.width);
             Assert.False(Find<Toggle>("FullScreenToggle").isOn);
             Assert.True(Find<Toggle>("VSyncToggle").isOn);
+
+            // A chosen refresh rate is applied, saved and applied again at the next start.
+            Run("click PreviousResolution");
+            Run("click NextRefreshRate");
+            Run("click ApplyGraphics");
+            Assert.Equal(144, Screen.currentResolution.refreshRateRatio.value);
+            Game.Setup(PrefsFile);
+            Wait(0.1f);
+            Assert.Equal("144Hz", Text("RefreshRateText"));
+            Assert.Equal(144, Screen.currentResolution.refreshRateRatio.value);
         }
 
         [Fact]
@@ -349,6 +379,9 @@ namespace Tests
         [Fact]
         public void TestEnvironmentSpawnsOnePlayerWithoutALobby()
         {
+            // Opened on its own, with no audio manager: it still spawns and pauses.
+            Object.Destroy(AudioManager.instance.gameObject);
+            Wait(0.1f);
             Run("scene TestEnvironment");
             Wait(7f);
             var ships = Object.FindObjectsByType<PlayerLogic>(FindObjectsSortMode.None);
@@ -358,6 +391,9 @@ namespace Tests
             Assert.Equal(0, ship.playerIndex);
             Assert.Equal(1, Find<GameController>("GameController").activePlayerCount);
             Assert.True(Find<PauseMenu>("PauseMenu").canPause);
+            Press(Key.Escape);
+            Assert.Equal(0f, Time.timeScale);
+            Assert.True(Find("PausePanel").activeSelf);
         }
     }
 }

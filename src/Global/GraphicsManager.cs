@@ -62,13 +62,32 @@ namespace OverThrust.Global
 
             // Apply the saved settings
             Resolution selectedResolution = resolutions[currentResolutionIndex];
-            // Applying here means the saved resolution and full screen choice take effect without
-            // pressing apply.
-            Screen.SetResolution(selectedResolution.width, selectedResolution.height, fullScreenToggle.isOn);
+            UpdateRefreshRateOptions(selectedResolution);
+            // The saved rate index points into this size's rates, lowest first.
+            currentRefreshRateIndex = PlayerPrefs.GetInt("RefreshRateIndex", 0);
+            if (currentRefreshRateIndex < 0 || currentRefreshRateIndex >= availableRefreshRates.Count)
+            {
+                currentRefreshRateIndex = 0;
+            }
+            UpdateRefreshRateDisplay();
+            // Applying here means the saved resolution, refresh rate and full screen choice take
+            // effect without pressing apply.
+            ApplyResolution(selectedResolution, PlayerPrefs.HasKey("RefreshRateIndex"));
             
             UpdateResolutionDisplay();
             fullscreenModes = System.Enum.GetValues<FullScreenMode>().ToList();
-            UpdateRefreshRateOptions(selectedResolution);
+        }
+
+        /// <summary>
+        /// Sets the size, full screen or windowed, and with applyRate the chosen refresh rate (taken
+        /// from the display's modes, which carry it as a ratio); a zero rate leaves it to the engine.
+        /// </summary>
+        private void ApplyResolution(Resolution selectedResolution, bool applyRate)
+        {
+            RefreshRate refreshRate = !applyRate ? default : Screen.resolutions.FirstOrDefault(r => r.width == selectedResolution.width && r.height == selectedResolution.height
+                && r.refreshRateRatio.value == availableRefreshRates[currentRefreshRateIndex]).refreshRateRatio;
+            Screen.SetResolution(selectedResolution.width, selectedResolution.height,
+                fullScreenToggle.isOn ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed, refreshRate);
         }
 
         private void UpdateRefreshRateOptions(Resolution selectedResolution)
@@ -110,17 +129,18 @@ namespace OverThrust.Global
         }
 
         /// <summary>
-        /// The three PlayerPrefs keys written here must match the ones read in Start.
+        /// The four PlayerPrefs keys written here must match the ones read in Start.
         /// </summary>
         public void ApplyGraphics()
         {
             Resolution selectedResolution = resolutions[currentResolutionIndex];
-            Screen.SetResolution(selectedResolution.width, selectedResolution.height, fullScreenToggle.isOn);
+            ApplyResolution(selectedResolution, true);
             // A vSyncCount of 1 waits for every vertical blank, and 0 turns vsync off.
             QualitySettings.vSyncCount = vsyncToggle.isOn ? 1 : 0;
 
             //save player prefs
             PlayerPrefs.SetInt("ResolutionIndex", currentResolutionIndex);
+            PlayerPrefs.SetInt("RefreshRateIndex", currentRefreshRateIndex);
             PlayerPrefs.SetInt("FullScreenPreference", fullScreenToggle.isOn ? 1 : 0);
             PlayerPrefs.SetInt("VSyncPreference", vsyncToggle.isOn ? 1 : 0);
             PlayerPrefs.Save();

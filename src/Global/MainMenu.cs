@@ -20,7 +20,8 @@ namespace OverThrust.Global
         public void Update()
         {
             // The Delete key wipes every saved preference, including the graphics settings.
-            if (Keyboard.current[Key.Delete].wasPressedThisFrame)
+            // A device with no keyboard (gamepad only, touch) has no Keyboard.current.
+            if (Keyboard.current != null && Keyboard.current[Key.Delete].wasPressedThisFrame)
             {
                 ClearPlayerPrefs();
             }

@@ -18,6 +18,13 @@ namespace UnityEngine
         public static void PressKey(Key key) => InputRuntime.pending.Add((Keyboard.current[key], 1));
         public static void ReleaseKey(Key key) => InputRuntime.pending.Add((Keyboard.current[key], 0));
 
+        // The keyboard is unplugged (a gamepad-only or touch device): Keyboard.current is null until the next reset.
+        public static void RemoveKeyboard()
+        {
+            InputRuntime.devices.Remove(Keyboard.current);
+            Keyboard.current = null;
+        }
+
         // Gamepad number index (0-based), adding gamepads up to it.
         public static Gamepad GetGamepad(int index)
         {

@@ -118,10 +118,12 @@ namespace UnityEngine
 
         public static bool fullScreen { get; set; }
 
-        public static void SetResolution(int width, int height, bool fullscreen)
+        // A zero rate keeps the current one.
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, RefreshRate preferredRefreshRate)
         {
-            currentResolution = new Resolution { width = width, height = height, refreshRateRatio = currentResolution.refreshRateRatio };
-            fullScreen = fullscreen;
+            RefreshRate rate = preferredRefreshRate.value == 0 ? currentResolution.refreshRateRatio : preferredRefreshRate;
+            currentResolution = new Resolution { width = width, height = height, refreshRateRatio = rate };
+            fullScreen = fullscreenMode != FullScreenMode.Windowed;
         }
     }
 
