@@ -190,9 +190,9 @@ public class AudioManager : MonoBehaviour
         float currentTime = 0f;
         float startVolume = currentAudioSource.volume;
 
-        // Set up new track
+        // Set up new track; it starts silent and fades in
         nextAudioSource.clip = newMusic.clip;
-        nextAudioSource.volume = startVolume;
+        nextAudioSource.volume = 0f;
         nextAudioSource.Play();
 
         // Fade
@@ -203,7 +203,7 @@ public class AudioManager : MonoBehaviour
             float progress = currentTime / crossfadeDuration;
 
             currentAudioSource.volume = Mathf.Lerp(startVolume, 0, progress);
-            nextAudioSource.volume = Mathf.Lerp(startVolume, newMusic.volume, progress);
+            nextAudioSource.volume = Mathf.Lerp(0f, newMusic.volume, progress);
 
             yield return null;
         }
@@ -341,9 +341,12 @@ public class AudioManager : MonoBehaviour
         if (activeLoopingEffects.TryGetValue(effectName, out AudioSource source))
         {
             source.Stop();
-            // Destroys only the AudioSource component, so an effect attached to a caller's object
-            // leaves that object in place.
-            Destroy(source, 0.2f);
+            // An effect attached to a caller's object loses only its AudioSource, leaving that
+            // object in place; a static effect's own object goes with it.
+            if (source.gameObject.name == "SoundEffect: " + effectName)
+                Destroy(source.gameObject, 0.2f);
+            else
+                Destroy(source, 0.2f);
             activeLoopingEffects.Remove(effectName);
         }
     }

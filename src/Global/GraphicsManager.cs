@@ -59,6 +59,7 @@ namespace OverThrust.Global
 
             bool savedVSync = PlayerPrefs.GetInt("VSyncPreference", 0) == 1;
             vsyncToggle.isOn = savedVSync;
+            QualitySettings.vSyncCount = savedVSync ? 1 : 0;
 
             // Apply the saved settings
             Resolution selectedResolution = resolutions[currentResolutionIndex];

@@ -40,8 +40,9 @@ namespace OverThrust.Global
 
         private void OnDestroy()
         {
-            // Removes the handler added in Awake.
+            // Removes the handler added in Awake and frees this object's own action set.
             cancelAction.performed -= OnCancelPerformed;
+            actions.Dispose();
         }
 
         public void OnSelect(BaseEventData eventData)

@@ -31,11 +31,6 @@ namespace OverThrust.Global
 
             uiInput = new DefaultInputActions();
             playerControls = new PlayerControls();
-
-            // Every action in both sets reports here, so input from any bound device updates the
-            // last device.
-            SubscribeToActions(uiInput);
-            SubscribeToActions(playerControls);
         }
 
         private void SubscribeToActions(DefaultInputActions inputClass)
@@ -61,6 +56,10 @@ namespace OverThrust.Global
         private void OnEnable()
         {
             if (uiInput == null) return;
+            // Every action in both sets reports here, so input from any bound device updates the
+            // last device; OnDisable removes the handlers, so each enable adds them again.
+            SubscribeToActions(uiInput);
+            SubscribeToActions(playerControls);
             uiInput.Enable();
             playerControls.Enable();
         }

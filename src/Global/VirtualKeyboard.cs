@@ -27,7 +27,7 @@ namespace OverThrust.Global
 
         private string[] keys = new string[]
         {
-        "1","2","3","4","5","6","7","8","9","10","+",
+        "1","2","3","4","5","6","7","8","9","0","+",
         "Q","W","E","R","T","Y","U","I","O","P","Å",
         "A","S","D","F","G","H","J","K","L","Ö","Ä","<",
         "Z","X","C","V","B","N","M",",",".","-"
@@ -134,8 +134,7 @@ namespace OverThrust.Global
 
                 TMP_Text buttonText = keyboardButtons[i].GetComponentInChildren<TMP_Text>();
                 buttonText.text = keys[i];
-                // Number keys get a larger font and no margin; "10" parses too, so it is styled as
-                // a number.
+                // Number keys get a larger font and no margin.
                 if (int.TryParse(keys[i], out _))
                 {
                     buttonText.fontSize = 50;
@@ -258,8 +257,8 @@ namespace OverThrust.Global
             foreach (var s in allSelectables)
             {
                 // Selectables destroyed while the keyboard was open are still keys in the map, so
-                // this check does not skip them.
-                if (originalInteractableState.ContainsKey(s))
+                // they are skipped as destroyed.
+                if (s != null && originalInteractableState.ContainsKey(s))
                     s.interactable = originalInteractableState[s];
             }
             allSelectables.Clear();
