@@ -56,6 +56,7 @@ namespace OverThrust.Local.Player {
             playerInput = GetComponent<PlayerInput>();
             playerInput.enabled = true;
 
+            playerControls?.Dispose();
             playerControls = new PlayerControls();
             playerControls.Enable();
 
@@ -80,10 +81,10 @@ namespace OverThrust.Local.Player {
                 thrustActionBase = $"ThrustGamepad{playerIndex + 1}";
                 horizontalActionBase = $"HorizontalGamepad{playerIndex + 1}";
             }
-            playerControls.asset.FindActionMap(actionMapBase).FindAction(thrustActionBase).performed += context => OnThrustPerformed(context);
-            playerControls.asset.FindActionMap(actionMapBase).FindAction(thrustActionBase).canceled += context => OnThrustCanceled(context);
-            playerControls.asset.FindActionMap(actionMapBase).FindAction(horizontalActionBase).performed += context => OnHorizontalPerformed(context);
-            playerControls.asset.FindActionMap(actionMapBase).FindAction(horizontalActionBase).canceled += context => OnHorizontalCanceled(context);
+            playerControls.asset.FindActionMap(actionMapBase).FindAction(thrustActionBase).performed += OnThrustPerformed;
+            playerControls.asset.FindActionMap(actionMapBase).FindAction(thrustActionBase).canceled += OnThrustCanceled;
+            playerControls.asset.FindActionMap(actionMapBase).FindAction(horizontalActionBase).performed += OnHorizontalPerformed;
+            playerControls.asset.FindActionMap(actionMapBase).FindAction(horizontalActionBase).canceled += OnHorizontalCanceled;
 
             // Actions listen only to the first device paired with this PlayerInput, so at least
             // one device must be paired before this call.
@@ -123,6 +124,7 @@ namespace OverThrust.Local.Player {
 
             // Disable all input
             playerControls.Disable();
+            playerControls.Dispose();
 
         }
 

@@ -287,6 +287,7 @@ namespace OverThrust.Local.Player
             playerInput = this.GetComponent<PlayerInput>();
             playerInput.enabled = true;
 
+            playerControls?.Dispose();
             playerControls = new PlayerControls();
             playerControls.Enable();
             // Map names are 1-based, so playerIndex 0 uses "Player1".
@@ -302,26 +303,26 @@ namespace OverThrust.Local.Player
             string actionFire4 = controlScheme == $"Gamepad{playerIndex + 1}" ? $"Fire4Gamepad{playerIndex + 1}" : $"Fire4Keyboard{playerIndex + 1}";
             string actionFire5 = controlScheme == $"Gamepad{playerIndex + 1}" ? $"Fire5Gamepad{playerIndex + 1}" : $"Fire5Keyboard{playerIndex + 1}";
 
-            playerControls.asset.FindActionMap(action).FindAction(actionVertical).performed += context => OnVerticalPerformed(context);
-            playerControls.asset.FindActionMap(action).FindAction(actionVertical).canceled += context => OnVerticalCanceled(context);
+            playerControls.asset.FindActionMap(action).FindAction(actionVertical).performed += OnVerticalPerformed;
+            playerControls.asset.FindActionMap(action).FindAction(actionVertical).canceled += OnVerticalCanceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionHorizontal).performed += context => OnHorizontalPerformed(context);
-            playerControls.asset.FindActionMap(action).FindAction(actionHorizontal).canceled += context => OnHorizontalCanceled(context);
+            playerControls.asset.FindActionMap(action).FindAction(actionHorizontal).performed += OnHorizontalPerformed;
+            playerControls.asset.FindActionMap(action).FindAction(actionHorizontal).canceled += OnHorizontalCanceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire1).performed += context => OnFire1Performed(context);
-            playerControls.asset.FindActionMap(action).FindAction(actionFire1).canceled += context => OnFire1Canceled(context);
+            playerControls.asset.FindActionMap(action).FindAction(actionFire1).performed += OnFire1Performed;
+            playerControls.asset.FindActionMap(action).FindAction(actionFire1).canceled += OnFire1Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire2).performed += context => OnFire2Performed(context);
-            playerControls.asset.FindActionMap(action).FindAction(actionFire2).canceled += context => OnFire2Canceled(context);
+            playerControls.asset.FindActionMap(action).FindAction(actionFire2).performed += OnFire2Performed;
+            playerControls.asset.FindActionMap(action).FindAction(actionFire2).canceled += OnFire2Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire3).performed += context => OnFire3Performed(context);
-            playerControls.asset.FindActionMap(action).FindAction(actionFire3).canceled += context => OnFire3Canceled(context);
+            playerControls.asset.FindActionMap(action).FindAction(actionFire3).performed += OnFire3Performed;
+            playerControls.asset.FindActionMap(action).FindAction(actionFire3).canceled += OnFire3Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire4).performed += context => OnFire4Performed(context);
-            playerControls.asset.FindActionMap(action).FindAction(actionFire4).canceled += context => OnFire4Canceled(context);
+            playerControls.asset.FindActionMap(action).FindAction(actionFire4).performed += OnFire4Performed;
+            playerControls.asset.FindActionMap(action).FindAction(actionFire4).canceled += OnFire4Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire5).performed += context => OnFire5Performed(context);
-            playerControls.asset.FindActionMap(action).FindAction(actionFire5).canceled += context => OnFire5Canceled(context);
+            playerControls.asset.FindActionMap(action).FindAction(actionFire5).performed += OnFire5Performed;
+            playerControls.asset.FindActionMap(action).FindAction(actionFire5).canceled += OnFire5Canceled;
 
             // The pilot reads input through its own PlayerControls instance, and this line limits
             // it to the first device paired to PlayerInput so that pilots sharing one layout never
@@ -377,6 +378,7 @@ namespace OverThrust.Local.Player
             playerControls.asset.FindActionMap(action).FindAction(actionFire5).canceled -= OnFire5Canceled;
 
             playerControls.Disable();
+            playerControls.Dispose();
         }
         private void OnFire5Canceled(InputAction.CallbackContext context)
         {

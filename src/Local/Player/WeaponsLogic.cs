@@ -272,6 +272,7 @@ namespace OverThrust.Local.Player
             playerLogic = GetComponent<PlayerLogic>();
             playerInput = GetComponent<PlayerInput>();
             playerInput.enabled = true;
+            playerControls?.Dispose();
             playerControls = new PlayerControls();
             playerControls.Enable();
 
@@ -290,22 +291,22 @@ namespace OverThrust.Local.Player
             string fire5Action = controlScheme == $"Gamepad{playerIndex + 1}" ? $"Fire5Gamepad{playerIndex + 1}" : $"Fire5Keyboard{playerIndex + 1}";
             string changeWeaponAction = controlScheme == $"Gamepad{playerIndex + 1}" ? $"ChangeWeaponGamepad{playerIndex + 1}" : $"ChangeWeaponKeyboard{playerIndex + 1}";
 
-            // The handlers are wrapped in lambdas, so the -= lines in CleanupBeforeDestruction do
-            // not remove these subscriptions; only disposal and Disable stop them.
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).performed += context => OnFire1Performed(context);
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).canceled += context => OnFire1Canceled(context);
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire2Action).performed += context => OnFire2Performed(context);
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire2Action).canceled += context => OnFire2Canceled(context);
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire3Action).performed += context => OnFire3Performed(context);
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire3Action).canceled += context => OnFire3Canceled(context);
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire4Action).performed += context => OnFire4Performed(context);
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire4Action).canceled += context => OnFire4Canceled(context);
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire5Action).performed += context => OnFire5Performed(context);
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire5Action).canceled += context => OnFire5Canceled(context);
+            // The handlers are subscribed as method groups, so the -= lines in
+            // CleanupBeforeDestruction remove them.
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).performed += OnFire1Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).canceled += OnFire1Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire2Action).performed += OnFire2Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire2Action).canceled += OnFire2Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire3Action).performed += OnFire3Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire3Action).canceled += OnFire3Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire4Action).performed += OnFire4Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire4Action).canceled += OnFire4Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire5Action).performed += OnFire5Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire5Action).canceled += OnFire5Canceled;
             // ChangeWeapon is bound to both performed and canceled; on cancel the value is 0, so
             // OnChangeWeapon does nothing for that event.
-            playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).performed += context => OnChangeWeapon(context);
-            playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).canceled += context => OnChangeWeapon(context);
+            playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).performed += OnChangeWeapon;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).canceled += OnChangeWeapon;
             
             // Limiting the controls to the first device PlayerInput paired keeps one player's
             // input from driving another ship. PlayerInput must already have at least one device
@@ -341,9 +342,9 @@ namespace OverThrust.Local.Player
             string changeWeaponAction = currentControlScheme == $"Gamepad{playerIndex + 1}" ? $"ChangeWeaponGamepad{playerIndex + 1}" : $"ChangeWeaponKeyboard{playerIndex + 1}";
 
             playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).Dispose();
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).Dispose();	
             playerControls.asset.FindActionMap(actionMapName).FindAction(fire2Action).Dispose();
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire2Action).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire3Action).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire4Action).Dispose();
             playerControls.asset.FindActionMap(actionMapName).FindAction(fire5Action).Dispose();
             playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).Dispose();
             playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).performed -= OnFire1Performed;
@@ -357,7 +358,9 @@ namespace OverThrust.Local.Player
             playerControls.asset.FindActionMap(actionMapName).FindAction(fire5Action).performed -= OnFire5Performed;
             playerControls.asset.FindActionMap(actionMapName).FindAction(fire5Action).canceled -= OnFire5Canceled;
             playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).performed -= OnChangeWeapon;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).canceled -= OnChangeWeapon;
             playerControls.Disable();
+            playerControls.Dispose();
         }
 
         /// <summary>
