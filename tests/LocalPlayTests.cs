@@ -319,7 +319,7 @@ namespace Tests
             Up(Key.RightShift);
             Assert.All(All<BallShieldBall>(), b => Assert.False(b.isConnected));
 
-            // The wheel wraps both ways; a shot costing at least the ammo left is refused.
+            // The wheel wraps both ways; a shot costing more than the ammo left is refused.
             Press(Key.PageUp);
             Assert.Equal(0, brawler.weaponIndex);
             Press(Key.Home);

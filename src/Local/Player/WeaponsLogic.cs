@@ -414,11 +414,11 @@ namespace OverThrust.Local.Player
                     // are both skipped.
                     if (maxAmmoCount != -1f)
                     {
-                        // A shot is refused when its cost is at least the remaining ammo, so the
+                        // A shot is refused when its cost is more than the remaining ammo, so the
                         // last partial charge can never be spent. For example, with 10 left and a
-                        // cost of 10, nothing fires. The return also skips the Fire3 handling for
+                        // cost of 15, nothing fires. The return also skips the Fire3 handling for
                         // this frame.
-                        if (ammoConsumption >= ammoCount)
+                        if (ammoConsumption > ammoCount)
                         {
                             return;
                         }
@@ -468,7 +468,7 @@ namespace OverThrust.Local.Player
                 {
                     if (maxAmmoCount != -1f)
                     {
-                        if (ammoConsumption >= ammoCount)
+                        if (ammoConsumption > ammoCount)
                         {
                             if (weaponSettings.isConstant && weaponInstance != null)
                             {
@@ -618,10 +618,10 @@ namespace OverThrust.Local.Player
             else
             {
                 // At or below half the divisor is a tenth of the maximum, and Lerp clamps the
-                // ratio to 1. So the meter stays green only near empty: with a maximum of 100, 5
-                // left gives 0.5, and 10 or more is fully red.
+                // ratio to 1. So the meter turns red only near empty: with a maximum of 100, 5
+                // left gives 0.5, and 10 or more is fully green.
                 float ratio = ammoCount / (maxAmmoCount / 10);
-                weaponMeter.color = Color.Lerp(Color.green, Color.red, ratio);
+                weaponMeter.color = Color.Lerp(Color.red, Color.green, ratio);
             }
         }
         
