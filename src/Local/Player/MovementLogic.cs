@@ -238,9 +238,13 @@ namespace OverThrust.Local.Player {
                 }
 
                 // Each flame's playing state and scale are saved so it can be put back after the
-                // pulse. Flames that were idle are stopped and hidden again.
-                backFlamePulseWasPlaying[i] = flame.isPlaying;
-                backFlamePulseRestoreScales[i] = flame.transform.localScale;
+                // pulse. Flames that were idle are stopped and hidden again. A pulse cut short by
+                // this one has already saved them, from before it enlarged the flames.
+                if (backFlamePulseCoroutine == null)
+                {
+                    backFlamePulseWasPlaying[i] = flame.isPlaying;
+                    backFlamePulseRestoreScales[i] = flame.transform.localScale;
+                }
 
                 if (!flame.isPlaying)
                 {
@@ -272,7 +276,8 @@ namespace OverThrust.Local.Player {
                 {
                     flame.transform.localScale = backFlamePulseRestoreScales[i];
                 }
-                else
+                // Idle flames that thrust has started since keep the scale it gave them.
+                else if (!isThrusting)
                 {
                     flame.Stop();
                     var restoreScale = backFlamePulseRestoreScales[i];
