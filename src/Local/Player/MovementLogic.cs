@@ -56,6 +56,7 @@ namespace OverThrust.Local.Player {
             playerInput = GetComponent<PlayerInput>();
             playerInput.enabled = true;
 
+            playerControls?.Dispose();
             playerControls = new PlayerControls();
             playerControls.Enable();
 
@@ -80,10 +81,10 @@ namespace OverThrust.Local.Player {
                 thrustActionBase = $"ThrustGamepad{playerIndex + 1}";
                 horizontalActionBase = $"HorizontalGamepad{playerIndex + 1}";
             }
-            playerControls.asset.FindActionMap(actionMapBase).FindAction(thrustActionBase).performed += context => OnThrustPerformed(context);
-            playerControls.asset.FindActionMap(actionMapBase).FindAction(thrustActionBase).canceled += context => OnThrustCanceled(context);
-            playerControls.asset.FindActionMap(actionMapBase).FindAction(horizontalActionBase).performed += context => OnHorizontalPerformed(context);
-            playerControls.asset.FindActionMap(actionMapBase).FindAction(horizontalActionBase).canceled += context => OnHorizontalCanceled(context);
+            playerControls.asset.FindActionMap(actionMapBase).FindAction(thrustActionBase).performed += OnThrustPerformed;
+            playerControls.asset.FindActionMap(actionMapBase).FindAction(thrustActionBase).canceled += OnThrustCanceled;
+            playerControls.asset.FindActionMap(actionMapBase).FindAction(horizontalActionBase).performed += OnHorizontalPerformed;
+            playerControls.asset.FindActionMap(actionMapBase).FindAction(horizontalActionBase).canceled += OnHorizontalCanceled;
 
             // Actions listen only to the first device paired with this PlayerInput, so at least
             // one device must be paired before this call.
@@ -123,6 +124,7 @@ namespace OverThrust.Local.Player {
 
             // Disable all input
             playerControls.Disable();
+            playerControls.Dispose();
 
         }
 
@@ -236,9 +238,13 @@ namespace OverThrust.Local.Player {
                 }
 
                 // Each flame's playing state and scale are saved so it can be put back after the
-                // pulse. Flames that were idle are stopped and hidden again.
-                backFlamePulseWasPlaying[i] = flame.isPlaying;
-                backFlamePulseRestoreScales[i] = flame.transform.localScale;
+                // pulse. Flames that were idle are stopped and hidden again. A pulse cut short by
+                // this one has already saved them, from before it enlarged the flames.
+                if (backFlamePulseCoroutine == null)
+                {
+                    backFlamePulseWasPlaying[i] = flame.isPlaying;
+                    backFlamePulseRestoreScales[i] = flame.transform.localScale;
+                }
 
                 if (!flame.isPlaying)
                 {
@@ -270,7 +276,8 @@ namespace OverThrust.Local.Player {
                 {
                     flame.transform.localScale = backFlamePulseRestoreScales[i];
                 }
-                else
+                // Idle flames that thrust has started since keep the scale it gave them.
+                else if (!isThrusting)
                 {
                     flame.Stop();
                     var restoreScale = backFlamePulseRestoreScales[i];
