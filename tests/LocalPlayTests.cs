@@ -376,9 +376,13 @@ namespace Tests
             Assert.Equal("1", Text("Score1"));
             a.TakeDamageWithShooter(1, 1);
             Wait(0.3f);
+            // Ann holds Fire4 (abandon on release) as she dies: her controls go without a pilot.
+            Down(Key.R);
             a.TakeDamage(1000);
             Assert.Equal("0", Text("Score1"));
             Assert.Equal("0", Text("Score2"));
+            Wait(0.5f);
+            Assert.Empty(All<PilotControlLogic>());
         }
 
         // ---- job 11: explosions ----

@@ -330,8 +330,9 @@ namespace OverThrust.Local.Player
             // playerIndex argument; callers pass the same value.
             string actionMapName = $"Player{playerLogic.playerIndex + 1}";
             string currentControlScheme = playerInput.currentControlScheme;
-            // Input is deactivated before the actions are torn down, so no callback arrives while
-            // they are being disposed.
+            // Input is deactivated and the handlers removed before the actions are torn down, so
+            // no callback (a held Fire4's release would abandon the ship) arrives while they are
+            // being disposed.
             playerInput.DeactivateInput();
 
             string fire1Action = currentControlScheme == $"Gamepad{playerIndex + 1}" ? $"Fire1Gamepad{playerIndex + 1}" : $"Fire1Keyboard{playerIndex + 1}";
@@ -341,12 +342,6 @@ namespace OverThrust.Local.Player
             string fire5Action = currentControlScheme == $"Gamepad{playerIndex + 1}" ? $"Fire5Gamepad{playerIndex + 1}" : $"Fire5Keyboard{playerIndex + 1}";
             string changeWeaponAction = currentControlScheme == $"Gamepad{playerIndex + 1}" ? $"ChangeWeaponGamepad{playerIndex + 1}" : $"ChangeWeaponKeyboard{playerIndex + 1}";
 
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).Dispose();
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire2Action).Dispose();
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire3Action).Dispose();
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire4Action).Dispose();
-            playerControls.asset.FindActionMap(actionMapName).FindAction(fire5Action).Dispose();
-            playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).Dispose();
             playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).performed -= OnFire1Performed;
             playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).canceled -= OnFire1Canceled;
             playerControls.asset.FindActionMap(actionMapName).FindAction(fire2Action).performed -= OnFire2Performed;
@@ -359,6 +354,12 @@ namespace OverThrust.Local.Player
             playerControls.asset.FindActionMap(actionMapName).FindAction(fire5Action).canceled -= OnFire5Canceled;
             playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).performed -= OnChangeWeapon;
             playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).canceled -= OnChangeWeapon;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire1Action).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire2Action).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire3Action).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire4Action).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(fire5Action).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(changeWeaponAction).Dispose();
             playerControls.Disable();
             playerControls.Dispose();
         }
