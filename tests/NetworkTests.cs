@@ -6,6 +6,7 @@ using OverThrust.Global.Utilities;
 using OverThrust.Network.Managers;
 using OverThrust.Network.Player;
 using OverThrust.Network.Utilities;
+using OverThrust.Network.Weapons;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -230,6 +231,47 @@ namespace Tests
             // The respawned ship keeps the score.
             Wait(7f);
             Assert.Equal(-1, Runner.GetPlayerObject(Runner.LocalPlayer).GetComponent<PlayerData>().GetScore());
+        }
+
+        [Fact]
+        public void KeysDriveOnlyTheLocalShipAndSpecialWeaponsChainHomeAndRunDry()
+        {
+            var ship = Host("Arms");
+            Run("peer join Arms");
+            var peer = Find("Peer");
+
+            // Thrust lifts gravity off the local ship only; the peer's ship keeps its gravity and its flames stay out.
+            Wait(0.1f);
+            Down(Key.W);
+            Wait(0.1f);
+            Assert.Equal(0f, ship.GetComponent<Rigidbody2D>().gravityScale);
+            Assert.Equal(1f, peer.GetComponent<Rigidbody2D>().gravityScale);
+            Assert.False(peer.GetComponentInChildren<ParticleSystem>().isPlaying);
+            Up(Key.W);
+
+            // A missile in the outer part of a blast goes off as the blast reaches it.
+            Press(Key.F);
+            Wait(2f);
+            var missile = Find("NetMissile(Clone)");
+            Run($"peer blast {missile.transform.position.x + 3.5f} {missile.transform.position.y}");
+            Wait(0.5f);
+            Assert.True(missile == null);
+
+            // With no activation delay a missile homes at once.
+            Example.Game.Set(Find<NetworkMissileWeapon>("NetMissile"), "activationTimerStartValue", 0f);
+            Press(Key.F);
+            Wait(0.1f);
+            Assert.True(Member<bool>(Find<NetworkMissileWeapon>("NetMissile(Clone)"), "hasTarget"));
+
+            // Holding the arc shield's secondary fire with too little ammo once the shield is let go throws nothing.
+            var weapons = ship.GetComponent<NetworkWeaponsLogic>();
+            weapons.specialWeaponPrefab = Find("NetArcShield");
+            weapons.InitializeWeapon();
+            Press(Key.F);
+            Example.Game.Set(weapons, "ammoCount", 10f);
+            Down(Key.G);
+            Wait(0.1f);
+            Up(Key.G);
         }
 
         [Fact]

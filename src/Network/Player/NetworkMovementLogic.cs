@@ -49,7 +49,11 @@ namespace OverThrust.Network.Player
             // Computed once here, so later changes to maxSpeed or fallFactor have no effect on the
             // fall limit; for example, maxSpeed 10 and fallFactor 1.5 give 15.
             maxFallVelocity = maxSpeed * fallFactor;
-            InitializeControls();
+            // Only the ship this machine controls reads the local keys.
+            if (Object.HasInputAuthority)
+            {
+                InitializeControls();
+            }
         }
 
         public void InitializeControls()

@@ -363,7 +363,7 @@ namespace OverThrust.Network.Player
                     // the count to zero; when it runs out, a constant weapon is shut down.
                     if (ammoConsumption >= ammoCount)
                     {
-                        if (weaponComponent.isConstant)
+                        if (weaponComponent.isConstant && weaponInstance != null)
                         {
                             weaponActivated = false;
                             FindFirstObjectByType<AudioManager>().StopEffect(weaponInstance.soundEffect);

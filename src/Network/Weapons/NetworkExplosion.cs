@@ -154,12 +154,9 @@ namespace OverThrust.Network.Weapons
 
                 if (explosive != null && !alreadyTriggered.Contains(explosive))
                 {
-                    float distance = Vector2.Distance(transform.position, hit.transform.position);
-                    // Delay grows with distance across the full growth time; e.g. distance 2 of
-                    // radius 4 with 0.1 s growth waits 0.05 s.
-                    float delay = (distance / targetSize) * growthDuration;
-
-                    StartCoroutine(DelayedTriggerExplosion(explosive, delay));
+                    // The growing radius reaches it only now, so it goes off with no further
+                    // wait.
+                    StartCoroutine(DelayedTriggerExplosion(explosive, 0f));
                     alreadyTriggered.Add(explosive);
                 }
             }

@@ -49,7 +49,8 @@ namespace OverThrust.Network.Weapons
             hasExploded = false;
             hasTarget = false;
             target = null;
-            isFollowing = false;
+            // With no activation delay the missile may home at once.
+            isFollowing = activationTimerStartValue <= 0;
             activationTimer = activationTimerStartValue;
         }
 
