@@ -319,9 +319,10 @@ namespace OverThrust.Network.Player
             else
             {
                 // Below half, the scale is a tenth of the max, so with a max of 100 and 5 ammo,
-                // interpVal is 0.5; Lerp clamps at 1, so anything from 10% to 50% shows red.
+                // interpVal is 0.5; the meter is red when empty and Lerp clamps at 1, so anything
+                // from 10% to 50% shows green.
                 interpVal = ammoCount / (maxAmmoCount / 10);
-                weaponMeter.color = Color.Lerp(Color.green, Color.red, interpVal);
+                weaponMeter.color = Color.Lerp(Color.red, Color.green, interpVal);
             }
         }
 
