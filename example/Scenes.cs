@@ -449,6 +449,7 @@ namespace Example
             ngc.AddComponent<NetworkObject>();
             var gc = ngc.AddComponent<NetworkGameController>();
             var nlm = Add<NetworkLevelManager>("NetworkLevelManager");
+            nlm.gameObject.AddComponent<NetworkObject>();
             Set(nlm, "stampTexturePath", StampPath, "destructibleLevel", level);
             Set(Add<NetworkNotificationManager>("NetworkNotificationManager"), "notificationText", Label(null, "NotificationText"));
 

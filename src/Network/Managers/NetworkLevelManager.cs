@@ -9,7 +9,7 @@ namespace OverThrust.Network.Managers
     /// <summary>
     /// Applies and records terrain damage on the destructible level so it can be replayed or reset.
     /// </summary>
-    public class NetworkLevelManager : MonoBehaviour
+    public class NetworkLevelManager : NetworkBehaviour
     {
         public List<StampEvent> stampEvents = new List<StampEvent>();
         [SerializeField] private string stampTexturePath;
@@ -22,7 +22,8 @@ namespace OverThrust.Network.Managers
             networkManager = FindFirstObjectByType<NetworkManager>();
         }
         
-        [Rpc(sources: RpcSources.StateAuthority, targets: RpcTargets.All)]
+        // Sent by whichever machine made the cut or replays the recorded ones on joining.
+        [Rpc(sources: RpcSources.All, targets: RpcTargets.All)]
         public void RPC_SyncDestruction(Vector2 position, Vector2 scale)
         {
             SyncDestructionInternal(position, scale);
