@@ -257,14 +257,19 @@ namespace Tests
             Wait(0.5f);
             Assert.True(missile == null);
 
-            // With no activation delay a missile homes at once.
+            // With no activation delay a missile homes at once, and a mine may chase.
             Example.Game.Set(Find<NetworkMissileWeapon>("NetMissile"), "activationTimerStartValue", 0f);
             Press(Key.F);
             Wait(0.1f);
             Assert.True(Member<bool>(Find<NetworkMissileWeapon>("NetMissile(Clone)"), "hasTarget"));
+            var weapons = ship.GetComponent<NetworkWeaponsLogic>();
+            weapons.specialWeaponPrefab = Find("NetMine");
+            weapons.InitializeWeapon();
+            Example.Game.Set(Find<NetworkMineWeapon>("NetMine"), "activationTimer", 0f);
+            Press(Key.F);
+            Assert.True(Member<bool>(Find<NetworkMineWeapon>("NetMine(Clone)"), "isFollowing"));
 
             // Holding the arc shield's secondary fire with too little ammo once the shield is let go throws nothing.
-            var weapons = ship.GetComponent<NetworkWeaponsLogic>();
             weapons.specialWeaponPrefab = Find("NetArcShield");
             weapons.InitializeWeapon();
             Press(Key.F);

@@ -26,8 +26,8 @@ namespace OverThrust.Network.Weapons
         [SerializeField] private float decelerationRate = 5f; // Adjust this for smoothness
         [SerializeField] private float transitionDuration = 1f;
         /// <summary>
-        /// Counts down only once hovering has begun. A value of 0 or below means following never
-        /// turns on, so the mine hovers but never chases.
+        /// Counts down only once hovering has begun. A value of 0 or below means the mine may
+        /// chase as soon as it hovers.
         /// </summary>
         [SerializeField] private float activationTimer;
         /// <summary>
@@ -54,7 +54,7 @@ namespace OverThrust.Network.Weapons
             if (!Object.HasInputAuthority)
                 return;
             hasExploded = false;
-            isFollowing = false;
+            isFollowing = activationTimer <= 0;
             target = null;
             trueStopTime = stopTime;
 
