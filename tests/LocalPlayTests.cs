@@ -330,6 +330,18 @@ namespace Tests
             Press(Key.RightShift);
             Assert.Single(All<MissileWeapon>());
             Assert.Equal(left, brawler.ammoCount);
+
+            // With no activation delay a missile may home at once, and a mine chase.
+            Game.Set(Find<MissileWeapon>("Missile"), "activationTimerStartValue", 0f);
+            Game.Set(Find<MineWeapon>("Mine"), "activationTimer", 0f);
+            Game.Set(brawler, "ammoCount", 100f);
+            Wait(3f);
+            Down(Key.RightShift);
+            Assert.True(Member<bool>(All<MissileWeapon>().Single(), "isFollowing"));
+            Up(Key.RightShift);
+            Press(Key.PageUp);
+            Press(Key.RightShift);
+            Assert.True(Member<bool>(All<MineWeapon>().Single(), "isFollowing"));
         }
 
         // ---- job 10: damage and death ----

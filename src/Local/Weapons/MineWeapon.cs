@@ -53,7 +53,7 @@ namespace OverThrust.Local.Weapons
         public override void ResetState()
         {
             this.hasExploded = false;
-            this.isFollowing = false;
+            this.isFollowing = activationTimer <= 0;
             this.target = null;
 
             // Starts the deceleration countdown again; originalY is recorded only when it reaches

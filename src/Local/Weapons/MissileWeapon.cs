@@ -43,10 +43,10 @@ namespace OverThrust.Local.Weapons
 
             hasTarget = false;
             target = null;
-            isFollowing = false;
+            isFollowing = activationTimerStartValue <= 0;
 
-            // With a start value of zero or below, Update never sets isFollowing, so the missile
-            // never homes.
+            // With a start value of zero or below, Update never sets isFollowing, so the line
+            // above lets the missile home at once.
             activationTimer = activationTimerStartValue;
         }
 
