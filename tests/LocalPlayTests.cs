@@ -152,6 +152,9 @@ namespace Tests
             Assert.True(moved.magnitude < 1e-3f);
 
             // A kill scores for the shooter; a self-kill and a crash each cost the dead player one.
+            // Bob respawns with his own special weapon though Ann dies during his countdown.
+            GameObject mine = Member<GameObject[]>(bob.GetComponent<WeaponsLogic>(), "weapons")[1];
+            bob.GetComponent<WeaponsLogic>().specialWeaponPrefab = mine;
             bob.GetComponent<PlayerHealthLogic>().TakeDamageWithShooter(1000, 0);
             Assert.Equal("1", Text("Score1"));
             Assert.Equal("0", Text("Score2"));
@@ -163,6 +166,7 @@ namespace Tests
             Wait(6.5f);
             GameObject bob2 = Find("Bob1");
             Assert.Equal("Weltaro", bob2.GetComponent<PlayerLogic>().shipName);
+            Assert.Same(mine, bob2.GetComponent<WeaponsLogic>().specialWeaponPrefab);
             Assert.Same(bob2.transform, Find<CinemachineCamera>("VirtualCamera2").Follow);
             bob2.GetComponent<PlayerHealthLogic>().TakeDamage(1000);
             Assert.Equal("-1", Text("Score2"));
@@ -392,6 +396,8 @@ namespace Tests
             var mine = Object.Instantiate(Member<GameObject[]>(ships[0].GetComponent<WeaponsLogic>(), "weapons")[1], new Vector3(0, 26, 0), Quaternion.identity);
             mine.SetActive(true);
             mine.GetComponent<MineWeapon>().ResetState();
+            var farMine = Object.Instantiate(mine, new Vector3(0, 12, 0), Quaternion.identity);
+            farMine.GetComponent<MineWeapon>().ResetState();
             Blast(0, 20, 1, new ExplosionData(10, 30, 500));
 
             // Damage falls off with distance down to a third (0.33) of MaxDamage; the push falls
@@ -401,10 +407,10 @@ namespace Tests
             EngineHost.RunFrames(2);
             Assert.Equal(-250 * 1.2f * Time.fixedDeltaTime, ships[0].GetComponent<Rigidbody2D>().linearVelocity.x, 3);
             Assert.Equal(50 * 1.2f * Time.fixedDeltaTime, ships[1].GetComponent<Rigidbody2D>().linearVelocity.x, 3);
-            // The growing blast reaches the mine (0.06 s) and sets it off.
-            Assert.True(mine != null);
+            // The growing blast reaches each mine (0.06 s, 0.08 s) and sets it off at once.
+            Assert.True(mine != null && farMine != null);
             Wait(0.2f);
-            Assert.True(mine == null);
+            Assert.True(mine == null && farMine == null);
 
             var level = Find<D2dDestructibleSprite>("Level");
             int solid = level.SolidCount;
@@ -493,6 +499,16 @@ namespace Tests
             Assert.Equal(0, round.shooterActorId);
             Assert.Equal(10, round.explosionData.MaxDamage);
             Assert.InRange(round.ammoSpeed.x, 24.9f, 25);
+
+            // Standing still on a 30 degree ramp, the slope checks from the feet find it and
+            // hold the pilot with full friction.
+            var ramp = new GameObject("Ramp");
+            ramp.layer = LayerMask.NameToLayer("Indestructible");
+            ramp.transform.position = new Vector3(40, -25, 0);
+            ramp.AddComponent<PolygonCollider2D>().points = new[] { Vector2.zero, new Vector2(2, 0), new Vector2(2, 1.1547f) };
+            Place(pilot.gameObject, 41.6f, -22);
+            Wait(1f);
+            Assert.Same(Member<PhysicsMaterial2D>(pilot, "fullFriction"), body.sharedMaterial);
 
             // The hook flies right into the right wall (x 95), hinges the pilot to its rope,
             // and W climbs toward it; the jump key lets go with an air jump.

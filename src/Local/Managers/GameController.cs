@@ -210,9 +210,9 @@ namespace OverThrust.Local.Managers
             var playerName = pilot.GetComponent<PilotControlLogic>().playerNameText.text;
             var specialW = ship.GetComponent<WeaponsLogic>();
             var healthh = ship.GetComponent<PlayerHealthLogic>();
-            // Stored on the shared field because InitializePlayer reads startSpecialWeapon later
-            // on.
-            startSpecialWeapon = specialW.specialWeaponPrefab;
+            // Kept for this capture alone; the shared field that InitializePlayer reads is set
+            // right before it runs, since another player's respawn may set it meanwhile.
+            var specialWeapon = specialW.specialWeaponPrefab;
             var ammoCountt = specialW.ammoCount;
             var healthCount = healthh.health;
             var playerInput = pilot.GetComponent<PlayerInput>();
@@ -224,11 +224,11 @@ namespace OverThrust.Local.Managers
             Destroy(pilot);
 
             StartCoroutine(CaptureShipCoroutine(playerIndex, playerPrefab, position, rotation, controlScheme, device,
-                playerName, ammoCountt, healthCount));
+                playerName, ammoCountt, healthCount, specialWeapon));
         }
 
         private IEnumerator CaptureShipCoroutine(int playerIndex, GameObject playerPrefab, Vector3 position, Quaternion rotation, string controlScheme,
-            InputDevice device, string playerName, float ammoCount, float health)
+            InputDevice device, string playerName, float ammoCount, float health, GameObject specialWeapon)
         {
             // Waits one frame so the destroyed ship and pilot are really gone before the join
             // reuses the index.
@@ -238,7 +238,7 @@ namespace OverThrust.Local.Managers
             playerInputManager.playerPrefab = playerPrefab;
 
             var newPlayer = playerInputManager.JoinPlayer(playerIndex, pairWithDevice: device, controlScheme: controlScheme);
-            newPlayer.GetComponent<WeaponsLogic>().specialWeaponPrefab = startSpecialWeapon;
+            newPlayer.GetComponent<WeaponsLogic>().specialWeaponPrefab = specialWeapon;
             newPlayer.transform.position = position;
             // Ammo and health are applied a frame after spawning, which keeps the new components'
             // own startup from overwriting the carried-over values.
@@ -248,6 +248,7 @@ namespace OverThrust.Local.Managers
             newPlayer.GetComponent<WeaponsLogic>().RecaptureInitializing(playerIndex);
             newPlayer.transform.rotation = rotation;
 
+            startSpecialWeapon = specialWeapon;
             InitializePlayer(newPlayer, playerName, playerIndex);
         }
 
@@ -261,7 +262,7 @@ namespace OverThrust.Local.Managers
             int playerIndex = player.GetComponent<PlayerLogic>()?.playerIndex ?? player.GetComponent<PilotControlLogic>().playerIndex;
             var playerPrefab = playerPrefabs[playerIndex];
             string playerName = player.GetComponent<PlayerLogic>()?.playerNameText.text ?? player.GetComponent<PilotControlLogic>().playerNameText.text;
-            startSpecialWeapon = player.GetComponent<WeaponsLogic>()?.specialWeaponPrefab ?? defaultSpecialWeapon;
+            var specialWeapon = player.GetComponent<WeaponsLogic>()?.specialWeaponPrefab ?? defaultSpecialWeapon;
             var playerInput = player.GetComponent<PlayerInput>();
 
             // Read before Destroy, since the PlayerInput goes away with the object.
@@ -302,6 +303,8 @@ namespace OverThrust.Local.Managers
             var newPlayer = playerInputManager.JoinPlayer(playerIndex, pairWithDevice: device, controlScheme: controlScheme);
             newPlayer.transform.position = randomPosition;
 
+            // Set only now: another player's death or capture during the countdown sets it too.
+            startSpecialWeapon = specialWeapon;
             InitializePlayer(newPlayer, playerName, playerIndex);
         }
 

@@ -97,6 +97,7 @@ namespace OverThrust.Local.Player
         void Start()
         {
             rb = this.GetComponent<Rigidbody2D>();
+            capsuleColliderSize = this.GetComponent<CapsuleCollider2D>().size;
         }
         void OnEnable()
         {

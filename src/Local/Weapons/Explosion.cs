@@ -148,11 +148,9 @@ namespace OverThrust.Local.Weapons
 
                 if (explosive != null && !alreadyTriggered.Contains(explosive))
                 {
-                    float distance = Vector2.Distance(transform.position, obj.transform.position);
-                    // Delay matches when the growing ring would reach the object; at half the
-                    // radius with growthDuration 0.1 that is 0.05 s.
-                    float delayUntilTouch = (distance / targetSize) * growthDuration;
-                    StartCoroutine(DelayedTriggerExplosion(explosive, delayUntilTouch));
+                    // The growing ring reaches the object only now, so it goes off with no
+                    // further wait.
+                    StartCoroutine(DelayedTriggerExplosion(explosive, 0f));
                     alreadyTriggered.Add(explosive);
                 }
             }
