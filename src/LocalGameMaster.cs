@@ -269,10 +269,9 @@ public class LocalGameMaster : MonoBehaviour
     /// </summary>
     void PopulateCharacterButtons()
     {
-        bool firstButtonActivated = false;
-
         for (int playerIndex = 0; playerIndex < buttonPanels.Length; playerIndex++)
         {
+            bool firstButtonActivated = false;
             Transform buttonPanel = buttonPanels[playerIndex].transform;
 
             foreach (var character in playerCharacters)
@@ -324,7 +323,7 @@ public class LocalGameMaster : MonoBehaviour
                 deselectEntry.callback.AddListener((data) => OnButtonDeselected(data));
                 trigger.triggers.Add(deselectEntry);
 
-                // Activate the first button only once
+                // Activate the first button of each panel only once
                 if (!firstButtonActivated)
                 {
                     SelectCharacter(localCharacterIndex, localPlayerIndex); // Set character and update ship stats

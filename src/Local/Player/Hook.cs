@@ -171,7 +171,8 @@ namespace OverThrust.Local.Player
 
             if (isSet)
             {
-                lr.SetPosition(i, weightNode.transform.position);
+                // The pilot hangs between the last node and the weight node.
+                lr.SetPosition(i, player.transform.position);
                 lr.SetPosition(i + 1, weightNode.transform.position);
             }
             else

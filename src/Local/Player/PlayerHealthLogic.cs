@@ -29,6 +29,7 @@ namespace OverThrust.Local.Player
         [HideInInspector] public bool isAlive = true;
 
         private int? lastAttackerActorId = null;
+        private Coroutine resetAttackerCoroutine;
 
         public int playerIndex;
 
@@ -77,9 +78,9 @@ namespace OverThrust.Local.Player
             else
             {
                 float t = health / (maxHealth / 10);
-                // Below a tenth the meter shifts toward black as health falls to red; at 0 or
-                // below t is 0 and the color is red.
-                healthMeter.color = Color.Lerp(Color.red, Color.black, t);
+                // Below a tenth the meter shifts from red toward black as health falls; at 0 or
+                // below t is 0 and the color is black.
+                healthMeter.color = Color.Lerp(Color.black, Color.red, t);
             }
         }
 
@@ -130,8 +131,10 @@ namespace OverThrust.Local.Player
                 health -= damageAmount * shieldStrength;
                 UpdateHealth(health);
                 lastAttackerActorId = shooterActorId;
-                // Keeps the shooter only briefly, so a later crash is not credited to them.
-                StartCoroutine(ResetAttacker(0.25f));
+                // Keeps the shooter only briefly, so a later crash is not credited to them; each
+                // hit restarts the timer, so an earlier hit's timer cannot clear a newer shooter.
+                if (resetAttackerCoroutine != null) StopCoroutine(resetAttackerCoroutine);
+                resetAttackerCoroutine = StartCoroutine(ResetAttacker(0.25f));
                 if (health <= 0)
                 {
                     HandleDeath(shooterActorId);
@@ -147,6 +150,8 @@ namespace OverThrust.Local.Player
             // through the game controller.
             if (weaponsLogic != null && weaponsLogic.boardCollider.activeSelf)
             {
+                // Cleared so further hits this frame cannot run the death again.
+                isAlive = false;
                 Object.Destroy(gameObject);
             }
             else

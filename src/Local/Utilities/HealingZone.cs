@@ -124,7 +124,7 @@ namespace OverThrust.Local.Utilities
                 movementLogic.SetHealingZoneRotationLock(false);
 
                 // Wind down healing zone if last one out
-                if (playersInZone.Count == 0 && light2D.color != Color.white)
+                if (playersInZone.Count == 0)
                 {
                     particles.Stop();
                     StartColorChange(Color.white);
