@@ -86,9 +86,9 @@ namespace OverThrust.Network.Player
             }
             else
             {
-                // Below 10% the colour runs from black at full toward red as health reaches 0.
+                // Below 10% the colour runs from red toward black as health reaches 0.
                 float redPercentage = health / (maxHealth / 10); // Calculate blend percentage
-                healthMeter.color = Color.Lerp(Color.red, Color.black, redPercentage);
+                healthMeter.color = Color.Lerp(Color.black, Color.red, redPercentage);
             }
             
             

@@ -208,7 +208,7 @@ namespace OverThrust.Network.Utilities
                 playersInZone--;
                 
                 // Deactivate and unrotate animation if the last player left
-                if (playersInZone == 0 && light2D.color != Color.white)
+                if (playersInZone == 0)
                 {
                     particles.Stop();
                     
