@@ -360,9 +360,9 @@ namespace OverThrust.Network.Player
                 // Secondary fire section
                 if (isFire3HeldDown && weaponComponent.hasSecondary && Time.time > lastFireTime + fireRate)
                 {
-                    // Firing needs strictly more ammo than one shot costs, so a shot never takes
-                    // the count to zero; when it runs out, a constant weapon is shut down.
-                    if (ammoConsumption >= ammoCount)
+                    // Firing needs at least the ammo one shot costs, so a shot may take the count
+                    // to zero; when it runs out, a constant weapon is shut down.
+                    if (ammoConsumption > ammoCount)
                     {
                         if (weaponComponent.isConstant && weaponInstance != null)
                         {
@@ -405,9 +405,9 @@ namespace OverThrust.Network.Player
                     {
                         Transform spawnPoint = DetermineSpawnPoint(weaponComponent.spawnPointType);
 
-                        // Same rule as the secondary fire: a shot is refused unless ammo is
-                        // strictly above its cost.
-                        if (ammoConsumption >= ammoCount)
+                        // Same rule as the secondary fire: a shot is refused when its cost is more
+                        // than the ammo left.
+                        if (ammoConsumption > ammoCount)
                         {
                             return;
                         }
