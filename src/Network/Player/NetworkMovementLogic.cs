@@ -156,7 +156,8 @@ namespace OverThrust.Network.Player
             }
         }
 
-        [Rpc(RpcSources.InputAuthority, RpcTargets.All)]
+        // Sent by the machine whose blast pushes this ship, so any machine may send it.
+        [Rpc(RpcSources.All, RpcTargets.All)]
         public void RPC_ApplyExplosionForce(Vector2 forceDirection, float forceMagnitude)
         {
             if (rb2d != null)

@@ -150,7 +150,9 @@ namespace OverThrust.Network.Player
             }
         }
 
-        [Rpc(RpcSources.InputAuthority, RpcTargets.All)]
+        // Sent by the shooter's machine (blasts, shields), so any machine may send it; only the
+        // owner applies it.
+        [Rpc(RpcSources.All, RpcTargets.All)]
         public void RPC_TakeDamageWithShooter(float damageAmount, int shooterActorId)
         {
             if (Object.HasInputAuthority && isAlive)
