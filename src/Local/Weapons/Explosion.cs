@@ -121,7 +121,7 @@ namespace OverThrust.Local.Weapons
                 // the sprite.
                 float scale = Mathf.Lerp(0, targetSize, elapsedTime / growthDuration);
                 explosionSprite.transform.localScale = Vector3.Lerp(Vector3.zero, targetScale, elapsedTime / growthDuration);
-                HandleExplosiveColliders(targetSize, scale, alreadyTriggered);
+                HandleExplosiveColliders(scale, alreadyTriggered);
                 elapsedTime += Time.deltaTime;
                 yield return null;
             }
@@ -139,7 +139,7 @@ namespace OverThrust.Local.Weapons
             Destroy(this.gameObject);
         }
 
-        private void HandleExplosiveColliders(float targetSize, float currentRadius, HashSet<SpecialWeapon> alreadyTriggered)
+        private void HandleExplosiveColliders(float currentRadius, HashSet<SpecialWeapon> alreadyTriggered)
         {
             Collider2D[] hitObjects = Physics2D.OverlapCircleAll(transform.position, currentRadius, damageableLayer);
             foreach (var obj in hitObjects)

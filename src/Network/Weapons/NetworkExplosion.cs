@@ -124,7 +124,7 @@ namespace OverThrust.Network.Weapons
                 {
                     // Explosives are caught by the current, growing radius, so the chain spreads
                     // outward with the visible blast.
-                    HandleExplosiveColliders(targetSize, currentRadius, alreadyTriggered);
+                    HandleExplosiveColliders(currentRadius, alreadyTriggered);
                 }
 
                 elapsedTime += Time.deltaTime;
@@ -141,7 +141,7 @@ namespace OverThrust.Network.Weapons
             // Only the authority despawns, after the sprite has fully shrunk.
             if (HasInputAuthority) Runner.Despawn(Object);
         }
-        private void HandleExplosiveColliders(float targetSize, float currentRadius, HashSet<NetworkSpecialWeapon> alreadyTriggered)
+        private void HandleExplosiveColliders(float currentRadius, HashSet<NetworkSpecialWeapon> alreadyTriggered)
         {
             var explosiveHits = Physics2D.OverlapCircleAll(
                 transform.position,
