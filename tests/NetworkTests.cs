@@ -185,11 +185,11 @@ namespace Tests
             Wait(0.1f);
             Assert.False(Find("ScoreboardPanel").activeSelf);
 
-            // A missile fired into the air and set off there by the peer's blast goes off once.
+            // A missile fired into the air, in the outer part of the peer's blast, goes off once as the blast reaches it.
             Press(Key.F);
             Wait(2f);
             var missile = Find("NetMissile(Clone)");
-            Run($"peer blast {missile.transform.position.x} {missile.transform.position.y}");
+            Run($"peer blast {missile.transform.position.x + 3.5f} {missile.transform.position.y}");
             Wait(0.5f);
             Assert.True(missile == null);
 
@@ -234,7 +234,7 @@ namespace Tests
         }
 
         [Fact]
-        public void KeysDriveOnlyTheLocalShipAndSpecialWeaponsChainHomeAndRunDry()
+        public void KeysDriveOnlyTheLocalShipAndSpecialWeaponsHomeAndRunDry()
         {
             var ship = Host("Arms");
             Run("peer join Arms");
@@ -248,14 +248,6 @@ namespace Tests
             Assert.Equal(1f, peer.GetComponent<Rigidbody2D>().gravityScale);
             Assert.False(peer.GetComponentInChildren<ParticleSystem>().isPlaying);
             Up(Key.W);
-
-            // A missile in the outer part of a blast goes off as the blast reaches it.
-            Press(Key.F);
-            Wait(2f);
-            var missile = Find("NetMissile(Clone)");
-            Run($"peer blast {missile.transform.position.x + 3.5f} {missile.transform.position.y}");
-            Wait(0.5f);
-            Assert.True(missile == null);
 
             // With no activation delay a missile homes at once, and a mine may chase.
             Example.Game.Set(Find<NetworkMissileWeapon>("NetMissile"), "activationTimerStartValue", 0f);
