@@ -29,7 +29,7 @@ namespace OverThrust.Local.Player
         private List<GameObject> climbingNodes = new List<GameObject>(); // New list for climbing nodes
         private GameObject lastNode;
         private LineRenderer lr;
-        private int i;
+        private int nodeCount;
         private GameObject weightNode;
         public bool isConnected;
         private bool isSet;
@@ -199,7 +199,7 @@ namespace OverThrust.Local.Player
                 // Creates a node object 
                 GameObject node = Instantiate(nodePrefab, direction, Quaternion.identity);
                 node.transform.SetParent(transform);
-                node.name = "node: " + i;
+                node.name = "node: " + nodeCount;
                 // Every node is hinged to the one before it, so nodePrefab must carry both
                 // HingeJoint2D and Rigidbody2D.
                 lastNode.GetComponent<HingeJoint2D>().connectedBody = node.GetComponent<Rigidbody2D>();
@@ -208,7 +208,7 @@ namespace OverThrust.Local.Player
                 climbingNodes.Add(lastNode);
 
                 vertexCount++;
-                i++;
+                nodeCount++;
             }
         }
 
@@ -220,20 +220,17 @@ namespace OverThrust.Local.Player
 
             // The pilot gets its own hinge joint, which links it to the weight node hanging
             // beneath it.
-            var h = player.gameObject.AddComponent<HingeJoint2D>();
-            // Position for the weight node is the player's position
-            Vector2 weightNodePosition =  playerPosition;
-
-            // Instantiate a weight node to represent the rope
-            weightNode = Instantiate(weightNodePrefab, weightNodePosition, Quaternion.identity);
+            var playerJoint = player.gameObject.AddComponent<HingeJoint2D>();
+            // Instantiate a weight node at the player's position to represent the rope
+            weightNode = Instantiate(weightNodePrefab, playerPosition, Quaternion.identity);
             weightNode.transform.SetParent(transform);
             weightNode.name = "WeightNode";
 
             // Connect the last rope node to the player, and the player to the weight node, using Hinge Joints
-            lastNode.GetComponent<HingeJoint2D>().connectedBody = h.GetComponent<Rigidbody2D>();
-            climbingNodes.Add(h.gameObject);
+            lastNode.GetComponent<HingeJoint2D>().connectedBody = playerJoint.GetComponent<Rigidbody2D>();
+            climbingNodes.Add(playerJoint.gameObject);
 
-            h.connectedBody = weightNode.GetComponent<Rigidbody2D>();
+            playerJoint.connectedBody = weightNode.GetComponent<Rigidbody2D>();
             climbingNodes.Add(weightNode);
 
             // Update the line renderer vertex count to include the new weight node

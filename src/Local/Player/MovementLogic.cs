@@ -149,11 +149,11 @@ namespace OverThrust.Local.Player {
         }
         
         private void OnThrustPerformed(InputAction.CallbackContext context) {
-            var savedInputValue = context.ReadValue<float>();
-            inputValue = savedInputValue;
+            var thrustInputValue = context.ReadValue<float>();
+            inputValue = thrustInputValue;
             // The analog input scales thrust linearly. A half-pressed trigger at 0.5 gives half
             // the acceleration.
-            thrust = acceleration * savedInputValue;
+            thrust = acceleration * thrustInputValue;
             // Gravity is off while thrusting and set back to 1 on cancel and in cleanup. Any other
             // gravity scale set on the body gets overwritten.
             rb2d.gravityScale = 0;

@@ -140,13 +140,13 @@ namespace OverThrust.Local.Player
             float rightDirection = this.transform.localScale.x < 0 ? -1 : 1;
             // Ammo travels along its own up axis, so -90° turns up to +x when facing right, and
             // +90° turns it to -x when flipped.
-            Quaternion ammoRotation = hookShotPoint.rotation * Quaternion.Euler(0, 0, -90 * rightDirection);
+            Quaternion hookRotation = hookShotPoint.rotation * Quaternion.Euler(0, 0, -90 * rightDirection);
             // ThrowHook toggles the hook. The first call spawns it, and the next call removes the
             // hook and this object's HingeJoint2D, stops climbing and gives an air jump as a
             // release boost.
             if (!ropeActive)
             {
-                curHook = Instantiate(hook, hookShotPoint.position, ammoRotation);
+                curHook = Instantiate(hook, hookShotPoint.position, hookRotation);
                 curHook.GetComponent<Hook>().playerIndex = playerIndex;
                 ropeActive = true;
             }
@@ -292,7 +292,7 @@ namespace OverThrust.Local.Player
             playerControls = new PlayerControls();
             playerControls.Enable();
             // Map names are 1-based, so playerIndex 0 uses "Player1".
-            string action = $"Player{playerIndex + 1}";
+            string actionMapName = $"Player{playerIndex + 1}";
             // Action names are built from the scheme. For example, playerIndex 1 with scheme
             // "Gamepad2" gives map "Player2" and action "VerticalGamepad2". Any other scheme falls
             // back to the keyboard names, such as "VerticalKeyboard2".
@@ -304,37 +304,37 @@ namespace OverThrust.Local.Player
             string actionFire4 = controlScheme == $"Gamepad{playerIndex + 1}" ? $"Fire4Gamepad{playerIndex + 1}" : $"Fire4Keyboard{playerIndex + 1}";
             string actionFire5 = controlScheme == $"Gamepad{playerIndex + 1}" ? $"Fire5Gamepad{playerIndex + 1}" : $"Fire5Keyboard{playerIndex + 1}";
 
-            playerControls.asset.FindActionMap(action).FindAction(actionVertical).performed += OnVerticalPerformed;
-            playerControls.asset.FindActionMap(action).FindAction(actionVertical).canceled += OnVerticalCanceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionVertical).performed += OnVerticalPerformed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionVertical).canceled += OnVerticalCanceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionHorizontal).performed += OnHorizontalPerformed;
-            playerControls.asset.FindActionMap(action).FindAction(actionHorizontal).canceled += OnHorizontalCanceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionHorizontal).performed += OnHorizontalPerformed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionHorizontal).canceled += OnHorizontalCanceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire1).performed += OnFire1Performed;
-            playerControls.asset.FindActionMap(action).FindAction(actionFire1).canceled += OnFire1Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire1).performed += OnFire1Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire1).canceled += OnFire1Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire2).performed += OnFire2Performed;
-            playerControls.asset.FindActionMap(action).FindAction(actionFire2).canceled += OnFire2Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire2).performed += OnFire2Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire2).canceled += OnFire2Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire3).performed += OnFire3Performed;
-            playerControls.asset.FindActionMap(action).FindAction(actionFire3).canceled += OnFire3Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire3).performed += OnFire3Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire3).canceled += OnFire3Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire4).performed += OnFire4Performed;
-            playerControls.asset.FindActionMap(action).FindAction(actionFire4).canceled += OnFire4Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire4).performed += OnFire4Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire4).canceled += OnFire4Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire5).performed += OnFire5Performed;
-            playerControls.asset.FindActionMap(action).FindAction(actionFire5).canceled += OnFire5Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire5).performed += OnFire5Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire5).canceled += OnFire5Canceled;
 
             // The pilot reads input through its own PlayerControls instance, and this line limits
             // it to the first device paired to PlayerInput so that pilots sharing one layout never
             // react to each other's devices. PlayerInput must have at least one paired device
             // here.
             playerControls.devices = new ReadOnlyArray<InputDevice>(new InputDevice[] { playerInput.devices[0] });
-            playerControls.asset.FindActionMap(action, true).Enable();
+            playerControls.asset.FindActionMap(actionMapName, true).Enable();
         }
         public void CleanupBeforeDestruction()
         {
-            string action = $"Player{playerIndex + 1}";
+            string actionMapName = $"Player{playerIndex + 1}";
             // The names are rebuilt from PlayerInput's current scheme, so it must resolve to the
             // same scheme that was passed to InitializeControls, or other actions are looked up.
             // InitializeControls must have run first, since playerControls is only created there.
@@ -349,34 +349,34 @@ namespace OverThrust.Local.Player
             string actionFire5 = currentControlScheme == $"Gamepad{playerIndex + 1}" ? $"Fire5Gamepad{playerIndex + 1}" : $"Fire5Keyboard{playerIndex + 1}";
 
             // Dispose das ações antes de desregistrar
-            playerControls.asset.FindActionMap(action).FindAction(actionVertical).Dispose();
-            playerControls.asset.FindActionMap(action).FindAction(actionHorizontal).Dispose();
-            playerControls.asset.FindActionMap(action).FindAction(actionFire1).Dispose();
-            playerControls.asset.FindActionMap(action).FindAction(actionFire2).Dispose();
-            playerControls.asset.FindActionMap(action).FindAction(actionFire3).Dispose();
-            playerControls.asset.FindActionMap(action).FindAction(actionFire4).Dispose();
-            playerControls.asset.FindActionMap(action).FindAction(actionFire5).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionVertical).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionHorizontal).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire1).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire2).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire3).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire4).Dispose();
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire5).Dispose();
 
-            playerControls.asset.FindActionMap(action).FindAction(actionVertical).performed -= OnVerticalPerformed;
-            playerControls.asset.FindActionMap(action).FindAction(actionVertical).canceled -= OnVerticalCanceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionVertical).performed -= OnVerticalPerformed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionVertical).canceled -= OnVerticalCanceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionHorizontal).performed -= OnHorizontalPerformed;
-            playerControls.asset.FindActionMap(action).FindAction(actionHorizontal).canceled -= OnHorizontalCanceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionHorizontal).performed -= OnHorizontalPerformed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionHorizontal).canceled -= OnHorizontalCanceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire1).performed -= OnFire1Performed;
-            playerControls.asset.FindActionMap(action).FindAction(actionFire1).canceled -= OnFire1Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire1).performed -= OnFire1Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire1).canceled -= OnFire1Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire2).performed -= OnFire2Performed;
-            playerControls.asset.FindActionMap(action).FindAction(actionFire2).canceled -= OnFire2Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire2).performed -= OnFire2Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire2).canceled -= OnFire2Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire3).performed -= OnFire3Performed;
-            playerControls.asset.FindActionMap(action).FindAction(actionFire3).canceled -= OnFire3Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire3).performed -= OnFire3Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire3).canceled -= OnFire3Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire4).performed -= OnFire4Performed;
-            playerControls.asset.FindActionMap(action).FindAction(actionFire4).canceled -= OnFire4Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire4).performed -= OnFire4Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire4).canceled -= OnFire4Canceled;
 
-            playerControls.asset.FindActionMap(action).FindAction(actionFire5).performed -= OnFire5Performed;
-            playerControls.asset.FindActionMap(action).FindAction(actionFire5).canceled -= OnFire5Canceled;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire5).performed -= OnFire5Performed;
+            playerControls.asset.FindActionMap(actionMapName).FindAction(actionFire5).canceled -= OnFire5Canceled;
 
             playerControls.Disable();
             playerControls.Dispose();

@@ -84,12 +84,12 @@ namespace OverThrust.Local.Player
         /// <summary>
         /// Sets the UI element's layer to the specified player's layer.
         /// </summary>
-        private void SetPlayerHUDLayer(GameObject hud, int playerId)
+        private void SetPlayerHUDLayer(GameObject hud, int playerNumber)
         {
             // Layer names follow "Player{n}UI", so callers pass a one-based number (actor or
             // player index plus one); if no such layer exists, NameToLayer returns -1 and the HUD
             // keeps its current layer.
-            int playerLayer = LayerMask.NameToLayer($"Player{playerId}UI");
+            int playerLayer = LayerMask.NameToLayer($"Player{playerNumber}UI");
 
             if (playerLayer != -1)
             {
@@ -149,12 +149,11 @@ namespace OverThrust.Local.Player
                 // effect do not outlive the weapon that started it.
                 if (weaponInstance != null)
                 {
-                    SpecialWeapon weapon = weaponInstance;
                     weaponActivated = false;
-                    if (weapon.isActiveAndEnabled)
+                    if (weaponInstance.isActiveAndEnabled)
                     {
                         FindFirstObjectByType<AudioManager>().StopEffect(weaponInstance.soundEffect);
-                        weapon.EndConstant();
+                        weaponInstance.EndConstant();
                     }
                 }
 
@@ -410,7 +409,7 @@ namespace OverThrust.Local.Player
                 }
                 else
                 {
-                    Transform spawnPointDetermine = DetermineSpawnPoint(weaponSettings.spawnPointType);
+                    Transform spawnPoint = DetermineSpawnPoint(weaponSettings.spawnPointType);
                     // A maxAmmoCount of -1 means unlimited ammo: the cost check and the deductions
                     // are both skipped.
                     if (maxAmmoCount != -1f)
@@ -425,9 +424,9 @@ namespace OverThrust.Local.Player
                         }
                     }
 
-                    if (spawnPointDetermine != null && (Time.time > lastFireTime + fireRate))
+                    if (spawnPoint != null && (Time.time > lastFireTime + fireRate))
                     {
-                        GameObject newWeaponInstance = Instantiate(specialWeaponPrefab, spawnPointDetermine.position, spawnPointDetermine.rotation);
+                        GameObject newWeaponInstance = Instantiate(specialWeaponPrefab, spawnPoint.position, spawnPoint.rotation);
                         newWeaponInstance.SetActive(true);
                         weaponInstance = newWeaponInstance.GetComponent<SpecialWeapon>();
 
@@ -631,10 +630,10 @@ namespace OverThrust.Local.Player
         /// </summary>
         private void ActivateConstantWeapon(SpecialWeapon weaponSettings)
         {
-            Transform spawnPointDetermine = DetermineSpawnPoint(weaponSettings.spawnPointType);
+            Transform spawnPoint = DetermineSpawnPoint(weaponSettings.spawnPointType);
             // Constant weapons need a valid spawn point; unlike the non-constant path there is no
             // null check here.
-            GameObject newWeaponInstance = Instantiate(specialWeaponPrefab, spawnPointDetermine.position, spawnPointDetermine.rotation);
+            GameObject newWeaponInstance = Instantiate(specialWeaponPrefab, spawnPoint.position, spawnPoint.rotation);
             newWeaponInstance.SetActive(true);
             weaponInstance = newWeaponInstance.GetComponent<SpecialWeapon>();
 
@@ -679,25 +678,25 @@ namespace OverThrust.Local.Player
 
             GameObject newAmmo = Instantiate(ammo, shootPoint.position, finalRotation);
             newAmmo.SetActive(true);
-            Ammunation settings = newAmmo.GetComponent<Ammunation>();
+            Ammunation ammoInstance = newAmmo.GetComponent<Ammunation>();
             Vector3 currentVelocity = GetComponent<Rigidbody2D>().linearVelocity;
-            if (settings != null)
+            if (ammoInstance != null)
             {
-                settings.turretType = turretType;
-                settings.ResetState();
-                settings.shooterActorId = shooterActorId;
-                settings.explosionData.MaxDamage = mainDamage;
+                ammoInstance.turretType = turretType;
+                ammoInstance.ResetState();
+                ammoInstance.shooterActorId = shooterActorId;
+                ammoInstance.explosionData.MaxDamage = mainDamage;
                 if (turretType == TurretType.Sniper)
                 {
                     // This scales the speed stored on the spawned instance, so the prefab's own
                     // speed is left unchanged.
-                    settings.speed = settings.speed * sniperVelocityFactor;
+                    ammoInstance.speed = ammoInstance.speed * sniperVelocityFactor;
                 }
                 Vector3 forwardDirection = finalRotation * Vector2.up;
                 // The ship's velocity is added to the bullet's, so shots keep the shooter's
                 // momentum.
-                Vector2 finalVelocity = currentVelocity + forwardDirection * settings.speed;
-                settings.ammoSpeed = finalVelocity;
+                Vector2 finalVelocity = currentVelocity + forwardDirection * ammoInstance.speed;
+                ammoInstance.ammoSpeed = finalVelocity;
             }
         }
         #endregion
