@@ -167,14 +167,13 @@ namespace OverThrust.Local.Managers
         /// </summary>
         public void AbandonShip(int playerIndex, GameObject pilot, GameObject ship)
         {
-            var playerPrefab = pilot;
             var position = ship.transform.position;
             var playerName = ship.GetComponent<PlayerLogic>().playerNameText.text;
             var playerInput = ship.GetComponent<PlayerInput>();
             string controlScheme = playerInput.currentControlScheme;
             InputDevice device = playerInput.devices.FirstOrDefault();
 
-            StartCoroutine(AbandonShipCoroutine(playerIndex, playerPrefab, ship, controlScheme, device, playerName, position));
+            StartCoroutine(AbandonShipCoroutine(playerIndex, pilot, ship, controlScheme, device, playerName, position));
         }
 
         private IEnumerator AbandonShipCoroutine(int playerIndex, GameObject playerPrefab, GameObject ship, string controlScheme, InputDevice device, string playerName, Vector3 position)
@@ -182,8 +181,7 @@ namespace OverThrust.Local.Managers
             // The ship's weapon cleanup has to finish, plus one more frame, before the pilot
             // joins, presumably so the ship has left the player slot when JoinPlayer reuses
             // playerIndex.
-            var deferredCleanupCoroutine = StartCoroutine(ship.GetComponent<WeaponsLogic>().DeferredCleanup());
-            yield return deferredCleanupCoroutine;
+            yield return StartCoroutine(ship.GetComponent<WeaponsLogic>().DeferredCleanup());
             yield return null;
 
             var playerInputManager = FindFirstObjectByType<PlayerInputManager>();
@@ -208,13 +206,13 @@ namespace OverThrust.Local.Managers
             var position = ship.transform.position;
             var rotation = ship.transform.rotation;
             var playerName = pilot.GetComponent<PilotControlLogic>().playerNameText.text;
-            var specialW = ship.GetComponent<WeaponsLogic>();
-            var healthh = ship.GetComponent<PlayerHealthLogic>();
+            var weaponsLogic = ship.GetComponent<WeaponsLogic>();
+            var healthLogic = ship.GetComponent<PlayerHealthLogic>();
             // Kept for this capture alone; the shared field that InitializePlayer reads is set
             // right before it runs, since another player's respawn may set it meanwhile.
-            var specialWeapon = specialW.specialWeaponPrefab;
-            var ammoCountt = specialW.ammoCount;
-            var healthCount = healthh.health;
+            var specialWeapon = weaponsLogic.specialWeaponPrefab;
+            var ammoCount = weaponsLogic.ammoCount;
+            var healthCount = healthLogic.health;
             var playerInput = pilot.GetComponent<PlayerInput>();
             string controlScheme = playerInput.currentControlScheme;
             InputDevice device = playerInput.devices.FirstOrDefault();
@@ -224,7 +222,7 @@ namespace OverThrust.Local.Managers
             Destroy(pilot);
 
             StartCoroutine(CaptureShipCoroutine(playerIndex, playerPrefab, position, rotation, controlScheme, device,
-                playerName, ammoCountt, healthCount, specialWeapon));
+                playerName, ammoCount, healthCount, specialWeapon));
         }
 
         private IEnumerator CaptureShipCoroutine(int playerIndex, GameObject playerPrefab, Vector3 position, Quaternion rotation, string controlScheme,

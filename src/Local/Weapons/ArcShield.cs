@@ -34,8 +34,7 @@ namespace OverThrust.Local.Weapons
         {
             // Finds the shooter by matching playerIndex to shooterActorId; with no match, player
             // stays unset and the spawn point lookup below fails.
-            var playerArray = FindObjectsByType<PlayerLogic>(FindObjectsSortMode.None);
-            foreach (var p in playerArray)
+            foreach (var p in FindObjectsByType<PlayerLogic>(FindObjectsSortMode.None))
             {
                 if (p.playerIndex == this.shooterActorId)
                 {
@@ -48,11 +47,11 @@ namespace OverThrust.Local.Weapons
 
             // Both halves loop while the shield is held; EndAnimation turns looping off so they
             // can finish on their own.
-            var main1 = leftPart.main;
-            main1.loop = true;
+            var mainLeft = leftPart.main;
+            mainLeft.loop = true;
 
-            var main2 = rightPart.main;
-            main2.loop = true;
+            var mainRight = rightPart.main;
+            mainRight.loop = true;
 
             leftPart.Play();
             rightPart.Play();
@@ -136,11 +135,11 @@ namespace OverThrust.Local.Weapons
         private IEnumerator EndAnimation()
         {
             // Stop particle systems from looping
-            var main1 = leftPart.main;
-            main1.loop = false;
+            var mainLeft = leftPart.main;
+            mainLeft.loop = false;
 
-            var main2 = rightPart.main;
-            main2.loop = false;
+            var mainRight = rightPart.main;
+            mainRight.loop = false;
             // Wait until both particle systems have finished
             yield return new WaitUntil(() => !leftPart.IsAlive(true));
             // Waits for both systems in turn; the object is destroyed only after both have stopped

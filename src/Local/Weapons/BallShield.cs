@@ -110,13 +110,13 @@ namespace OverThrust.Local.Weapons
                     // speed is in degrees per second; at speed 90 a ball goes around once every 4
                     // seconds.
                     float angle = (Time.time * speed) + (angleOffset * i);
-                    Vector3 offset = new Vector3(
+                    Vector3 newPosition = new Vector3(
                         shieldPosition.position.x + radius * Mathf.Cos(angle * Mathf.Deg2Rad),
                         shieldPosition.position.y + radius * Mathf.Sin(angle * Mathf.Deg2Rad),
                         shieldPosition.position.z
                     );
 
-                    balls[i].transform.position = offset;
+                    balls[i].transform.position = newPosition;
                 }
             }
         }

@@ -39,8 +39,8 @@ namespace OverThrust.Local.Weapons
                 // call below do nothing.
                 if (collision.collider.CompareTag("ArcShield"))
                 {
-                    ArcShield a = collision.collider.GetComponent<ArcShield>();
-                    explosionData = a.DampenExplosion(explosionData);
+                    ArcShield arcShield = collision.collider.GetComponent<ArcShield>();
+                    explosionData = arcShield.DampenExplosion(explosionData);
                     Explode();
                 }
                 // Anything except another explosion sets it off, an arc shield included.

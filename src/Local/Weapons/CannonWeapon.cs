@@ -47,8 +47,8 @@ namespace OverThrust.Local.Weapons
         {
             if (collision.collider.CompareTag("ArcShield"))
             {
-                ArcShield a = collision.collider.GetComponent<ArcShield>();
-                explosionData = a.DampenExplosion(explosionData);
+                ArcShield arcShield = collision.collider.GetComponent<ArcShield>();
+                explosionData = arcShield.DampenExplosion(explosionData);
                 Explode();
             }
             // This check also fires after the arc shield branch; hasExploded keeps the explosion

@@ -119,9 +119,9 @@ namespace OverThrust.Local.Weapons
             {
                 // The trigger radius grows from 0 to targetSize over growthDuration, in step with
                 // the sprite.
-                float scale = Mathf.Lerp(0, targetSize, elapsedTime / growthDuration);
+                float currentRadius = Mathf.Lerp(0, targetSize, elapsedTime / growthDuration);
                 explosionSprite.transform.localScale = Vector3.Lerp(Vector3.zero, targetScale, elapsedTime / growthDuration);
-                HandleExplosiveColliders(scale, alreadyTriggered);
+                HandleExplosiveColliders(currentRadius, alreadyTriggered);
                 elapsedTime += Time.deltaTime;
                 yield return null;
             }

@@ -134,13 +134,13 @@ namespace OverThrust.Local.Weapons
             if (hasExploded) return;
             hasExploded = true;
 
-            GameObject inst = Instantiate(explosionPrefab, transform.position, Quaternion.identity);
+            GameObject explosionGameObject = Instantiate(explosionPrefab, transform.position, Quaternion.identity);
             FindFirstObjectByType<AudioManager>().
-                PlayEffect("Explosion", inst, true);
-            inst.SetActive(true);
+                PlayEffect("Explosion", explosionGameObject, true);
+            explosionGameObject.SetActive(true);
 
 
-            Explosion explosionScript = inst.GetComponent<Explosion>();
+            Explosion explosionScript = explosionGameObject.GetComponent<Explosion>();
             // The shooter's id travels with the explosion so damage can be attributed.
             explosionScript.shooterActorId = shooterActorId;
 
