@@ -149,7 +149,7 @@ namespace OverThrust.Network.Player
                 {
                     fire.Stop();
                     // A zero scale hides the flames that are still alive after Stop.
-                    fire.transform.localScale = new Vector3(0, 0, 0);
+                    fire.transform.localScale = Vector3.zero;
                 }
 
                 isThrusting = false;

@@ -167,7 +167,7 @@ namespace OverThrust.Network.Utilities
                     nml.StartRotationCoroutine(rotationDegree);
                     // Stops any running fade so two colour coroutines do not fight.
                     StopAllCoroutines();
-                    StartCoroutine(ChangeColor(new Color(0.0f, 1.0f, 0.0f)));
+                    StartCoroutine(ChangeColor(Color.green));
                 }
             }
         }
@@ -223,7 +223,7 @@ namespace OverThrust.Network.Utilities
                     {
                         return;
                     }
-                    StartCoroutine(ChangeColor(new Color(1.0f, 1.0f, 1.0f)));
+                    StartCoroutine(ChangeColor(Color.white));
                 }
             }
         }

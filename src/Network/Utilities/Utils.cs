@@ -18,14 +18,14 @@ namespace OverThrust.Network.Utilities
         {
             LayerMask spawnObstructionMask = LayerMask.GetMask("Default", "Destructible", "Indestructible");
             PolygonCollider2D spawnAreaCollider = GameObject.FindGameObjectWithTag("Area").GetComponent<PolygonCollider2D>();
-            Bounds boundsS = spawnAreaCollider.bounds;
+            Bounds areaBounds = spawnAreaCollider.bounds;
         
             // At most 20 random picks; if every one is blocked the caller gets the origin, whether
             // or not it is free.
             for (int attempt = 0; attempt < 20; attempt++)
             {
-                float x = Random.Range(boundsS.min.x, boundsS.max.x);
-                float y = Random.Range(boundsS.min.y, boundsS.max.y);
+                float x = Random.Range(areaBounds.min.x, areaBounds.max.x);
+                float y = Random.Range(areaBounds.min.y, areaBounds.max.y);
                 
                 Vector3 randomPosition = new Vector3(x, y, 0);
                 
@@ -42,7 +42,7 @@ namespace OverThrust.Network.Utilities
             
             }
             
-            return new Vector3(0,0,0);
+            return Vector3.zero;
         }
         
         public static string SerializeStampEvents(List<StampEvent> stampEvents)

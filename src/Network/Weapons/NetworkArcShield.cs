@@ -45,8 +45,8 @@ namespace OverThrust.Network.Weapons
             var mainLeft = leftPart.main;
             mainLeft.loop = true;
 
-            var mainRgiht = rightPart.main;
-            mainRgiht.loop = true;
+            var mainRight = rightPart.main;
+            mainRight.loop = true;
 
             leftPart.Play();
             rightPart.Play();
@@ -100,10 +100,10 @@ namespace OverThrust.Network.Weapons
         /// </summary>
         public ExplosionData DampenExplosion(ExplosionData explosionData)
         {
-            float multiplier = 0.01f;
-            explosionData.Radius = Mathf.Max(explosionData.Radius / 2f, multiplier);
-            explosionData.ExplosionForce = Mathf.Max(explosionData.ExplosionForce / 2f, multiplier);
-            explosionData.MaxDamage = Mathf.Max(explosionData.MaxDamage / 2f, multiplier);
+            float minValue = 0.01f;
+            explosionData.Radius = Mathf.Max(explosionData.Radius / 2f, minValue);
+            explosionData.ExplosionForce = Mathf.Max(explosionData.ExplosionForce / 2f, minValue);
+            explosionData.MaxDamage = Mathf.Max(explosionData.MaxDamage / 2f, minValue);
             return explosionData;
         }
         /// <summary>
@@ -117,8 +117,8 @@ namespace OverThrust.Network.Weapons
                 var mainLeft = leftPart.main;
                 mainLeft.loop = false;
 
-                var mainRgiht = rightPart.main;
-                mainRgiht.loop = false;
+                var mainRight = rightPart.main;
+                mainRight.loop = false;
 
                 yield return new WaitUntil(() => !leftPart.IsAlive(true));
                 yield return new WaitUntil(() => !rightPart.IsAlive(true));

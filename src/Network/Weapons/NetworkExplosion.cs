@@ -35,9 +35,9 @@ namespace OverThrust.Network.Weapons
 
             if (HasInputAuthority)
             {
-                var destructibleHits = Physics2D.OverlapCircleAll(transform.position, explosionData.Radius, damageableLayer);
+                var damageableHits = Physics2D.OverlapCircleAll(transform.position, explosionData.Radius, damageableLayer);
 
-                foreach (var hit in destructibleHits)
+                foreach (var hit in damageableHits)
                 {
                     // Distance is measured to the hit's transform, not its nearest edge, so large
                     // colliders can take less than expected.
@@ -80,8 +80,8 @@ namespace OverThrust.Network.Weapons
                     float textureSize = 1f;
                     // With a 1-unit texture, the stamp is as wide as the blast's diameter; radius
                     // 1.5 gives a scale of 3.
-                    float targetSize = (2f * explosionData.Radius) / textureSize;
-                    Vector3 stampSize = new Vector3(targetSize, targetSize, targetSize);
+                    float requiredScale = (2f * explosionData.Radius) / textureSize;
+                    Vector3 stampSize = new Vector3(requiredScale, requiredScale, requiredScale);
 
                     // Sends the carve to the other clients and also logs it locally in
                     // stampEvents.
@@ -112,8 +112,8 @@ namespace OverThrust.Network.Weapons
             HashSet<NetworkSpecialWeapon> alreadyTriggered = new HashSet<NetworkSpecialWeapon>();
 
             float textureSize = 1f;
-            float targetSize2 = (2f * targetSize) / textureSize;
-            Vector3 targetScale = new Vector3(targetSize2, targetSize2, targetSize2);
+            float requiredScale = (2f * targetSize) / textureSize;
+            Vector3 targetScale = new Vector3(requiredScale, requiredScale, requiredScale);
             float elapsedTime = 0f;
             while (elapsedTime < growthDuration)
             {
