@@ -347,9 +347,7 @@ namespace OverThrust.Network.Managers
                 // The explosion is credited to the local player, who is the dead ship's owner, and
                 // not to the original shooter.
                 explosion.shooterActorId = Runner.LocalPlayer.PlayerId;
-                ExplosionData explosionData = new ExplosionData(3, 5, 250f);
-
-                explosion.Explode(explosionData);
+                explosion.Explode(new ExplosionData(3, 5, 250f));
                 playerController = player.GetComponent<NetworkPlayerLogic>();
                 playerController.ResetState(); 
                 var specialWeapon = player.GetComponent<NetworkWeaponsLogic>().specialWeaponPrefab;

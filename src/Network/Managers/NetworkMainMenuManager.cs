@@ -204,7 +204,7 @@ public class NetworkMainMenuManager : MonoBehaviour{
         
         for(var i = 0; i < uniqueAttributes.Count; i++)
         {
-            float rank;
+            int rank;
             
             if (inverse)
             {
@@ -215,7 +215,7 @@ public class NetworkMainMenuManager : MonoBehaviour{
                 rank = i + 1;
             }
             
-            rankings[uniqueAttributes[i]] = (int)rank;
+            rankings[uniqueAttributes[i]] = rank;
         }
         
         // Every value in attributes is a key in rankings because the keys come from the same
@@ -255,7 +255,7 @@ public class NetworkMainMenuManager : MonoBehaviour{
     
     private void PopulateCharacterButtons()
     {
-        var firstButton = false;
+        var firstButtonActivated = false;
         
         // A ship without a SpriteRenderer keeps a hidden button, so button child indices stay in
         // step with playerCharacters indices.
@@ -322,11 +322,11 @@ public class NetworkMainMenuManager : MonoBehaviour{
             
             eventTrigger.triggers.Add(deselectEntry);
 
-            if (!firstButton)
+            if (!firstButtonActivated)
             {
                 SelectCharacter(characterIndex);
                 UpdateButtonSelectionStates(characterIndex);
-                firstButton = true;
+                firstButtonActivated = true;
             }
         }
     }
@@ -362,8 +362,8 @@ public class NetworkMainMenuManager : MonoBehaviour{
         }
         
         var targetColor = isActive 
-            ? (Color)Color.green 
-            : (Color)Color.white;
+            ? Color.green 
+            : Color.white;
         
         buttonComponent.color = targetColor;
         childImageComponent.color = targetColor;

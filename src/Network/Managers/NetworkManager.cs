@@ -59,8 +59,8 @@ public class NetworkManager : MonoBehaviour, INetworkRunnerCallbacks
         // controller user can try again.
         if (string.IsNullOrEmpty(roomNameInputField.text))
         {
-            var _notification = new Notification("Set room name first!", Notification.NotificationLevel.Warning);
-            Utils.SendNotification(_notification);
+            var notification = new Notification("Set room name first!", Notification.NotificationLevel.Warning);
+            Utils.SendNotification(notification);
             
             EventSystem.current.SetSelectedGameObject(createRoomBtn);
             return;
@@ -259,8 +259,8 @@ public class NetworkManager : MonoBehaviour, INetworkRunnerCallbacks
         foreach (SessionInfo session in _roomList)
         {
             var roomObj = Instantiate(roomPrefab, roomListTransform);
-            var joinBtn = roomObj.GetComponentInChildren<TMP_Text>();
-            joinBtn.text = session.Name; 
+            var roomLabel = roomObj.GetComponentInChildren<TMP_Text>();
+            roomLabel.text = session.Name; 
         }
     }
     

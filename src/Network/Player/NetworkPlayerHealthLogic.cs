@@ -67,15 +67,14 @@ namespace OverThrust.Network.Player
 
         void HealthMeter()
         {
-            float healthPercentage = health / maxHealth;
-            healthMeter.fillAmount = healthPercentage;
+            healthMeter.fillAmount = health / maxHealth;
 
             if (health > maxHealth / 2)
             {
                 // Above half health the colour fades from yellow to green; for example, with max
                 // 100 and health 75 the blend is 0.5.
-                float whitePercentage = (health - maxHealth / 2) / (maxHealth / 2);
-                healthMeter.color = Color.Lerp(Color.yellow, Color.green, whitePercentage);
+                float greenPercentage = (health - maxHealth / 2) / (maxHealth / 2);
+                healthMeter.color = Color.Lerp(Color.yellow, Color.green, greenPercentage);
             }
             else if (health > (maxHealth / 10))
             {
