@@ -146,8 +146,8 @@ public class AudioManager : MonoBehaviour
         yield return null;
 
         // Then move on by a random offset
-        int randomIndex = UnityEngine.Random.Range(0, musics.Length);
-        ChangeSong(randomIndex);
+        int randomOffset = UnityEngine.Random.Range(0, musics.Length);
+        ChangeSong(randomOffset);
 
     }
 

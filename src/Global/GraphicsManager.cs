@@ -40,18 +40,18 @@ namespace OverThrust.Global
 
             // The current screen resolution becomes the default when no index was saved or the
             // saved one is out of range.
-            int savedResolutionIndex = resolutions.FindIndex(r => r.width == nativeResolution.width && r.height == nativeResolution.height);
-            if (savedResolutionIndex == -1)
+            int defaultResolutionIndex = resolutions.FindIndex(r => r.width == nativeResolution.width && r.height == nativeResolution.height);
+            if (defaultResolutionIndex == -1)
             {
-                savedResolutionIndex = 0; // Default to the first resolution if no match is found
+                defaultResolutionIndex = 0; // Default to the first resolution if no match is found
             }
 
             // The saved index points into this sorted list. If the display's list changes, the
             // same number can mean a different size.
-            currentResolutionIndex = PlayerPrefs.GetInt("ResolutionIndex", savedResolutionIndex);
+            currentResolutionIndex = PlayerPrefs.GetInt("ResolutionIndex", defaultResolutionIndex);
             if (currentResolutionIndex < 0 || currentResolutionIndex >= resolutions.Count)
             {
-                currentResolutionIndex = savedResolutionIndex;
+                currentResolutionIndex = defaultResolutionIndex;
             }
 
             bool savedFullScreen = PlayerPrefs.GetInt("FullScreenPreference", 1) == 1;

@@ -38,10 +38,10 @@ namespace OverThrust.Global
             audioManagerPanel.SetActive(true);
             // Giving focus to the first Button under the panel lets a gamepad or keyboard navigate
             // it.
-            var slider = audioManagerPanel.GetComponentInChildren<Button>();
-            if (slider != null)
+            var firstButton = audioManagerPanel.GetComponentInChildren<Button>();
+            if (firstButton != null)
             {
-                EventSystem.current.SetSelectedGameObject(slider.gameObject);
+                EventSystem.current.SetSelectedGameObject(firstButton.gameObject);
             }
         }
         
