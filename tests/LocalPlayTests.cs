@@ -15,7 +15,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// <summary>Issue 12 jobs 6-13 (local play) and the rules they rest on.</summary>
+    /// <summary>Local play (lobby, match, flight, weapons, damage, explosions, healing zone, pilot) and the rules they rest on.</summary>
     public class LocalPlayTests : GameTest
     {
         private static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
@@ -75,7 +75,7 @@ namespace Tests
 
         private static GameController Controller => Find<GameController>("GameController");
 
-        // ---- job 6: local lobby ----
+        // ---- local lobby ----
 
         [Fact]
         public void LobbyBoundsPlayersRanksShipsAndStartSpawnsEachPlayer()
@@ -118,7 +118,7 @@ namespace Tests
             Assert.Equal(new[] { 0, 1, 2 }, ships.Select(s => s.GetComponent<WeaponsLogic>().shooterActorId));
         }
 
-        // ---- job 7: local match ----
+        // ---- local match ----
 
         [Fact]
         public void MatchCountsDownSplitsCamerasScoresRespawnsAndTheCheatSwapsShips()
@@ -185,7 +185,7 @@ namespace Tests
             Assert.All(cams, c => Assert.Equal(new Rect(0, 0, 1, 1), c.rect));
         }
 
-        // ---- job 8: ship flight ----
+        // ---- ship flight ----
 
         [Fact]
         public void ShipsFlyOnTheirOwnKeysUnderTheSpeedCapsAndWeightScalesKnockback()
@@ -239,7 +239,7 @@ namespace Tests
             Assert.Equal(100 * 0.8f * Time.fixedDeltaTime, bob.GetComponent<Rigidbody2D>().linearVelocity.x, 3);
         }
 
-        // ---- job 9: ship weapons ----
+        // ---- ship weapons ----
 
         [Fact]
         public void MainGunsSpecialWeaponsAmmoAndTheWeaponWheel()
@@ -348,7 +348,7 @@ namespace Tests
             Assert.True(Member<bool>(All<MineWeapon>().Single(), "isFollowing"));
         }
 
-        // ---- job 10: damage and death ----
+        // ---- damage and death ----
 
         [Fact]
         public void CrashesAndHitsDamageAndTheLastShooterIsCreditedFor025Seconds()
@@ -401,7 +401,7 @@ namespace Tests
             Assert.Empty(All<PilotControlLogic>());
         }
 
-        // ---- job 11: explosions ----
+        // ---- explosions ----
 
         [Fact]
         public void ExplosionsFallOffPushChainAndCutTheLevelUntilReset()
@@ -436,7 +436,7 @@ namespace Tests
             Assert.Equal(solid, level.SolidCount);
         }
 
-        // ---- job 12: healing zone (local) ----
+        // ---- healing zone (local) ----
 
         [Fact]
         public void HealingZoneHealsRechargesOpensTheWheelLocksRotationAndWindsDown()
@@ -469,7 +469,7 @@ namespace Tests
             Assert.Equal(1, weapons.weaponIndex);
         }
 
-        // ---- job 13: pilot ----
+        // ---- pilot ----
 
         [Fact]
         public void PilotAbandonsWalksJumpsShootsHooksClimbsAndBoardsKeepingTheShipsState()

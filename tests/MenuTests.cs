@@ -19,7 +19,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// <summary>Issue 12 jobs 1-5, 14, 15 and the ChangeSong and graphics-index rules.</summary>
+    /// <summary>Main menu, audio, graphics settings, version check, virtual keyboard and input field cancel, pause menu, test environment scene, and the ChangeSong and graphics-index rules.</summary>
     public class MenuTests : GameTest
     {
         private static GameObject Selected => EventSystem.current.currentSelectedGameObject;

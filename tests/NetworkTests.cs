@@ -18,7 +18,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// <summary>Issue 12 jobs 16-22: network menus, rooms, match, terrain sync, healing zone, notifications, prefab pool.</summary>
+    /// <summary>Network menus, rooms, match, terrain sync, healing zone, notifications, prefab pool.</summary>
     public class NetworkTests : GameTest
     {
         // The NetworkManager's live runner (after a shutdown the old one waits for its deferred Destroy).
