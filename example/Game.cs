@@ -33,7 +33,7 @@ namespace Example
         // The VersionChecker of the MainMenu scene reads http://127.0.0.1:VersionPort/version.txt.
         public static readonly int VersionPort = FreePort();
         public static string ServedVersion;
-        private static HttpListener versionServer;
+        private static TcpListener versionServer;
         private static readonly Dictionary<string, GameObject> named = new Dictionary<string, GameObject>();
         private static NetworkRunner peer;
 
@@ -257,19 +257,27 @@ namespace Example
         {
             ServedVersion = version;
             if (versionServer != null) return;
-            versionServer = new HttpListener();
-            versionServer.Prefixes.Add($"http://127.0.0.1:{VersionPort}/");
+            // A plain TCP listener: HttpListener.Start throws when a connection is already waiting
+            // as it starts listening (a request left over from an earlier main menu).
+            versionServer = new TcpListener(IPAddress.Loopback, VersionPort);
             versionServer.Start();
             Task.Run(async () =>
             {
                 while (true)
                 {
-                    var ctx = await versionServer.GetContextAsync();
-                    string v = ServedVersion;
-                    ctx.Response.StatusCode = v == null ? 404 : 200;
-                    byte[] body = System.Text.Encoding.UTF8.GetBytes(v ?? "");
-                    ctx.Response.OutputStream.Write(body, 0, body.Length);
-                    ctx.Response.Close();
+                    using TcpClient connection = await versionServer.AcceptTcpClientAsync();
+                    try
+                    {
+                        NetworkStream stream = connection.GetStream();
+                        var reader = new StreamReader(stream);
+                        while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+                        string v = ServedVersion;
+                        byte[] body = System.Text.Encoding.UTF8.GetBytes(v ?? "");
+                        stream.Write(System.Text.Encoding.ASCII.GetBytes(
+                            $"HTTP/1.1 {(v == null ? "404 Not Found" : "200 OK")}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                        stream.Write(body, 0, body.Length);
+                    }
+                    catch (IOException) { }
                 }
             });
             // A first request warms the HTTP stack up, so the game's own check answers quickly.
